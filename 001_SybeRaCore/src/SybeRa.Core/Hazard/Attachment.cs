@@ -1,0 +1,3 @@
+namespace SybeRa.Core;
+
+public sealed record HazardAttachment(int Count, HazardViewBounds Bounds);

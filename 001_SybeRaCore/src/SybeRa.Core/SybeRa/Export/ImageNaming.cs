@@ -1,0 +1,4 @@
+namespace SybeRa.Core;
+
+
+public enum ImageFolderKind { BesideDrawing, Fixed }

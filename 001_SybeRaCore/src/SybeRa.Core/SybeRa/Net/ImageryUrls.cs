@@ -1,0 +1,8 @@
+namespace SybeRa.Core;
+
+
+public enum ImagerySource
+{
+    Google,
+    Gsi
+}

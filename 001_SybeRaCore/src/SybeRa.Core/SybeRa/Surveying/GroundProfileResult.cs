@@ -1,0 +1,4 @@
+namespace SybeRa.Core;
+
+
+public enum GroundReadingKind { Ok, NoTables, NoElevation, OnRoof, Unknown }

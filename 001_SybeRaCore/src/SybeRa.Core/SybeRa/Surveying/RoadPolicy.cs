@@ -1,0 +1,6 @@
+namespace SybeRa.Core;
+
+
+public enum ImageFileFormat { Png, Jpeg }
+
+public enum ImageProcessingMode { Whole, PixelCrop, Canvas }

@@ -1,0 +1,3 @@
+namespace SybeRa.Core;
+
+public enum RibbonEnsureResult { NoRibbon, AlreadyThere, Added, Failed }

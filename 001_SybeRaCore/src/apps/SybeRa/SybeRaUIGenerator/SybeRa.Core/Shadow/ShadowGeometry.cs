@@ -1,0 +1,4 @@
+namespace SybeRa.Core;
+public readonly record struct ShadowPoint(double X, double Y);
+public sealed record ShadowBuilding(IReadOnlyList<ShadowPoint> Corners, double HeightM);
+public readonly record struct ShadowLabelCorner(ShadowPoint Corner, ShadowPoint Tip);

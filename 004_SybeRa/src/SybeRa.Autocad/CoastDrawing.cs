@@ -1,0 +1,44 @@
+using SybeRa.Core;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
+using DrawingOrientation = SybeRa.Core.HazardOrientation;
+using DrawingVector = SybeRa.Core.HazardVector3;
+
+namespace SybeRa;
+
+internal static class CoastDrawing
+{
+    private static string Escape(string text) => text.Replace("\\", @"\\").Replace("{", @"\{").Replace("}", @"\}").Replace("\r", "");
+    internal static DrawingVector Vector(Point3d p) => new(p.X, p.Y, p.Z);
+    internal static Point3d Point(DrawingVector p) => new(p.X, p.Y, p.Z);
+    internal static DrawingOrientation FromCad(CoordinateSystem3d orientation) => new(Vector(orientation.Origin), new(orientation.Xaxis.X, orientation.Xaxis.Y, orientation.Xaxis.Z), new(orientation.Yaxis.X, orientation.Yaxis.Y, orientation.Yaxis.Z));
+    private static ObjectId Layer(string name, short color, ref Ctx c, ref Tx t)
+    {
+        var exists = ((LayerTable)t.transaction.GetObject(c.database.LayerTableId, OpenMode.ForRead)).Has(name);
+        var id = ImageAttacher.EnsureLayer(c.database, t.transaction, name);
+        if (!exists) ((LayerTableRecord)t.transaction.GetObject(id, OpenMode.ForWrite)).Color = Color.FromColorIndex(ColorMethod.ByAci, color);
+        return id;
+    }
+    private static void Entity(Entity entity, ObjectId layer, ref Ctx c, ref Tx t, ref Oriented o)
+    {
+        entity.SetDatabaseDefaults(c.database);
+        entity.LayerId = layer;
+        entity.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
+        c.ids.Add(o.space.AppendEntity(entity)); t.transaction.AddNewlyCreatedDBObject(entity, true);
+    }
+    private static void Text(string value, DrawingVector at, ObjectId layer, double width, ref Ctx c, ref Tx t, ref Oriented o)
+    {
+        var mtext = new MText(); mtext.SetDatabaseDefaults(c.database);
+        if (c.plan.DocumentLanguage == Language.Japanese)
+            using (UiText.Use(c.plan.DocumentLanguage)) mtext.TextStyleId = ImageAttacher.EnsureJapaneseTextStyle(c.database, t.transaction);
+        mtext.Contents = DrawingTextFont.Format(Escape(value).Replace("\n", @"\P"), c.plan.DocumentLanguage); mtext.TextHeight = c.plan.TextHeight; mtext.Width = width;
+        mtext.Attachment = AttachmentPoint.TopLeft; mtext.Normal = o.normal; mtext.Direction = o.photo.Orientation.Xaxis.GetNormal(); mtext.Location = Point(at);
+        Entity(mtext, layer, ref c, ref t, ref o);
+    }
+    private struct Ctx { public Database database; public List<ObjectId> ids; public CoastDrawingLayout plan; }
+    private struct Tx { public Transaction transaction; }
+    private struct Oriented { public BlockTableRecord space; public Vector3d normal; public RasterImage photo; }
+}

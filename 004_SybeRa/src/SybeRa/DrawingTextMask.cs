@@ -1,0 +1,20 @@
+#pragma warning disable CA1416
+
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace SybeRa
+{
+    // AutoCAD defaults the background-fill colour to the drawing's paper colour, which is black on
+    // dark-theme layouts; use white instead.
+    internal static class DrawingTextMask
+    {
+        internal static void Apply(MText text)
+        {
+            text.BackgroundFill = true;
+            text.UseBackgroundColor = false;
+            text.BackgroundFillColor = Color.FromRgb(255, 255, 255);
+            text.BackgroundScaleFactor = 1.3;
+        }
+    }
+}

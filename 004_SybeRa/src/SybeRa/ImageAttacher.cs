@@ -1,0 +1,269 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+using SybeRa.Core;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace SybeRa;
+
+public static partial class ImageAttacher {
+  public const string PhotoLayer = "SYBERA_写真";
+  public const string AttributionLayer = "SYBERA_出典";
+  public const string NorthLayer = "SYBERA_方位";
+  public const string NorthBlockName = "SYBERA_NORTH_2";
+  public const string HeightLayer = "SYBERA_高さ";
+  public const double RoofMarkRadiusRatio = 0.35;
+  public const double AttributionHeightDivisor = 150;
+  public const double NorthSizeRatio = 0.08;
+  public const double NorthLabelGapRatio = 0.95;
+
+  private static string DrawingContents(string text) {
+    return DrawingTextFont.Format(text, UiText.CurrentLanguage);
+  }
+
+  public static AttachResult Attach(Database database, string drawingPath,
+    ImageFolder folder, ProcessedImage image, FetchedImage source,
+    double headingDeg, Point3d origin, NorthReference northReference,
+    RoofAnnotations roof) {
+    return Attach(database, drawingPath, folder, image, source, headingDeg,
+      origin, northReference, roof, NorthSymbols.Default);
+  }
+
+  public static AttachResult Attach(Database database, string drawingPath,
+    ImageFolder folder, ProcessedImage image, FetchedImage source,
+    double headingDeg, Point3d origin, NorthReference northReference,
+    RoofAnnotations roof, NorthSymbolStyle symbol) {
+    return Attach(database, drawingPath, folder, image, source, headingDeg,
+      origin, northReference, roof, symbol, (string)null,
+      (IReadOnlyList<PaperNorthPosition>)null, false,
+      (Func<DateTimeOffset>)null);
+  }
+
+  private static MText NoteText(Database database, string text,
+      double height, Point3d location, ObjectId layer) {
+    var note = new MText();
+    note.SetDatabaseDefaults(database);
+    ApplyDocumentStyle(note, database, database.TransactionManager.TopTransaction);
+    note.Contents = DrawingContents(text);
+    note.TextHeight = height;
+    note.Attachment = AttachmentPoint.BottomLeft;
+    note.Location = location;
+    note.LayerId = layer;
+    note.Color = Color.FromRgb(0, 0, 0);
+    DrawingTextMask.Apply(note);
+    return note;
+  }
+
+  private static HazardViewBounds CaptureModelBounds(bool includeBounds,
+      IReadOnlyList<Entity> modelEntities, Point3d origin,
+      double widthMm, double heightMm) {
+    if (!includeBounds) return null;
+    var bounds = modelEntities.Select(entity => {
+      Extents3d extents = entity.GeometricExtents;
+      return new HazardViewBounds(
+        new HazardVector3(extents.MinPoint.X, extents.MinPoint.Y,
+          extents.MinPoint.Z),
+        new HazardVector3(extents.MaxPoint.X, extents.MaxPoint.Y,
+          extents.MaxPoint.Z));
+    }).ToArray();
+    return HazardZoomWindow.Calculate(
+      new HazardOrientation(
+        new HazardVector3(origin.X, origin.Y, origin.Z),
+        new HazardVector3(widthMm, 0, 0),
+        new HazardVector3(0, heightMm, 0)),
+      (HazardDrawingLayout)null, bounds);
+  }
+
+  private static string NewImageName(LatLng center, string linkDirectory,
+    DBDictionary dictionary) {
+    return PhotoImageNames.Next(center,
+      name => dictionary.Contains(name),
+      fileName => System.IO.File.Exists(
+        System.IO.Path.Combine(linkDirectory, fileName)),
+      null);
+  }
+
+  private static void TryDelete(string path) {
+    try {
+      if (path.Length > 0 && System.IO.File.Exists(path))
+        System.IO.File.Delete(path);
+    } catch (System.Exception error) when (
+      error is System.IO.IOException
+      || error is System.UnauthorizedAccessException) { }
+  }
+
+  internal static string StoreRelativePath(RasterImageDef definition,
+    string drawingDirectory, string imagePath) {
+    try {
+      string relative = ImageFolders.RelativeReference(
+        drawingDirectory, imagePath);
+      if (relative != null) {
+        definition.SourceFileName = relative;
+        definition.Load();
+        if (definition.IsLoaded) return relative;
+      }
+    } catch (Autodesk.AutoCAD.Runtime.Exception) { }
+    definition.SourceFileName = imagePath;
+    definition.Load();
+    return imagePath;
+  }
+
+  internal static ObjectId EnsureLayer(Database database,
+      Transaction transaction, string name) {
+    var layers = (LayerTable)transaction.GetObject(database.LayerTableId,
+      OpenMode.ForRead);
+    if (layers.Has(name)) {
+      var existing = (LayerTableRecord)transaction.GetObject(layers[name],
+        OpenMode.ForRead);
+      if (existing.IsOff || existing.IsFrozen) {
+        existing.UpgradeOpen();
+        existing.IsOff = false;
+        existing.IsFrozen = false;
+      }
+      return existing.ObjectId;
+    }
+    layers.UpgradeOpen();
+    var record = new LayerTableRecord { Name = name };
+    ObjectId id = layers.Add(record);
+    transaction.AddNewlyCreatedDBObject(record, true);
+    return id;
+  }
+
+  private static ObjectId EnsureNorthBlock(Database database,
+      Transaction transaction, BlockTable blockTable,
+      NorthSymbolStyle symbol) {
+    NorthSymbolDefinition definition = NorthSymbols.Define(symbol);
+    if (UiText.CurrentLanguage != Language.Japanese)
+      definition = NorthSymbols.ForDrawing(symbol, UiText.CurrentLanguage);
+    if (blockTable.Has(definition.BlockName))
+      return blockTable[definition.BlockName];
+    blockTable.UpgradeOpen();
+    var block = new BlockTableRecord {
+      Name = definition.BlockName,
+      Origin = Point3d.Origin
+    };
+    ObjectId blockId = blockTable.Add(block);
+    transaction.AddNewlyCreatedDBObject(block, true);
+    foreach (NorthSymbolItem item in definition.Items) {
+      Point3d At(int index) => new Point3d(item.Points[index].X,
+        item.Points[index].Y, 0);
+      Entity entity;
+      switch (item.Kind) {
+        case NorthSymbolKind.Circle:
+          entity = new Circle(At(0), Vector3d.ZAxis, item.Size);
+          break;
+        case NorthSymbolKind.Line:
+          entity = new Autodesk.AutoCAD.DatabaseServices.Line(At(0), At(1));
+          break;
+        case NorthSymbolKind.Polyline:
+          var polyline = new Polyline();
+          for (int index = 0; index < item.Points.Count; index++)
+            polyline.AddVertexAt(index, new Point2d(item.Points[index].X,
+              item.Points[index].Y), 0, 0, 0);
+          polyline.Closed = true;
+          entity = polyline;
+          break;
+        case NorthSymbolKind.Solid:
+          entity = new Solid(At(0), At(1), At(2));
+          break;
+        case NorthSymbolKind.Text:
+          entity = new DBText();
+          break;
+        default:
+          throw new InvalidOperationException(
+            UiText.Get("ImageAttacher.Text004", Language.Japanese));
+      }
+      entity.SetDatabaseDefaults(database);
+      entity.Layer = "0";
+      entity.ColorIndex = 0;
+      if (item.HasStroke)
+        entity.LineWeight = (LineWeight)definition.LineWeightHundredthsMm;
+      block.AppendEntity(entity);
+      transaction.AddNewlyCreatedDBObject(entity, true);
+      if (entity is DBText north) {
+        if (symbol != NorthSymbolStyle.MinimalNorth) {
+          north.TextStyleId = EnsureNorthTextStyle(database, transaction);
+          north.WidthFactor = item.Width
+            / (item.Size * (item.Text == "N" ? 0.5 : 1));
+        }
+        north.TextString = item.Text;
+        north.Height = item.Size;
+        north.HorizontalMode = TextHorizontalMode.TextCenter;
+        north.VerticalMode = TextVerticalMode.TextBottom;
+        north.AlignmentPoint = At(0);
+        north.AdjustAlignment(database);
+      }
+    }
+    return blockId;
+  }
+
+  private static void ApplyDocumentStyle(MText text, Database database,
+      Transaction transaction) {
+    if (UiText.CurrentLanguage == Language.Korean)
+      text.TextStyleId = EnsureNorthTextStyle(database, transaction);
+  }
+
+  internal static ObjectId EnsureJapaneseTextStyle(Database database,
+      Transaction transaction) {
+    return EnsureNorthTextStyle(database, transaction);
+  }
+
+  private static ObjectId EnsureNorthTextStyle(Database database,
+      Transaction transaction) {
+    string baseName = UiText.CurrentLanguage == Language.Korean
+      ? "SYBERA_NORTH_KOREAN"
+      : "SYBERA_NORTH_JAPANESE";
+    var styles = (TextStyleTable)transaction.GetObject(
+      database.TextStyleTableId, OpenMode.ForRead);
+    for (int suffix = 0; ; suffix++) {
+      string name = suffix == 0 ? baseName
+        : baseName + "_" + suffix.ToString(
+          CultureInfo.InvariantCulture);
+      if (styles.Has(name)) {
+        var existing = (TextStyleTableRecord)transaction.GetObject(
+          styles[name], OpenMode.ForRead);
+        var font = existing.Font;
+        var current = new NorthTextStyle(
+          font.TypeFace, existing.FileName, existing.BigFontFileName,
+          font.Bold, font.Italic, font.CharacterSet, font.PitchAndFamily,
+          existing.XScale, existing.TextSize, existing.ObliquingAngle,
+          existing.IsVertical, existing.IsShapeFile,
+          (existing.FlagBits & 2) != 0, (existing.FlagBits & 4) != 0);
+        if (NorthTextStyles.Compatible(current, UiText.CurrentLanguage)) {
+          return styles[name];
+        }
+        continue;
+      }
+      if (!styles.IsWriteEnabled) styles.UpgradeOpen();
+      var record = new TextStyleTableRecord {
+        Name = name,
+        FileName = "msgothic.ttc",
+        BigFontFileName = "",
+        Font = new Autodesk.AutoCAD.GraphicsInterface.FontDescriptor(
+          "MS Gothic", false, false, 128, 49),
+        XScale = 1.0,
+        TextSize = 0.0,
+        ObliquingAngle = 0.0,
+        IsVertical = false,
+        FlagBits = 0
+      };
+      if (UiText.CurrentLanguage == Language.Korean) {
+        record.FileName = DocumentText.FontFile(UiText.CurrentLanguage);
+        record.Font = new Autodesk.AutoCAD.GraphicsInterface.FontDescriptor(
+          "Malgun Gothic", false, false, 129, 49);
+      }
+      ObjectId result = styles.Add(record);
+      transaction.AddNewlyCreatedDBObject(record, true);
+      return result;
+    }
+  }
+
+  private static double NormalizeRadians(double radians) {
+    const double tau = 2 * Math.PI;
+    double value = radians % tau;
+    return value < 0 ? value + tau : value;
+  }
+}

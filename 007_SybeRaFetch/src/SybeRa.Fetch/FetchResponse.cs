@@ -1,0 +1,4 @@
+using System.Text.Json; using SybeRa.Core;
+namespace SybeRa.Fetch; public sealed class FetchResponse { public Dictionary<string,object?> Data{get;} public int ExitCode{get;} public string HumanMessage{get;set;} = ""; public FetchResponse(int exitCode,string code,string messageKey,bool?billed=false,string? errorCode=null,string? serverCode=null,int? statusCode=null) { ExitCode=exitCode; string defaultMessage=UiText.Get(messageKey,Language.Japanese),localized=UiText.Get(messageKey); HumanMessage=localized;
+  Data=new() { ["ok"]=exitCode==0,["code"]=code,["exitCode"]=exitCode,["billed"]=billed,["fetchCount"]=billed is null?null:(billed==true?1:0),["exportFolder"]=null,["manifest"]=null,["expiresAtUtc"]=null,["files"]=new object[0],["usage"]=null,["tool"]=new { name="sybera-fetch",version=PluginInfo.Version } }; Data["message"]=defaultMessage; Data["error"]=exitCode==0?null:new { code=errorCode??code,message=defaultMessage,serverCode,statusCode }; }
+}
