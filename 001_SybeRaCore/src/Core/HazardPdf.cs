@@ -136,15 +136,15 @@ public static class HazardPdfMap
                 var latitude = extent.Top + (py + .5) / background.Height * extent.Height;
                 var point = HazardPdfGeometry.LatLngAt(longitude, latitude);
                 var projected = Utm.FromLatLng(point.Lat, point.Lng, placement.Zone);
-                var xf = (projected.Easting - footprint.E0) * footprint.Nv
-                    - footprint.Ev * (projected.Northing - footprint.N0);
-                var yf = footprint.Eu * (projected.Northing - footprint.N0)
-                    - (projected.Easting - footprint.E0) * footprint.Nu;
+                var xf = (projected.E - footprint.E0) * footprint.Nv
+                    - footprint.Ev * (projected.N - footprint.N0);
+                var yf = footprint.Eu * (projected.N - footprint.N0)
+                    - (projected.E - footprint.E0) * footprint.Nu;
                 var u = xf / footprintDeterminant;
                 var v = yf / footprintDeterminant;
                 if (u is < 0 or > 1 || v is < 0 or > 1) continue;
-                var pe = projected.Easting - placement.E0;
-                var pn = projected.Northing - placement.N0;
+                var pe = projected.E - placement.E0;
+                var pn = projected.N - placement.N0;
                 var cameraU = (pe * placement.Nv - placement.Ev * pn) / photoDeterminant;
                 var cameraV = (placement.Eu * pn - pe * placement.Nu) / photoDeterminant;
                 if (cameraU is < 0 or >= 1 || cameraV is <= 0 or > 1) continue;

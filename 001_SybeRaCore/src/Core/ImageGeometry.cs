@@ -157,7 +157,7 @@ public sealed class ImageProcessingPlan
     public System.Collections.Generic.IReadOnlyList<PixelRect>? Holes { get; }
 
     /// <summary>出力座標から原画素座標へ逆写像する。</summary>
-    public (double X, double Y) OutputToSource(double x, double y)
+    public (double SourceX, double SourceY) OutputToSource(double x, double y)
     {
         if (Mode == ImageProcessingMode.None)
             return (x, y);

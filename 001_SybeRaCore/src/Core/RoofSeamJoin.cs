@@ -978,6 +978,13 @@ namespace SybeRa.Core
                 return (plane.DzdE, plane.DzdN, planes.BaseM + plane.ZM);
             }
 
+            public bool Usable(int face)
+            {
+                RoofSlopeTable? slopes = Table.Slopes;
+                return slopes != null && face >= 0 && face < FaceCount && face < slopes.ById.Count
+                    && slopes.ById[face].HasValue;
+            }
+
             public double AreaOf(int face)
             {
                 RoofFaceMap? map = Map;
@@ -1173,9 +1180,9 @@ namespace SybeRa.Core
                     RoofSeamDonors[] none = new RoofSeamDonors[Sheets.Length];
                     RoofSeamUnit[][] flat0 = new RoofSeamUnit[Sheets.Length][];
                     RoofBuildingKey[][] none0 = new RoofBuildingKey[Sheets.Length][];
-                    Dictionary<RoofBuildingKey, RoofBuildingKey[]> groups0 = new();
+                    Dictionary<RoofBuildingKey, RoofBuildingKey[]> noGroups = new();
                     double[][] gained0 = new double[Sheets.Length][];
-                    return new RoofSeamMap(none, flat0, none0, groups0, gained0, Boxes, 0, Array.Empty<RoofSeamUnit>(), Sources);
+                    return new RoofSeamMap(none, flat0, none0, noGroups, gained0, Boxes, 0, Array.Empty<RoofSeamUnit>(), Sources);
                 }
                 // One joined unit per set of faces, with every member's area
                 // credited from the cells it shows and the cells it absorbed.

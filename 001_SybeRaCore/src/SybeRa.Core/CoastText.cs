@@ -142,7 +142,7 @@ public static class CoastText
             var text = UiText.Get("Document.Text094") + s.Title + "・" + s.Attribution + "・" + s.License + "・" + s.Url + (string.IsNullOrWhiteSpace(s.DataDate) ? UiText.Get("Document.Text095") : UiText.Get("Document.Text096") + s.DataDate) + (string.IsNullOrWhiteSpace(s.Note) ? "" : "・" + s.Note);
             if (s.Id.StartsWith("osm-", StringComparison.Ordinal))
             {
-                if (UiText.CurrentLanguage != UiLanguage.Japanese)
+                if (UiText.CurrentLanguage != Language.Japanese)
                 {
                     text = text + "・" + UiText.Get("Document.OsmProcessing");
                 }

@@ -1,4 +1,3 @@
-using SybeRa.Core.Resources;
 using System.Text;
 
 namespace SybeRa.Core;

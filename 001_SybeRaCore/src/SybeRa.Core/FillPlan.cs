@@ -69,6 +69,10 @@ public static partial class FillPlanner
     /// <summary>What a photo without a usable position says.</summary>
     public static string NoPositionMessage => UiText.Get("FillPlanner.Text002");
 
+    /// <summary>Whether the photo knows where it lies: a UTM origin and zone.</summary>
+    public static bool HasPosition(FetchedImage image) =>
+        image.OriginEastingM.HasValue && image.OriginNorthingM.HasValue && image.UtmZone.HasValue;
+
     /// <summary>What a fill that leaves the UTM zone says.</summary>
     public static string ZoneMessage => UiText.Get("FillPlanner.Text003");
 

@@ -40,8 +40,8 @@ internal static class FrameCoverage
         IEnumerable<double> extraYs)
     {
         var (minX, minY, maxX, maxY) = polygon.Bounds;
-        var xs = Cuts(minX, maxX, covered.SelectMany(rect => new[] { rect.X, rect.Right }).Concat(extraXs));
-        var ys = Cuts(minY, maxY, covered.SelectMany(rect => new[] { rect.Y, rect.Bottom }).Concat(extraYs));
+        var xs = Cuts(minX, maxX, covered.SelectMany(rect => new double[] { rect.X, rect.Right }).Concat(extraXs));
+        var ys = Cuts(minY, maxY, covered.SelectMany(rect => new double[] { rect.Y, rect.Bottom }).Concat(extraYs));
 
         var cells = new List<Cell>();
         for (var i = 0; i + 1 < xs.Length; i++)

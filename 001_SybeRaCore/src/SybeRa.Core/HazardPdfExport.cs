@@ -2,12 +2,6 @@
 // if only part of the expected hazard/legend images fail; the work runs off the desktop UI thread.
 namespace SybeRa.Core;
 
-public interface IHazardPdfStore
-{
-    bool Exists(string path);
-    void CreateNewDirectory(string path);
-    void WriteNew(string directory, string fileName, byte[] pdf, CancellationToken token);
-}
 
 public static class HazardPdfExport
 {
@@ -122,7 +116,7 @@ public static class HazardPdfExport
             {
                 byte[]? gif = legend(layer);
                 if (layer.LegendFileName is not null && gif is null) throw new InvalidOperationException();
-                var pages = new List<HazardPdfPage>();
+                var layerPages = new List<HazardPdfPage>();
                 for (int i = 0; i < 2; i++)
                 {
                     var cell = i == 0 ? row.Close : row.Wide;
@@ -130,7 +124,7 @@ public static class HazardPdfExport
                     {
                         try
                         {
-                            pages.Add(HazardPdfLayout.Map(r.Paper, views[i], r.Placement, images[i][layer.Id],
+                            layerPages.Add(HazardPdfLayout.Map(r.Paper, views[i], r.Placement, images[i][layer.Id],
                                 backgrounds[i], gif, r.Background, r.Photo.Source, r.Created, font, token, bicubic[i]));
                             continue;
                         }
@@ -141,12 +135,12 @@ public static class HazardPdfExport
                         }
                     }
                     // A server error code selects its own message; otherwise the stored text is localized.
-                    pages.Add(HazardPdfLayout.Unavailable(r.Paper, views[i], r.Placement, row.Layer,
+                    layerPages.Add(HazardPdfLayout.Unavailable(r.Paper, views[i], r.Placement, row.Layer,
                         cell.ErrorCode is null ? UiText.LocalMessage(cell.Error!) : ServerMessageText.For(cell.ErrorCode, cell.Error), r.Background, r.Photo.Source, r.Created, font));
                 }
                 rows[index] = row;
                 if (!row.ShouldCreate) continue;
-                bytes.Add(files[row.Layer.Id], HazardPdfWriter.Write(row.Layer.Name, r.Created, pages, font, token));
+                bytes.Add(files[row.Layer.Id], HazardPdfWriter.Write(row.Layer.Name, r.Created, layerPages, font, token));
                 rows[index] = row with { FileName = files[row.Layer.Id] };
             }
             catch (OperationCanceledException) { throw; }

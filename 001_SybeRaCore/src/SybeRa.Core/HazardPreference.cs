@@ -8,6 +8,10 @@ public static class HazardText
     public static string ProOnly => UiText.Get("CoastText.Text004");
     public static string MissingPlacement => UiText.Get("HazardPreference.Text006");
     public static string Caution => UiText.Get("HazardPreference.Text005");
+
+    /// <summary>The badge over a photo showing hazard layers, and its tool tip.</summary>
+    public static (string Badge, string ToolTip) Show(int layers) =>
+        (UiText.Format("HazardText.Badge", layers), UiText.Format("HazardText.ToolTip", layers));
 }
 
 /// <summary>Selection plus the paste-time transparency.</summary>

@@ -78,10 +78,10 @@ public static class MosaicBuilder
             canvasE,
             canvasN,
             tiles[0].UtmZone,
-            heightTables: heightTables,
-            heightTablesSource: heightTablesSource,
-            source: tiles[0].Source,
-            layer: tiles[0].Layer)
+            Heights: heightTables,
+            HeightsMissing: heightTablesSource,
+            Source: tiles[0].Source,
+            Layer: tiles[0].Layer)
         {
             FetchedAt = ShadowPhotoDates.LatestFetchedAt(tiles),
         };

@@ -65,7 +65,7 @@ public static partial class RoofExtremes
 
 			if (RoofHeights.Locate(image, point.X, point.Y, groundM is not null) is { } at)
 			{
-				if (seams.SourceOf(tables, at.Table, at.Unit) is { } source)
+				if (seams.SourceOf(tables, at.Table, at.Cell) is { } source)
 				{
 					sourcesHit.Add(source);
 				}
@@ -155,6 +155,120 @@ public static partial class RoofExtremes
 			ExtremeLines = RoofExtremeText.DrawingLines(buildings),
 			SlopeLines = slopesLines.Count > 0 ? slopesLines : null,
 		};
+	}
+
+	/// <summary>
+	/// Looks through one part of a building for its highest and lowest roof cells inside the frame.
+	/// A cell counts where it is the cell the heights are read from at its centre, and its face
+	/// belongs to the building with at least <paramref name="minShare"/> of it, or the user's points
+	/// touched that face or its source.
+	/// </summary>
+
+	private static void Scan(FetchedImage image, IReadOnlyList<HeightTable> tables, RoofSeamMap seams,
+			RoofBuildingPart part, double headingDeg, CropFrame frame, double? groundM, double minShare,
+			HashSet<RoofFaceKey> faceContacted, HashSet<(int Table, int Unit)> sourcesHit, Best best)
+	{
+		var table = tables[part.Table];
+		if (table.Columns <= 0 || !(image.PixelSizeM > 0))
+		{
+			return;
+		}
+
+		// Where the table's top-left sits, in metres east and south of the photo's top-left.
+		double left = 0, top = 0;
+		if (table.OriginEastingM is { } east && table.OriginNorthingM is { } north)
+		{
+			if (image.OriginEastingM is not { } photoEast || image.OriginNorthingM is not { } photoNorth)
+			{
+				return;
+			}
+
+			left = east - photoEast;
+			top = photoNorth - north;
+		}
+
+		var firstRow = Math.Max(0, part.MinRow);
+		var lastRow = Math.Min(table.Rows - 1, part.MaxRow);
+		var firstColumn = Math.Max(0, part.MinColumn);
+		var lastColumn = Math.Min(table.Columns - 1, part.MaxColumn);
+		for (var row = firstRow; row <= lastRow; row++)
+		{
+			for (var column = firstColumn; column <= lastColumn; column++)
+			{
+				var cell = row * table.Columns + column;
+				if (seams.SourceOf(tables, part.Table, cell) is not { } source)
+				{
+					continue;
+				}
+
+				// The building's own face, or a face of the building draped over this table.
+				double? share = null;
+				var key = default(RoofFaceKey);
+				if (seams.DonorOf(part.Table, cell) is null)
+				{
+					var face = source.Cell;
+					if (face < part.UsableFaces.Length && part.UsableFaces[face])
+					{
+						share = part.ShareOfFace[face];
+						key = part.KeyOfFace?[face] ?? seams.Canonical(new RoofFaceKey(part.Table, part.UnitOfFace[face]));
+					}
+				}
+				else
+				{
+					foreach (var piece in part.Absorbed)
+					{
+						if (piece.Table == source.Table && piece.Face == source.Cell)
+						{
+							share = piece.Share;
+							key = piece.Key;
+							break;
+						}
+					}
+				}
+
+				if (share is null)
+				{
+					continue;
+				}
+
+				if (share < minShare && !faceContacted.Contains(key) && !sourcesHit.Contains(source))
+				{
+					continue;
+				}
+
+				var pixelX = (left + (column + 0.5) * table.CellSizeM) / image.PixelSizeM;
+				var pixelY = (top + (row + 0.5) * table.CellSizeM) / image.PixelSizeM;
+				if (!RoofHeights.InFrame(pixelX, pixelY, image.WidthPx, image.HeightPx, headingDeg, frame))
+				{
+					continue;
+				}
+
+				// Only where this cell is what the photo shows there: another table may lie over it.
+				if (RoofHeights.Locate(image, pixelX, pixelY, groundM is not null) is not { } at
+						|| at.Table != part.Table || at.Cell != cell)
+				{
+					continue;
+				}
+
+				if (RoofHeights.ReadCell(tables, seams, part.Table, cell, groundM) is not { HeightM: { } height }
+						|| !double.IsFinite(height))
+				{
+					continue;
+				}
+
+				if (height > best.HighestValue)
+				{
+					best.HighestValue = height;
+					best.Highest = () => new RoofExtremePoint(pixelX, pixelY, height);
+				}
+
+				if (height < best.LowestValue)
+				{
+					best.LowestValue = height;
+					best.Lowest = () => new RoofExtremePoint(pixelX, pixelY, height);
+				}
+			}
+		}
 	}
 
 	/// <summary>

@@ -215,9 +215,9 @@ public static class RoofFaces
                      in seams.AbsorbedIn(t))
             {
                 RoofFaceMap other = RoofFaceMap.For(tables[fromTable]);
-                int building = other.BuildingOfFace[fromFace];
-                if (building < 0) continue;
-                RoofBuildingKey campaign = seams.Canonical(new RoofBuildingKey(fromTable, building));
+                int otherBuilding = other.BuildingOfFace[fromFace];
+                if (otherBuilding < 0) continue;
+                RoofBuildingKey campaign = seams.Canonical(new RoofBuildingKey(fromTable, otherBuilding));
                 if (campaign != lead) continue;
                 RoofFaceKey key = seams.Canonical(new RoofFaceKey(fromTable, other.UnitOfFace[fromFace]));
                 (double add, double faceAdd) = Share(

@@ -80,6 +80,40 @@ public static partial class RoofHeights
         (double)Math.Max(0m, Math.Round((decimal)elevationM - (decimal)groundM, 1,
             MidpointRounding.AwayFromZero));
 
+    /// <summary>
+    /// The cell that <see cref="Read"/> uses under a photo pixel: the first table, in order,
+    /// whose cell there has a measurement. Null where no table measures that spot.
+    /// </summary>
+    internal static (int Table, int Cell)? Locate(
+        FetchedImage image, double pixelX, double pixelY, bool groundSpecified)
+    {
+        var tables = image.Heights ?? Array.Empty<HeightTable>();
+        foreach (var (index, cell) in Cells(image, tables, pixelX, pixelY))
+            if (tables[index].MeasurementValue(cell, groundSpecified) is not null) return (index, cell);
+        return null;
+    }
+
+    /// <summary>
+    /// Each table's cell under a photo pixel, in table order. The pixel goes to UTM from the
+    /// photo's top-left origin; a table without an origin is laid from the photo's top-left.
+    /// </summary>
+    internal static IEnumerable<(int Index, int Cell)> Cells(
+        FetchedImage image, IReadOnlyList<HeightTable> tables, double pixelX, double pixelY)
+    {
+        var eastFromLeftM = pixelX * image.PixelSizeM;
+        var southFromTopM = pixelY * image.PixelSizeM;
+        for (var index = 0; index < tables.Count; index++)
+        {
+            var table = tables[index];
+            int? cell;
+            if (table.OriginEastingM is null) cell = table.CellAtPixel(eastFromLeftM, southFromTopM);
+            else if (image.OriginEastingM is { } east && image.OriginNorthingM is { } north)
+                cell = table.CellAtPosition(east + eastFromLeftM, north - southFromTopM);
+            else cell = null;
+            if (cell is { } found) yield return (index, found);
+        }
+    }
+
     public static bool CanChooseGround(FetchedImage image) =>
         image.Heights is { Count: > 0 } && image.Heights.All(table => table.Elevation is not null);
 
@@ -87,15 +121,15 @@ public static partial class RoofHeights
     {
         var tables = image.Heights ?? Array.Empty<HeightTable>();
         if (tables.Count == 0) return new GroundReading(GroundReadingKind.NoTables);
-        if (!CanChooseGround(image)) return new GroundReading(GroundReadingKind.NoElevationLevel);
+        if (!CanChooseGround(image)) return new GroundReading(GroundReadingKind.NoElevation);
         foreach (var (index, cell) in Cells(image, tables, pixelX, pixelY))
         {
             var table = tables[index];
             if (table.Elevation.At(cell) is not { } elevation) continue;
-            return table.IsRoof(cell) ? new GroundReading(GroundReadingKind.Roof)
+            return table.IsRoof(cell) ? new GroundReading(GroundReadingKind.OnRoof)
                 : new GroundReading(GroundReadingKind.Ok, elevation);
         }
-        return new GroundReading(GroundReadingKind.NoGroundAtSpot);
+        return new GroundReading(GroundReadingKind.Unknown);
     }
 
     public static bool InFrame(RoofPoint point, int photoWidthPx, int photoHeightPx,
@@ -144,7 +178,7 @@ public static partial class RoofHeights
                     point.X, point.Y, photoWidthPx, photoHeightPx, headingDeg, frame, pixelSizeM);
                 marks.Add(new RoofMark(xMm, yMm, RoofHeightText.DrawingLabel(
                     point.HeightM, point.Slope, style,
-                    RoofHeightText.PointLabelMode(measured[index], point, labelPointCount).Elevation,
+                    RoofHeightText.PointLabelMode(measured[index], point, labelPointCount).SlopeAvailable,
                     image is null ? null : RoofSlopeAbsence.AtPoint(image, measured[index], groundSpecified),
                     labelPointCount), RoofMarkKind.Point));
             }

@@ -2,8 +2,6 @@ namespace SybeRa.Core;
 
 using System;
 using System.Collections.Generic;
-using UiText = Localization.UiText;
-using Localization;
 
 /// <summary>
 /// Resolves the ground-plane bearing of north for a shadow photo.

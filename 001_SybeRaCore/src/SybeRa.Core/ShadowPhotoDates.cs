@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Localization;
 
 /// <summary>A photo's date, where it came from, and an optional imagery date.</summary>
 public sealed record ShadowPhotoDate(

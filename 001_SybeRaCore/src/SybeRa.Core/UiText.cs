@@ -5,7 +5,6 @@ namespace SybeRa.Core;
 
 public static partial class UiText
 {
-    private static readonly AsyncLocal<Language?> Context = new();
 
     public static Language CurrentLanguage => Context.Value ?? Language.Japanese;
 

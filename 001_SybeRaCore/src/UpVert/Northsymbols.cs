@@ -132,7 +132,7 @@ public static class NorthSymbols
     {
         using var _ = UiText.Use(language);
         var definition = Define(style);
-        if (language == Language.Ja) return definition;
+        if (language == Language.Japanese) return definition;
         return definition with
         {
             BlockName = definition.BlockName + "_" + Languages.Code(language).ToUpperInvariant(),

@@ -9,7 +9,7 @@ public sealed class LoaderApp : IExtensionApplication
     {
         // この役の始めで止まっても、AutoCAD ごと落とさない。
         try { BodyHost.Start(); }
-        catch (Exception e) { BodyHost.Log.Write("読み込み役の始めで止まりました(" + e.GetType().Name + ")。"); }
+        catch (System.Exception e) { BodyHost.Log.Write("読み込み役の始めで止まりました(" + e.GetType().Name + ")。"); }
     }
 
     public void Terminate() { }

@@ -108,7 +108,7 @@ public static class HazardPdfWriter
             byte[] subset = selected.Subset(glyphs);
             token.ThrowIfCancellationRequested();
             int file = AddStream("/Filter /FlateDecode /Length1 " + subset.Length.ToString(CultureInfo.InvariantCulture), Deflate(subset));
-            string postScript = (face.Weight == PdfFontWeight.Regular ? "AERIAL" : "AERIBD") + "+" +
+            string postScript = (face.Weight == PdfFontWeight.Body ? "AERIAL" : "AERIBD") + "+" +
                 new string(selected.PostScriptName.Where(c => char.IsAsciiLetterOrDigit(c) || c == '-').ToArray());
             int descriptor = Add($"<< /Type /FontDescriptor /FontName /{postScript} /Flags 4 /FontBBox [-1000 -1000 3000 3000] " +
                 $"/ItalicAngle 0 /Ascent 1000 /Descent -250 /CapHeight 1000 /StemV 80 /FontFile2 {file} 0 R >>");
@@ -181,9 +181,7 @@ public static class HazardPdfWriter
             }
             int stream = AddStream("", Ascii.GetBytes(contents.ToString()));
             pageObjects.Add(Add(FormattableString.Invariant(
-                $"<< /Type /Page /Parent {pagesObject} 0 R /MediaBox [0 0 {page.Width:0.##} {page.Height:0.##}] " +
-                $"/Resources << /ExtGState << /GS85 {extGraphics} 0 R >> /Font << {string.Join(" ", fonts.Values)} >> " +
-                $"/XObject << {string.Join(" ", xobjects)} >> >> /Contents {stream} 0 R >>")));
+                $"<< /Type /Page /Parent {pagesObject} 0 R /MediaBox [0 0 {page.Width:0.##} {page.Height:0.##}] /Resources << /ExtGState << /GS85 {extGraphics} 0 R >> /Font << {string.Join(" ", fonts.Values)} >> /XObject << {string.Join(" ", xobjects)} >> >> /Contents {stream} 0 R >>")));
         }
         objects[catalog - 1] = Ascii.GetBytes($"<< /Type /Catalog /Pages {pagesObject} 0 R >>");
         objects[pagesObject - 1] = Ascii.GetBytes($"<< /Type /Pages /Count {pages.Count} /Kids [{string.Join(" ", pageObjects.Select(id => $"{id} 0 R"))}] >>");

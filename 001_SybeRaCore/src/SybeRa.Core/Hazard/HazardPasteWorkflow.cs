@@ -48,7 +48,7 @@ public static class HazardPasteWorkflow {
                 reason = UiText.Get("HazardPasteWorkflow.Text003");
                 var tiles = preview.PlaceTiles is { } host
                     ? host.FetchAsync(plan, proAllowed,
-                        (plan, _) => Task.FromResult(fetch(plan))).GetAwaiter().GetResult()
+                        (plan, _) => Task.FromResult(fetch(plan)), CancellationToken.None).GetAwaiter().GetResult()
                     : fetch(plan);
                 preview = preview.With(preview.Selection, plan, tiles);
             }

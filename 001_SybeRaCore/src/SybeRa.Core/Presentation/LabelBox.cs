@@ -5,7 +5,7 @@ namespace SybeRa.Core;
 /// <summary>
 /// 文字の置き場。置く位置の空きを調べるとき、実際に描いた幅と高さで比べる
 /// </summary>
-public readonly record struct LabelBox(double Left, double Top, double Width, double Height)
+public record struct LabelBox(double Left, double Top, double Width, double Height)
 {
     /// <summary>右端</summary>
     public double Right => Left + Width;

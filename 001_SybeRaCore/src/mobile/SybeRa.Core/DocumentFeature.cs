@@ -18,7 +18,7 @@ public static class HazardPdfGeometry {
   var (w0, h0) = Paper(paper); var w = w0 - 42 - 208; var h = h0 - 36 - 174; var top = Math.Max(120, noteTop + (noData ? 44 : 12)); var s = Math.Min(1, (h0 - 90 - top) / h); if (s <= .3) throw new InvalidOperationException(UiText.Get("HazardPdfRules.Text001", Language.Japanese)); return new(28, top, w * s, h * s);
  }
  public static (double Width, double Height) Paper(HazardPdfPaper paper) => paper == HazardPdfPaper.A3 ? (1190.55, 841.89) : (841.89, 595.28);
- public static (double X, double Y) Point(LatLng p) { var q = HazardTilePlanner.WebPixel(p, 17); var side = 256 << 17; return (q.X / side, q.Y / side); }
+ public static (double X, double Y) Point(LatLng p) { var q = HazardTilePlanner.WebPixel(p, 17); var side = 256 << 17; return (q.Left / side, q.Top / side); }
  public static LatLng LatLngAt(double x, double y) => new(Math.Atan(Math.Sinh(Math.PI * (1 - 2 * y))) * 180 / Math.PI, x * 360 - 180);
  public static IReadOnlyList<LatLng> Polygon(HazardPhotoPlacement placement) => [placement.ToLatLng(0,0), placement.ToLatLng(1,0), placement.ToLatLng(1,1), placement.ToLatLng(0,1)];
  public static IReadOnlyList<HazardPdfView> Views(HazardPhotoPlacement placement, HazardPdfPaper paper) {

@@ -19,11 +19,11 @@ public static class Utm
     }
 
     /// <summary>WGS84 から UTM へ。Krüger 級数の 6 次で計算する。</summary>
-    public static (double East, double North, int Zone) FromLatLng(double lat, double lng) =>
+    public static (double E, double N, int Zone) FromLatLng(double lat, double lng) =>
         FromLatLng(lat, lng, ZoneOf(lng));
 
     /// <summary>帯を指定して変換する。</summary>
-    public static (double East, double North, int Zone) FromLatLng(double lat, double lng, int zone)
+    public static (double E, double N, int Zone) FromLatLng(double lat, double lng, int zone)
     {
         if (zone is < 1 or > 60 || !double.IsFinite(lng) || lng < -180 || lng >= 180)
             throw new ArgumentException("UTM の帯と経度を確かめてください。");

@@ -23,5 +23,5 @@ public interface IHazardPdfStore
 public interface IHazardPdfTiles
 {
     Task<IReadOnlyList<HazardLayerTiles>> HazardAsync(HazardPlan plan, CancellationToken token);
-    Task<IReadOnlyDictionary<(int, int), HazardRaster>> BaseAsync(string layer, HazardTileRange range, CancellationToken token);
+    Task<IReadOnlyDictionary<(int X, int Y), HazardRaster>> BaseAsync(string layer, HazardTileRange range, CancellationToken token);
 }

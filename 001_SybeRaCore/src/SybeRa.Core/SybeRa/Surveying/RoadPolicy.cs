@@ -3,4 +3,4 @@ namespace SybeRa.Core;
 
 public enum ImageFileFormat { Png, Jpeg }
 
-public enum ImageProcessingMode { Whole, PixelCrop, Canvas }
+public enum ImageProcessingMode { None, Square, PixelCrop, WorldFrame }

@@ -107,6 +107,10 @@ public sealed partial record HeightTable(
         return Slopes?.FaceAt(cell) is { } face && Planes?.ElevationAt(face, cell) is { } refined ? refined : baseline;
     }
 
+    /// <summary>地盤を指定したときは標高が、そうでなければ高さがあるマスか</summary>
+    internal bool HasMeasurement(int cell, bool groundSpecified)
+        => groundSpecified ? Elevation?.At(cell) is not null : HasHeight(cell);
+
     internal double? MeasurementValue(int cell, bool groundSpecified)
         => HasMeasurement(cell, groundSpecified) ? groundSpecified ? ElevationOf(cell) : HeightOf(cell) : null;
 

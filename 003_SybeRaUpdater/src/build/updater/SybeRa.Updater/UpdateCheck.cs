@@ -29,7 +29,7 @@ internal enum UpdateCheckpoint
 public enum UrlPolicy
 {
     /// <summary>https だけを許す。</summary>
-    HttpsOnly,
+    Released,
     /// <summary>ループバックでは http も許す。</summary>
-    AllowLoopbackHttp
+    Loopback
 }

@@ -110,7 +110,7 @@ public static class StartupFlow
         Task<UpdateCheckResult>? task = null;
         if (updater != null)
         {
-            task = Task.Run(() => updater.RunAsync());
+            task = Task.Run(() => updater.RunAsync(CancellationToken.None));
             bool finished;
             try
             {

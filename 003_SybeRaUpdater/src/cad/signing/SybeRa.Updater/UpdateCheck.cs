@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 
 namespace SybeRa.Updater;
 
@@ -69,9 +70,47 @@ public sealed class UpdateLog
 
     // Serializes appends within this process.
     private static readonly object Gate = new();
-    private readonly string _path;
+    private readonly string? _path;
 
-    public UpdateLog(string path) => _path = path;
+    /// <summary>A null path makes a log that writes nothing.</summary>
+    public UpdateLog(string? path) => _path = path;
+
+    /// <summary>
+    ///     Appends one line with the time. Never throws: the log is only a witness, so a line that cannot be written is
+    ///     dropped. A file that would pass <see cref="MaxBytes" /> keeps only its newer half.
+    /// </summary>
+    public void Write(string message)
+    {
+        if (_path is null)
+            return;
+        try
+        {
+            byte[] line = Encoding.UTF8.GetBytes(
+                $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [{Environment.ProcessId}] {message}\n");
+            lock (Gate)
+            {
+                using var stream = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.ReadWrite,
+                    FileShare.ReadWrite | FileShare.Delete);
+                if (stream.Length + line.Length > MaxBytes)
+                {
+                    // The older half goes, cut at a line start so no line is left torn.
+                    var kept = new byte[Math.Min(stream.Length, MaxBytes / 2)];
+                    stream.Seek(-kept.Length, SeekOrigin.End);
+                    stream.ReadExactly(kept);
+                    int start = Array.IndexOf(kept, (byte)'\n') + 1;
+                    stream.SetLength(0);
+                    stream.Write(kept, start, kept.Length - start);
+                }
+
+                stream.Seek(0, SeekOrigin.End);
+                stream.Write(line);
+            }
+        }
+        catch (Exception)
+        {
+            // Nothing the log can do about its own file; the work it records goes on.
+        }
+    }
 
     /// <summary>
     ///     The address as text, without query, fragment, or userinfo. A query can be

@@ -17,7 +17,7 @@ public sealed record ActivationOutcome(ActivationResult Result, string? Reason =
 /// この起動の結果 — 読み込んだ版と利用者へ出す予定の通知。
 /// </summary>
 public sealed record StartupResult(
-    string LoadedVersion,
+    string? LoadedVersion,
     IReadOnlyList<string> Notices,
     RuntimeState State);
 

@@ -88,7 +88,7 @@ public static class HazardPdfLayout
         // 地図の下端に置く出典の直上を凡例の下境界にする。
         if (legend is not null)
         {
-            var legendJpeg = HazardLegendTranslation.Prepare(legend, image.Layer, UiText.CurrentLanguage);
+            var legendJpeg = HazardLegendTranslation.Prepare(legend, image.Layer, UiText.CurrentLanguage, paintLabels: false);
             // 帯は右柱の残りの高さいっぱいに伸ばす。
             var legendBottom = top - 8 - (mapTop + HazardPdfTypography.Note.LineHeight + 8);
             var pict = HazardPdfMap.Legend(legendJpeg, col, top - 8, 176, legendBottom, token);
@@ -135,21 +135,21 @@ public static class HazardPdfLayout
         }
         var pts = poly.Select(Map).ToArray();
         for (var i = 0; i < pts.Length; i++)
-        { var a = pts[i]; var b = pts[(i + 1) % pts.Length]; page.Line(a.X, a.Y, b.X, b.Y, strong: true, width: 1.6); }
+        { var a = pts[i]; var b = pts[(i + 1) % pts.Length]; page.Line(a.X, a.Y, b.X, b.Y, red: true, width: 1.6); }
         var center = Map(placement.ToLatLng(.5, .5));
-        page.Line(center.X - 5, center.Y, center.X + 5, center.Y, strong: true, width: 1.5);
-        page.Line(center.X, center.Y - 5, center.X, center.Y + 5, strong: true, width: 1.5);
+        page.Line(center.X - 5, center.Y, center.X + 5, center.Y, red: true, width: 1.5);
+        page.Line(center.X, center.Y - 5, center.X, center.Y + 5, red: true, width: 1.5);
         // 方位と縮尺を描く。
         var nx = x + mw - 22; var ny = y + mh - 48;
         page.WhitePanel(nx - 12, ny - 6, 24, 50);
-        page.Line(nx, ny, nx, ny + 25, strong: false, width: 1.5);
-        page.Line(nx, ny + 25, nx - 5, ny + 17, strong: false, width: 1.0);
-        page.Line(nx, ny + 25, nx + 5, ny + 17, strong: false, width: 1.0);
+        page.Line(nx, ny, nx, ny + 25, red: false, width: 1.5);
+        page.Line(nx, ny + 25, nx - 5, ny + 17, red: false, width: 1.0);
+        page.Line(nx, ny + 25, nx + 5, ny + 17, red: false, width: 1.0);
         page.Text("N", nx - 4, ny + 30, HazardPdfTypography.Heading);
         var scale = HazardPdfGeometry.ScaleMeters(view.Extent);
         var bar = scale / (view.Extent.Width * 40075016.68557849 * Math.Cos(view.Extent.Center.Lat * Math.PI / 180)) * mw;
         page.WhitePanel(x + 7, y + 7, Math.Max(bar + 10, 60), 30);
-        page.Line(x + 12, y + 15, x + 12 + bar, y + 15, strong: false, width: 2.0); page.Line(x + 12, y + 12, x + 12, y + 18, strong: false, width: 1.0); page.Line(x + 12 + bar, y + 12, x + 12 + bar, y + 18, strong: false, width: 1.0);
+        page.Line(x + 12, y + 15, x + 12 + bar, y + 15, red: false, width: 2.0); page.Line(x + 12, y + 12, x + 12, y + 18, red: false, width: 1.0); page.Line(x + 12 + bar, y + 12, x + 12 + bar, y + 18, red: false, width: 1.0);
         page.Text(scale.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " m", x + 12, y + 23, HazardPdfTypography.Note);
         return picture;
     }

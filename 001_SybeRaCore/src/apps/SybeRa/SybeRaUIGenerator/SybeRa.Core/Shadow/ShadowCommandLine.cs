@@ -105,7 +105,7 @@ public static class ShadowCommandLine
         if (!schedule.IsValid(year)) return null;
         return new ShadowOptions { Year = year,
             DayMode = spring && start == 10 && end == 14 && step == 1 && range
-                ? ShadowDayMode.Spring10To14EquinoxSmall : ShadowDayMode.Custom,
+                ? ShadowDayMode.SpringEquinox : ShadowDayMode.Custom,
             TimeBasis = basis,
             CustomSchedule = schedule, TextHeight = textHeight,
             PlaceNotes = notes, DrawHourLabels = true, DrawLocus = false,
