@@ -14,8 +14,6 @@ namespace SybeRa;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record SourceChoice;
-
     internal sealed record GsiLayerChoice(string Value, string Label);
 
     private sealed record LanguageChoice(Language Language, string Name);

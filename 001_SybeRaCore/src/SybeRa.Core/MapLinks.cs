@@ -99,7 +99,7 @@ public static class MapLinks
     }
 
     private static LatLng CenterOf(PlaceInput target) =>
-        target.Center ?? throw new ArgumentException(UiText.Get("MapLinks.Text001"), nameof(target));
+        target.Center ?? throw new ArgumentException(null, nameof(target));
 
     private static string Invariant(FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
 }

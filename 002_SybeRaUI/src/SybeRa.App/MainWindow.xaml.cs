@@ -19,6 +19,7 @@ public partial class MainWindow
             _yearsWaitingForInput = waitForInput;
             GsiLayerBox.IsEnabled = false;
             GsiLayerBox.ToolTip = UiText.Get("MainWindowImagery.Text005");
+            RefreshFetchButton();
             try
             {
                 if (waitForInput)
@@ -48,6 +49,7 @@ public partial class MainWindow
                     _yearsCancellation = null;
                     _yearsWaitingForInput = false;
                     GsiLayerBox.IsEnabled = !_busy;
+                    if (!_closed) RefreshFetchButton();
                 }
             }
         }
@@ -112,7 +114,7 @@ public partial class MainWindow
             var image = await FetchAndRememberAsync(new TileRequest(center, 0.5, range.EdgeMeters / 2,
                 default(TileOffset), ImagerySource.Gsi, layer), progress =>
                 _client.FetchGsiImageAsync(center, range, layer, progress: progress));
-            FetchProgress.Work(FetchStageKind.Rendering);
+            FetchProgress.Work(FetchStageKind.Opening);
             var source = await Task.Run(() => Decode(image));
             if (_closed) return;
             if (!SaveCacheState()) { ShowError(UiText.Get("MainWindowxaml.Text094")); return; }
@@ -139,7 +141,7 @@ public partial class MainWindow
         }
         finally
         {
-            FetchProgress.Reset();
+            FetchProgress.Reset(false);
             if (!_closed) { SetBusy(false); RefreshLabels(); Redraw(); }
         }
     }

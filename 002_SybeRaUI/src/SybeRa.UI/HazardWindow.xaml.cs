@@ -287,7 +287,7 @@ public partial class HazardWindow : Window
         try
         {
             var info = new ProcessStartInfo(MapLinks.HazardMapsUrl(
-                new PlaceInput(_center), _edgeMeters)) { UseShellExecute = true };
+                new PlaceInput(_center, null), _edgeMeters)) { UseShellExecute = true };
             var start = StartBrowser;
             await Task.Run(() => start(info));
         }

@@ -33,7 +33,7 @@ public partial class ImageFolderWindow : Window
     public PasteOptions? Result { get; private set; }
 
     private ImageFolderKind SelectedKind =>
-        FixedRadio.IsChecked == true ? ImageFolderKind.Fixed : ImageFolderKind.BesideTheFile;
+        FixedRadio.IsChecked == true ? ImageFolderKind.Fixed : ImageFolderKind.BesideDrawing;
 
     private void OnKindChecked(object sender, RoutedEventArgs e)
     {
@@ -81,7 +81,7 @@ public partial class ImageFolderWindow : Window
         var kind = SelectedKind;
         // Keep the earlier name while its own box is hidden; otherwise a bad
         // name would block choosing a fixed folder that does not use it.
-        var name = kind == ImageFolderKind.BesideTheFile
+        var name = kind == ImageFolderKind.BesideDrawing
             || ImageFolders.FolderNameProblem(NameBox.Text) is null
                 ? ImageFolders.NormalizeFolderName(NameBox.Text) : _current.FolderName;
         var chosen = _current with { FolderKind = kind, FolderName = name, FixedFolder = _fixedFolder };

@@ -143,6 +143,34 @@ public partial class MainWindow : Window
             DateTimeOffset.UtcNow)
         : FetchRules.BlockReason(_status, _loginRequired, _settings.SiteUrl, DateTimeOffset.UtcNow);
 
+    /// <summary>
+    /// Fetch is offered when there is a place to fetch and nothing refuses it. A place whose
+    /// photo is already in the history stays offered even when fetching is refused, because it
+    /// opens from the history. The tool tip says why the button is off. The map links follow
+    /// the same place.
+    /// </summary>
+    private void RefreshFetchButton()
+    {
+        using var _ = UiText.Use(_screenLanguage);
+        RefreshMapLinks();
+        var cached = !_busy && !_closed ? CachedInputCenter() : null;
+        string? reason;
+        if (CandidateList.Visibility == Visibility.Visible)
+            reason = CandidateList.SelectedItem is GeocodeResult
+                ? null : UiText.Format("MainWindowxaml.Text016", FetchWording.FetchButtonName);
+        else
+            reason = string.IsNullOrWhiteSpace(PlaceBox.Text) ? UiText.Get("MapUrlParser.Text004") : null;
+        if (reason is null && cached is null)
+        {
+            reason = BlockReason;
+            // The year list decides which GSI photo is fetched.
+            if (reason is null && IsGsi && (_yearsCancellation is not null || GsiLayerBox.SelectedItem is null))
+                reason = UiText.Get("MainWindowImagery.Text005");
+        }
+        FetchButton.IsEnabled = !_busy && !_closed && reason is null;
+        FetchButton.ToolTip = reason ?? (cached is not null ? UiText.Get("MainWindowxaml.Text146") : null);
+    }
+
     /// <summary>Common guard for every import command.</summary>
     private bool TryBeginFetch()
     {

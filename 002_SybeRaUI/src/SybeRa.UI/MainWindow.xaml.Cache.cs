@@ -44,12 +44,12 @@ public partial class MainWindow
             && OpenSet?.Base.Range is not null && _image is not null;
         RefetchButton.Visibility = showRefetch ? Visibility.Visible : Visibility.Collapsed;
         var now = DateTimeOffset.UtcNow;
-        var blocked = OpenSet?.Base.Source == SybeRa.Core.ImagerySource.MapWmsLive
+        var blocked = OpenSet?.Base.Source == SybeRa.Core.ImagerySource.Gsi
             ? ImagerySelection.BlockReason(_status, _loginRequired, _settings.SiteUrl, now)
             : FetchRules.BlockReason(
                 _status, _loginRequired, _settings.SiteUrl, now);
         RefetchButton.IsEnabled = !_busy && blocked is null;
-        RefetchButton.Content = showRefetch && OpenSet!.Base.Source != SybeRa.Core.ImagerySource.MapWmsLive
+        RefetchButton.Content = showRefetch && OpenSet!.Base.Source != SybeRa.Core.ImagerySource.Gsi
             ? UiText.Format("MainWindowxaml.Text089", OpenSet.Base.Range!.FetchCount)
             : UiText.Get("MainWindowxaml.Text090");
         RoofRefetchButton.IsEnabled = RefetchButton.IsEnabled;
@@ -130,7 +130,7 @@ public partial class MainWindow
         }
         // 記録が無いか開けないときは、一覧を組み直して戻る
         var set = _cache.LoadSet(id);
-        if (set?.Base.Range is null || await OpenSetAsync(set, null, false, true) == CacheOpenResult.Unavailable)
+        if (set?.Base.Range is null || await OpenCachedSetAsync(set, null, fromList: true, save: false, note: null) == CacheOpenResult.Unavailable)
         {
             if (!_closed)
             {
@@ -188,7 +188,7 @@ public partial class MainWindow
         SelectImagery(open.Base.Source, open.Base.Layer, open.Base.Center);
         if (!TryBeginFetch()) return;
         RangeBox.SelectedItem = range;
-        await FetchAsync(open.Base.Center, _imagePlaceInput ?? open.Label, null, open.Label, refetchExisting: true);
+        await FetchAsync(open.Base.Center, _imagePlaceInput ?? open.Label, null, open.Label, refetch: true);
     }
 
     /// <summary>
@@ -210,7 +210,7 @@ public partial class MainWindow
         var set = found ?? new PhotoSet(cache.NewId(), place, DateTimeOffset.UtcNow, "",
             new PhotoSetBase(center, range.EdgeMeters, range.PixelSizeM, range.Tiles, tileIds.ToArray(), SelectedSource, SelectedLayer),
             [], PhotoWorkState.Empty);
-        return await OpenSetAsync(set, note, found is null, false, imageInput);
+        return await OpenCachedSetAsync(set, imageInput, fromList: false, save: found is null, note);
     }
 
     /// <summary>PhotoSet の器から合成可能なタイル列へ復元する（材料の出所）。</summary>
@@ -292,7 +292,7 @@ public partial class MainWindow
         foreach (var point in groundPoints.Take(MainWindow.MaxGroundPoints))
         {
             var reading = RoofHeights.ReadGround(_image, point.X, point.Y);
-            if (reading.Kind == GroundReadingKind.Opened && reading.ElevationM is { } value)
+            if (reading.Kind == GroundReadingKind.Ok && reading.ElevationM is { } value)
                 opened.Add(new GroundPoint(point.X, point.Y, value));
         }
         _ground = opened.Count > 0 ? new GroundChoice(opened) : null;

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
     private readonly List<LabelBox> _roofLabelBoxes = new();
     private long _lastPressTick = long.MinValue / 2;
     private long _confirmPressTick = long.MinValue / 2;
-    private ImportStep _step = ImportStep.Place;
+    private ImportStep _step = ImportStep.Fetch;
     private object _overlaySession = new();
 
     public MainWindow(
@@ -118,9 +118,9 @@ public partial class MainWindow : Window
             RequestGsiYears(false);
         };
 
-        Step1Title.Text = ImportText.StepTitle(ImportStep.Place);
-        Step2Title.Text = ImportText.StepTitle(ImportStep.Frame);
-        Step3Title.Text = ImportText.StepTitle(ImportStep.Output);
+        Step1Title.Text = ImportText.StepTitle(ImportStep.Fetch);
+        Step2Title.Text = ImportText.StepTitle(ImportStep.Adjust);
+        Step3Title.Text = ImportText.StepTitle(ImportStep.Roof);
         FrameHelp.Text = DefaultHint;
         HintText.Text = DefaultHint;
         foreach (var line in ImportText.HelpLines)
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
     {
         using var screen = UiText.Use(_screenLanguage);
         FolderLabel.Text = ImageFolders.Describe(_pasteOptions);
-        FolderLabel.ToolTip = _pasteOptions.FolderKind == ImageFolderKind.FixedPath
+        FolderLabel.ToolTip = _pasteOptions.FolderKind == ImageFolderKind.Fixed
             ? UiText.Format("MainWindowxaml.Text004", new object[]{_pasteOptions.FixedFolder!})
             : UiText.Format("MainWindowxaml.Text005", new object[]{_pasteOptions.FolderName!});
     }

@@ -32,7 +32,7 @@ internal sealed class NorthSymbolPreview : FrameworkElement
                     item.Size * 42, item.Size * 42);
                 continue;
             }
-            if (item.Kind == NorthSymbolKind.Glyph)
+            if (item.Kind == NorthSymbolKind.Text)
             {
                 // 記号はビットマップではなく、MS Gothic の輪郭を取ったベクター図形にする。
                 var formatted = new FormattedText(
@@ -49,12 +49,12 @@ internal sealed class NorthSymbolPreview : FrameworkElement
             var geometry = new StreamGeometry();
             using (StreamGeometryContext g = geometry.Open())
             {
-                g.BeginFigure(At(item.Points[0]), item.Kind == NorthSymbolKind.Arrowhead, item.Kind != NorthSymbolKind.Line);
+                g.BeginFigure(At(item.Points[0]), item.Kind == NorthSymbolKind.Fill, item.Kind != NorthSymbolKind.Line);
                 for (int i = 1; i < item.Points.Count; i++)
                     g.LineTo(At(item.Points[i]), true, false);
             }
             geometry.Freeze();
-            context.DrawGeometry(item.Kind == NorthSymbolKind.Arrowhead ? brush : null,
+            context.DrawGeometry(item.Kind == NorthSymbolKind.Fill ? brush : null,
                 item.HasStroke ? pen : null, geometry);
         }
     }

@@ -45,7 +45,7 @@ public partial class MainWindow
         OnPasteClick(_pendingHazardCopies != null ? this : PasteButton, new RoutedEventArgs());
     }
 
-    private void SetBusy(bool busy, string? status)
+    private void SetBusy(bool busy, string? status = null)
     {
         using var language = UiText.Use(_screenLanguage);
         _busy = busy;
@@ -123,7 +123,7 @@ public partial class MainWindow
     internal ImportStep OpenStep => _step;
 
     static ImportStep StepOf(PickMode mode) => mode
-        is PickMode.Roof or PickMode.Ground ? ImportStep.Definition : ImportStep.Adjustment;
+        is PickMode.Roof or PickMode.Ground ? ImportStep.Roof : ImportStep.Adjust;
 
     private ImportMode CurrentMode => _mode switch
     {
@@ -131,7 +131,7 @@ public partial class MainWindow
         PickMode.Recenter => ImportMode.Recenter,
         PickMode.Roof => ImportMode.Roof,
         PickMode.Ground => ImportMode.Ground,
-        _ => ImportMode.Off,
+        _ => ImportMode.None,
     };
 
     internal ImportMode Mode => CurrentMode;
@@ -147,8 +147,8 @@ public partial class MainWindow
         using var language = UiText.Use(_screenLanguage);
         return step switch
         {
-            ImportStep.Source => (Step1Header, Step1Body),
-            ImportStep.Adjustment => (Step2Header, Step2Body),
+            ImportStep.Fetch => (Step1Header, Step1Body),
+            ImportStep.Adjust => (Step2Header, Step2Body),
             _ => (Step3Header, Step3Body),
         };
     }
@@ -157,7 +157,7 @@ public partial class MainWindow
     void SelectStep(ImportStep step)
     {
         using var language = UiText.Use(_screenLanguage);
-        if (_mode != PickMode.Off && StepOf(_mode) != step)
+        if (_mode != PickMode.None && StepOf(_mode) != step)
             ExitPickMode();
         _step = step;
     }
@@ -165,8 +165,8 @@ public partial class MainWindow
     void OnStepHeaderClick(object sender, System.Windows.RoutedEventArgs e)
     {
         using var language = UiText.Use(_screenLanguage);
-        var step = sender == Step1Header ? ImportStep.Source
-            : sender == Step2Header ? ImportStep.Adjustment : ImportStep.Definition;
+        var step = sender == Step1Header ? ImportStep.Fetch
+            : sender == Step2Header ? ImportStep.Adjust : ImportStep.Roof;
         var (header, body) = StepControls(step);
         if (Covered)
         {
@@ -186,8 +186,8 @@ public partial class MainWindow
         if (Covered || _restoringFocus)
             return;
         _stepScroll?.Abort();
-        SelectStep(sender == Step1Body ? ImportStep.Source
-            : sender == Step2Body ? ImportStep.Adjustment : ImportStep.Definition);
+        SelectStep(sender == Step1Body ? ImportStep.Fetch
+            : sender == Step2Body ? ImportStep.Adjust : ImportStep.Roof);
     }
 
     void OnStepBodyMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -283,11 +283,11 @@ public partial class MainWindow
             ModeTitle.Text = modeTitle;
             Announce(ModeTitle);
         }
-        ModeDot.Fill = mode == ImportMode.Off ? ModeDotIdle : ModeDotActive;
+        ModeDot.Fill = mode == ImportMode.None ? ModeDotIdle : ModeDotActive;
         ModeFinishButton.Content = ImportText.FinishName(mode);
-        ModeFinishButton.Visibility = mode == ImportMode.Off
+        ModeFinishButton.Visibility = mode == ImportMode.None
             ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        HintPanel.Visibility = mode == ImportMode.Off
+        HintPanel.Visibility = mode == ImportMode.None
             ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 
         LegendPanel.Visibility = haveBits
@@ -317,7 +317,7 @@ public partial class MainWindow
             _headingDeg, haveBits ? SelectedNorth : _preferredNorth,
             haveBits && _frame != null ? _frame.WidthPx * _image!.PixelSizeM : null,
             haveBits && _frame != null ? _frame.HeightPx * _image!.PixelSizeM : null);
-        Step3Summary.Text = _image?.Source == ImagerySource.Mlit
+        Step3Summary.Text = _image?.Source == ImagerySource.Gsi
             ? UiText.Get("MainWindowxaml.Text080")
             : ImportText.RoofSummary(
                 _status != null, RoofAllowed, haveBits, HasRoofTables,
@@ -351,7 +351,7 @@ public partial class MainWindow
         DetailButton.Visibility = haveBits
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         AttributionText.Text = haveBits
-            ? _image!.Source == ImagerySource.Mlit
+            ? _image!.Source == ImagerySource.Gsi
                 ? UiText.Format("Source.GsiAttribution", _image.Attribution)
                 : _image.Attribution
             : "";
@@ -481,7 +481,7 @@ public partial class MainWindow
         if (IsGsi)
         {
             var tile = cache.FindTile(new TileRequest(center, 0.5, range.EdgeMeters / 2,
-                default(TileOffset), ImagerySource.Mlit, SelectedLayer));
+                default(TileOffset), ImagerySource.Gsi, SelectedLayer));
             return tile == null ? null : new[] { tile.Id };
         }
         IReadOnlyList<TileOffset> offsets = range.IsMosaic
@@ -500,7 +500,7 @@ public partial class MainWindow
     }
 
     private async Task<CacheOpenResult> TryOpenCachedAsync(
-        LatLng center, string label, string note, string imageInput)
+        LatLng center, string label, string? note, string imageInput)
     {
         using var language = UiText.Use(_screenLanguage);
         if (_busy || _closed)

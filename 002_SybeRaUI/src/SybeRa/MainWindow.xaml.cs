@@ -131,16 +131,19 @@ public partial class MainWindow : Window
 
         var placed = RoofLabelLayout.Place(
             markBox.Select(item => (item.At.X, item.At.Y, item.Label.DesiredSize.Width, item.Label.DesiredSize.Height)).ToArray(),
+            // Above the mark and just right of it
+            offsetX: 2,
+            offsetY: -(markBox.Count > 0 ? markBox.Max(item => item.Label.DesiredSize.Height) : 17) - 5,
             gap: 8,
-            aboveOffset: -(markBox.Count > 0 ? markBox.Max(item => item.Label.DesiredSize.Height) : 17) - 5,
-            belowOffset: 2,
-            forbidden: markBoxes.ToArray(),
-            frame: new LabelBox(0, hintBottom, PreviewCanvas.ActualWidth, Math.Max(0, PreviewCanvas.ActualHeight - hintBottom)),
-            abbreviatedWidths: markBox.Select(item => item.AbbreviatedWidth).ToArray(),
-            nearPoint: markBox.Select(item => item.Near).ToArray(),
+            obstacles: markBoxes.ToArray(),
+            bounds: new LabelBox(0, hintBottom, PreviewCanvas.ActualWidth, Math.Max(0, PreviewCanvas.ActualHeight - hintBottom)),
+            shortWidths: markBox.Select(item => item.AbbreviatedWidth).ToArray(),
+            // Points outside the frame are placed after the others
+            later: markBox.Select(item => item.Near).ToArray(),
             // Labels may be squeezed only while there are not too many of them
-            squeezable: nearPoint.Count(named => named == false) <= 50,
-            requiresName: nearPoint);
+            shelf: nearPoint.Count(named => named == false) <= 50,
+            // A label that names its point stays beside it
+            nearOnly: nearPoint);
 
         for (var index = 0; index < markBox.Count; index++)
         {
@@ -151,7 +154,7 @@ public partial class MainWindow : Window
             {
                 ((TextBlock)label.Child).Text = text;
             }
-            var kind = index < roofCount ? RoofMarkKind.Ordinary : extremeKinds[index - roofCount];
+            var kind = index < roofCount ? RoofMarkKind.Point : extremeKinds[index - roofCount];
 
             if (placed[index].Hidden || ShowsHeightLabels == false)
             {
@@ -178,7 +181,7 @@ public partial class MainWindow : Window
     private void AddPointMark(Point at, Brush brush, RoofMarkKind kind)
     {
         using var screenLanguage = UiText.Use(_screenLanguage);
-        if (kind == RoofMarkKind.Ordinary)
+        if (kind == RoofMarkKind.Point)
         {
             var dot = new Ellipse { Width = 10, Height = 10, Stroke = Brushes.Black, StrokeThickness = 1.5, Fill = brush };
             Canvas.SetLeft(dot, at.X - 5);
@@ -189,7 +192,7 @@ public partial class MainWindow : Window
 
         // The triangle sits on its point: pointing up for the highest, down for the lowest
         var side = kind == RoofMarkKind.Highest ? -7 : 7;
-        var triangle = new Polygon
+        var triangle = new System.Windows.Shapes.Polygon
         {
             Points = new PointCollection { new(0, side), new(6.5, -side * 0.6), new(-6.5, -side * 0.6) },
             Stroke = Brushes.Black, StrokeThickness = 1.5, StrokeLineJoin = PenLineJoin.Round,
@@ -266,13 +269,15 @@ public partial class MainWindow : Window
         var pixel = _image.PixelSizeM;
         bool Overlaps(CachedTile tile)
         {
-            if (tile.Metadata.Source == ImagerySource.Cloudflare || exclude.Contains(TileCache.Identity(tile.Metadata)))
+            // A cached tile without a position cannot be placed against the image
+            if (tile.Request.Source == ImagerySource.Gsi || exclude.Contains(tile.Id)
+                || tile.OriginEastingM is not { } east || tile.OriginNorthingM is not { } north)
             {
                 return false;
             }
-            var x = (int)Math.Round((tile.Metadata.OriginEastingM - originE) / pixel);
-            var y = (int)Math.Round((originN - tile.Metadata.OriginNorthingM) / pixel);
-            var rect = new PixelRect(x, y, tile.Metadata.WidthPx, tile.Metadata.HeightPx);
+            var x = (int)Math.Round((east - originE) / pixel);
+            var y = (int)Math.Round((originN - north) / pixel);
+            var rect = new PixelRect(x, y, tile.WidthPx, tile.HeightPx);
             return PixelRect.Intersect(rect, canvas) is not null;
         }
         return _cache.Tiles().Where(Overlaps).ToArray();
@@ -292,7 +297,7 @@ public partial class MainWindow : Window
     internal FillPlan? CurrentFillPlan()
     {
         using var screenLanguage = UiText.Use(_screenLanguage);
-        if (_image is null || _image.Source == ImagerySource.Cloudflare || _bitmap is null || _frame is null)
+        if (_image is null || _image.Source == ImagerySource.Gsi || _bitmap is null || _frame is null)
         {
             return null;
         }
@@ -314,7 +319,7 @@ public partial class MainWindow : Window
     {
         using var screenLanguage = UiText.Use(_screenLanguage);
         // This source has nothing to fill: a fill would paste imagery behind the picture it is meant to cover
-        if (_image?.Source == ImagerySource.Cloudflare)
+        if (_image?.Source == ImagerySource.Gsi)
         {
             _fillPlan = null;
             FillButton.Visibility = Visibility.Visible;
@@ -346,6 +351,9 @@ public partial class MainWindow : Window
             : nothingHeld ? UiText.Get("MainWindowxaml.Text059")
             : UiText.Get("MainWindowxaml.Text060");
     }
+
+    /// <summary>The fill note for a refused plan: that nothing is filled, and why.</summary>
+    private static string RefusalFor(string reason) => UiText.Format("MainWindowxaml.Text145", reason);
 
     private async void OnFillClick(object sender, RoutedEventArgs e)
     {

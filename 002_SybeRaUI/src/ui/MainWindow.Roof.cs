@@ -16,19 +16,19 @@ public partial class MainWindow
     {
         using var scope = UiText.Use(_screenLanguage);
         bool loaded = _ground?.Points is { Count: > 0 };
-        var canMeasure = _image?.Source != ImagerySource.OpenStreetMap
+        var canMeasure = _image?.Source != ImagerySource.Gsi
             && RoofAllowed && HasRoofTables && _bitmap is not null;
         RoofButton.IsEnabled = !_busy && canMeasure;
         RoofClearButton.IsEnabled = !_busy && _roofPoints.Count > 0;
         // Sources without relief have nothing to age against - the note
         // would only repeat what they do not have.
-        var refetchable = _image?.Source != ImagerySource.OpenStreetMap
+        var refetchable = _image?.Source != ImagerySource.Gsi
             && (_openedFromCache || RoofSlopeAbsence.HasFailure(_image, loaded))
             && _image is not null
             ? OpenSet?.Base.Range
             : null;
         var fetchCount = refetchable?.FetchCount;
-        RoofNote.Text = _image?.Source == ImagerySource.OpenStreetMap
+        RoofNote.Text = _image?.Source == ImagerySource.Gsi
             ? ImagerySelection.NoHeights
             : RoofHeightText.Note(_status is not null, RoofAllowed, _bitmap is null ? null : _image,
                 _roofPoints.Count, RoofPointsOutside(), _roofPoints.Any(point => point.Warped),
@@ -446,7 +446,7 @@ public partial class MainWindow
         var reading = RoofHeights.ReadGround(_image, imagePoint.X, imagePoint.Y);
         switch (reading.Kind)
         {
-            case GroundReadingKind.Elevation:
+            case GroundReadingKind.Ok:
             {
                 _ground = new GroundChoice(loaded.Append(
                     new GroundPoint(imagePoint.X, imagePoint.Y, reading.ElevationM!.Value)).ToArray());
@@ -455,13 +455,13 @@ public partial class MainWindow
                 Redraw();
                 return;
             }
-            case GroundReadingKind.Overpass:
+            case GroundReadingKind.OnRoof:
                 ShowError(RoofHeightText.GroundOnRoof);
                 return;
-            case GroundReadingKind.Unavailable:
+            case GroundReadingKind.NoElevation:
                 ShowError(RoofHeightText.GroundUnavailable);
                 return;
-            case GroundReadingKind.TablesAbsent:
+            case GroundReadingKind.NoTables:
                 ShowError(RoofHeightAbsence.Message(_image.HeightsMissing));
                 return;
             default:

@@ -12,9 +12,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using SybeRa.Core;
-#if WIN_X11
-using MessageBox = SybeRa.Core.UiMessageBox;
-#endif
 using static SybeRa.Core.UiText;
 
 namespace SybeRa;
@@ -69,10 +66,17 @@ public partial class MainWindow : Window
 			(fetched, total) => FetchProgress.Counts(fetched, total),
 			() => _closed,
 			2);
-		FetchProgress.Work(FetchStageKind.Composing);
+		FetchProgress.Work(FetchStageKind.Joining);
 		var image = await Task.Run(() => mosaic.Build());
 		_mosaic = null;
 		return image;
+	}
+
+	// One tile of the mosaic, at its offset from the mosaic's centre.
+	private Task<FetchedImage> FetchMosaicTileAsync(MosaicSession mosaic, TileOffset offset)
+	{
+		using var language = UiText.Use(_screenLanguage);
+		return FetchTileAsync(mosaic.Center, mosaic.Range, offset);
 	}
 
 	// Opens the current place in an outside map service.
@@ -164,7 +168,7 @@ public partial class MainWindow : Window
 	}
 
 	// Reopens a saved photo set from the local cache.
-	private async Task<CacheOpenResult> OpenCachedSetAsync(PhotoSet set, string imageInput, bool fromList, bool save, string note)
+	private async Task<CacheOpenResult> OpenCachedSetAsync(PhotoSet set, string? imageInput, bool fromList, bool save, string? note)
 	{
 		using var language = UiText.Use(_screenLanguage);
 		imageInput = fromList ? set.Label : imageInput ?? set.Label;
@@ -181,7 +185,10 @@ public partial class MainWindow : Window
 		SetBusy(true, Get("MainWindowxaml.Text100"));
 		try
 		{
-			loaded = await Task.Run(() => cache.Open(set, range, withHeights));
+			// The cache rebuilds the photo; the preview bitmap is decoded beside it, off the UI thread.
+			loaded = await Task.Run(() => cache.Open(set, range, withHeights) is { } image
+				? (image, Decode(image))
+				: ((FetchedImage Image, BitmapSource Bitmap)?)null);
 		}
 		catch (Exception ex) when (ex is MosaicException or IOException or NotSupportedException
 			or ArgumentException or InvalidOperationException or OutOfMemoryException)
@@ -246,7 +253,7 @@ public partial class MainWindow : Window
 
 		try
 		{
-			progress?.Report(new FetchStage(FetchStageKind.Caching, 0L, null));
+			progress?.Report(new FetchStage(FetchStageKind.Saving, 0L, null));
 			var cacheId = await Task.Run(() => cache.Save(request, image));
 			return cacheId != null ? image with { CacheId = cacheId } : image;
 		}

@@ -50,7 +50,7 @@ public static class FetchScheduledTask
                 Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe"))
             { UseShellExecute = false, CreateNoWindow = true,
               RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in ["/Create", "/TN", TaskName + "-" + user, "/XML", taskFile, "/F"])
+            foreach (var arg in (string[])["/Create", "/TN", TaskName + "-" + user, "/XML", taskFile, "/F"])
                 info.ArgumentList.Add(arg);
             return runtime.RunProcess(info) == 0;
         }

@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         using var _i = UiText.Use(_screenLanguage);
         if (RecenterButton.IsChecked == true)
         {
-            EnterPickMode(PickMode.Recenter, IsGsi ? UiText.Get("MainWindowxaml.Text042") : ImportText.RecenterHint(SelectedRange));
+            EnterPickMode(PickMode.Recenter, IsGsi ? UiText.Get("MainWindowxaml.Text042") : FetchWording.RecenterNote(SelectedRange));
             return;
         }
         ExitPickMode();
@@ -324,6 +324,14 @@ public partial class MainWindow : Window
     }
 
     private void OnPreviewMouseUp(object sender, MouseButtonEventArgs e) { using var _i = UiText.Use(_screenLanguage); PointerReleased(); }
+
+    /// <summary>The press is over: a frame edge in hand is let go and a pan ends.</summary>
+    internal void PointerReleased()
+    {
+        using var _i = UiText.Use(_screenLanguage);
+        FinishFrameDrag();
+        EndPan();
+    }
     private void OnPreviewLostCapture(object sender, MouseEventArgs e) { using var _i = UiText.Use(_screenLanguage); PointerReleased(); }
 
     /// <summary>When set, used instead of the pointer position taken from the event.</summary>
@@ -400,9 +408,9 @@ public partial class MainWindow : Window
     // The resize cursor for a grip, by the direction of its edge or key.
     private static Cursor CursorFor(CropGrip grip) => grip switch
     {
-        CropGrip.W or CropGrip.E => Cursors.SizeWE,
-        CropGrip.N or CropGrip.S => Cursors.SizeNS,
-        CropGrip.NW or CropGrip.SE => Cursors.SizeNWSE,
+        CropGrip.Left or CropGrip.Right => Cursors.SizeWE,
+        CropGrip.Top or CropGrip.Bottom => Cursors.SizeNS,
+        CropGrip.TopLeft or CropGrip.BottomRight => Cursors.SizeNWSE,
         _ => Cursors.SizeNESW                                   // NE / SW
     };
 
@@ -485,7 +493,7 @@ public partial class MainWindow : Window
         if (!_busy && !_closed && CachedBaseIds(newCenter, SelectedRange) != null)
         {
             PlaceBox.Text = newCenter.ToString();
-            if (await TryOpenCachedAsync(newCenter, newCenter.ToString(), null, newCenter.ToString()) != FetchResult.CacheMissing) return;
+            if (await TryOpenCachedAsync(newCenter, newCenter.ToString(), null, newCenter.ToString()) != CacheOpenResult.Unavailable) return;
         }
 
         // a new center is a new place: ask first, unless the imagery is GSI

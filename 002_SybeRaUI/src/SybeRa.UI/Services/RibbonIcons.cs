@@ -24,16 +24,16 @@ public static class RibbonIcons
 		using (var context = visual.RenderOpen()) {
 			context.PushTransform(new ScaleTransform(size / Canvas, size / Canvas));
 			switch (icon) {
-				case RibbonIcon.PastePaper:
+				case RibbonIcon.Paste:
 					DrawPaste(context);
 					break;
-				case RibbonIcon.PaperNorth:
+				case RibbonIcon.Login:
 					DrawKey(context);
 					break;
-				case RibbonIcon.ExternalMap:
+				case RibbonIcon.UserPage:
 					DrawGlobe(context);
 					break;
-				case RibbonIcon.ShadowStudy:
+				case RibbonIcon.Shadow:
 					DrawShadow(context);
 					break;
 				default:

@@ -14,7 +14,7 @@ public partial class MainWindow
     {
         using var screenLanguage = UiText.Use(_screenLanguage);
         if (_busy || _closed || Covered || _image is null || _frame is null) return;
-        if (_image.Source == ImagerySource.FullCoverage) { ShowInfo(ImagerySelection.NoFill); return; }
+        if (_image.Source == ImagerySource.Gsi) { ShowInfo(ImagerySelection.NoFill); return; }
         if (_mode != PickMode.None) ExitPickMode();
         FinishFrameDrag();
 
@@ -82,7 +82,7 @@ public partial class MainWindow
                 try
                 {
                     await MosaicFetcher.FetchSlotsAsync(session, index => FetchAndRememberAsync(
-                        new TileRequest(session.Tiles[index].Center, source.PixelSizeM, session.Tiles[index].RadiusM),
+                        new TileRequest(session.Tiles[index].Center, source.PixelSizeM, session.Tiles[index].RadiusM, default),
                         progress => _client.FetchAtAsync(session.Tiles[index].Center, source.PixelSizeM,
                                                          session.Tiles[index].RadiusM, progress: progress)),
                         (fetched, total) => { FetchProgress.Counts(fetched, total); RefreshLabels(); },
@@ -97,13 +97,13 @@ public partial class MainWindow
             string? mergeProblem = null;
             if (tiles.Count > 0)
             {
-                FetchProgress.Work(FetchStageKind.Merging);
+                FetchProgress.Work(FetchStageKind.Joining);
                 var merge = MergeOverride ?? PhotoMerger.Merge;
                 FetchedImage merged;
                 try
                 {
                     merged = await Task.Run(() => merge(source, tiles, limit));
-                    FetchProgress.Work(FetchStageKind.Decoding);
+                    FetchProgress.Work(FetchStageKind.Opening);
                     var bitmap = await Task.Run(() => Decode(merged));
                     if (_closed) return;
                     // A rotation or zoom during the merge wins.
@@ -176,7 +176,7 @@ public partial class MainWindow
             RefreshLabels();
             Redraw();
         }
-        if (recount && !_closed) await RefreshStatusAsync();
+        if (recount && !_closed) await RefreshStatusAsync(false);
         else await RefreshStatusIfMissingAsync();
     }
 
@@ -391,12 +391,12 @@ public partial class MainWindow
         if (CandidateList.Visibility == Visibility.Visible)
         {
             // Fetch's text is already there, so the next move is picking.
-            ShowStep(ImportStep.Calibrate);
+            ShowStep(ImportStep.Fetch);
             ShowError(UiText.Format("MainWindowxaml.Text076", FetchWording.FetchButtonName)
                 + UiText.Get("MainWindowxaml.Text077"));
             return;
         }
-        if (_mode is PickMode.CornerPick or PickMode.GroundPick) ExitPickMode();
+        if (_mode is PickMode.Roof or PickMode.Ground) ExitPickMode();
         if (_mode != PickMode.None)
         {
             ExitPickMode();
@@ -419,7 +419,7 @@ public partial class MainWindow
             // The roof points are pasted only once their seams are measured.
             if (!RoofSeams.IsReady(_image))
             { RunGuardedAsync(PasteAfterSeamsAsync, UiText.Get("MainWindowxaml.Text079")); return; }
-            if (_seamRuns > 0) ApplySeams(_image, true, announce: true);
+            if (_seamRuns > 0) ApplySeams(_image, true, redraw: true);
         }
 
         _pasteOptions = _pasteOptions with

@@ -181,7 +181,7 @@ public partial class HazardPdfWindow
     {
         if (layer.LegendFileName is null) return null;
         using var source = typeof(HazardPdfWindow).Assembly.GetManifestResourceStream("SybeRa.HazardLegends." + layer.LegendFileName)
-            ?? throw new InvalidOperationException(UiText.Get("HazardPdfWindowxaml.Text011", Language.Japanese));
+            ?? throw new InvalidOperationException(UiText.Get("HazardPdfWindowxaml.Text011", Core.Language.Japanese));
         using var memory = new MemoryStream();
         source.CopyTo(memory);
         return memory.ToArray();

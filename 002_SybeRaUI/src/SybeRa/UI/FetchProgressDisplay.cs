@@ -96,7 +96,7 @@ internal sealed class FetchProgressDisplay
     using UiText.LanguageScope scope = UiText.Use(_language);
     (FetchStage stage, TimeSpan since) entry = _requests.FirstOrDefault()?.Snapshot() ?? (null, TimeSpan.Zero);
 
-    if (_active && entry.stage?.Kind == FetchStageKind.WaitingOnUi)
+    if (_active && entry.stage?.Kind == FetchStageKind.WaitingForResponse)
       _timer.Start();
     else
       _timer.Stop();
@@ -141,7 +141,7 @@ internal sealed class FetchProgressDisplay
       {
         if (_ended)
           return;
-        if (value.Kind == FetchStageKind.WaitingOnUi)
+        if (value.Kind == FetchStageKind.WaitingForResponse)
           _waitingSince = at;
         _stage = value;
 

@@ -45,8 +45,8 @@ public partial class ShadowWindow : Window
     internal Func<ModifierKeys> ReadWheelModifiers { get; set; } = () => Keyboard.Modifiers;
     public ShadowWindow(IReadOnlyList<ShadowPhoto> photos, IReadOnlyList<ShadowNorthSymbol> symbols,
         IReadOnlyList<ShadowNorthLabel> northLabels, Func<Task<DeviceStatus?>> readStatus,
-        IShadowWindowHost? host = null, ShadowOptions? options = null, double? annotationScale = null,
-        string? preferencePath = null, Action<string>? recordFailureType = null, Func<string, BitmapSource?>? readThumbnail = null)
+        IShadowWindowHost? host = null, ShadowOptions? options = null, double? scaleFactor = null,
+        string? preferencePath = null, Action<string>? writeLog = null, Func<string, BitmapSource?>? readThumbnail = null)
     {
         using (UiText.Use(_screenLanguage))
         {
@@ -57,10 +57,10 @@ public partial class ShadowWindow : Window
             FitToWorkArea();
             ContentRendered += (_, _) => FitToWorkArea();
             _photos = ShadowPhotos.Distinct(photos); _symbols = symbols; _northLabels = northLabels; _host = host;
-            _readStatus = readStatus; _preferencePath = preferencePath; _recordFailureType = recordFailureType;
+            _readStatus = readStatus; _preferencePath = preferencePath; _recordFailureType = writeLog;
             var o = options ?? new();
             _savedOptions = o;
-            var views = _photos.NewestFirst().Select(p => new ShadowPhotoView(p)).ToArray();
+            var views = ShadowPhotoDates.NewestFirst(_photos).Select(p => new ShadowPhotoView(p)).ToArray();
             PhotoBox.ItemsSource = views;
             PhotoBox.Visibility = _photos.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             ThumbnailsLoaded = LoadThumbnailsAsync(views, readThumbnail ?? ShadowThumbnail.Read);
@@ -72,7 +72,7 @@ public partial class ShadowWindow : Window
             CustomDateBox.SelectedDate = new DateTime(o.Year, today.Month, Math.Min(today.Day, DateTime.DaysInMonth(o.Year, today.Month)));
             _editingPreset = o.SelectedPreset;
             var presetIndex = _presets.ToList().FindIndex(p => p.Name == o.SelectedPreset);
-            DayModeBox.SelectedIndex = o.DayMode == ShadowDayMode.Scheduled && presetIndex >= 0 ? 4 + presetIndex : (int)o.DayMode;
+            DayModeBox.SelectedIndex = o.DayMode == ShadowDayMode.Custom && presetIndex >= 0 ? 4 + presetIndex : (int)o.DayMode;
             if (DayModeBox.SelectedIndex >= 4)
             {
                 LoadSchedule(_presets[presetIndex].Schedule);
@@ -84,7 +84,7 @@ public partial class ShadowWindow : Window
             YearBox.Text = o.Year.ToString(CultureInfo.InvariantCulture);
             DateBox.SelectedDate = o.SpecifiedDate;
             AllHeightBox.Text = o.AllHeightM.ToString(CultureInfo.InvariantCulture);
-            TextHeightBox.Text = ShadowSetup.InitialTextHeight(o.TextHeight, annotationScale).ToString(CultureInfo.InvariantCulture);
+            TextHeightBox.Text = ShadowSetup.InitialTextHeight(o.TextHeight, scaleFactor).ToString(CultureInfo.InvariantCulture);
             LabelsBox.IsChecked = o.DrawHourLabels; NotesBox.IsChecked = o.PlaceNotes;
             MaskTextBox.IsChecked = o.MaskText; BlocksBox.IsChecked = o.MakeBlocks; LocusBox.IsChecked = o.DrawLocus;
             BuildingsGrid.ItemsSource = Buildings;
@@ -213,6 +213,39 @@ public partial class ShadowWindow : Window
         return new() { Dates = _customDates.ToArray(), Hours = CustomTimeBox.SelectedIndex == 1 ? new ShadowHourRange(HourValue(StartHourBox), HourValue(EndHourBox)) : null,
             StepHours = CustomStepBox.SelectedIndex >= 0 && CustomStepBox.SelectedIndex < _stepValues.Length ? _stepValues[CustomStepBox.SelectedIndex] : double.NaN,
             DrawRange = CustomRangeBox.IsChecked == true };
+        }
+    }
+    /// <summary>Shows a schedule in the custom panel: its dates, the hour range, the step and the range line.
+    /// Hours run every half hour from 0 to 24 and steps are the fixed choices; a saved value off those
+    /// lists is added so the schedule reads back as it was stored.</summary>
+    private void LoadSchedule(ShadowSchedule schedule)
+    {
+        using (UiText.Use(_screenLanguage))
+        {
+        var loading = _loadingCustom;
+        _loadingCustom = true;
+        try
+        {
+            _customDates.Clear();
+            foreach (var date in schedule.Dates) _customDates.Add(date);
+            var hours = Enumerable.Range(0, 49).Select(half => half / 2d);
+            if (schedule.Hours is { } saved && ShadowSampling.IsValidRange(saved))
+                hours = hours.Append(saved.Start).Append(saved.End);
+            _hourValues = hours.Distinct().Order().ToArray();
+            _stepValues = CustomSteps.Contains(schedule.StepHours) || !ShadowSampling.IsValidStep(schedule.StepHours)
+                ? CustomSteps : [.. CustomSteps, schedule.StepHours];
+            var hourTexts = _hourValues.Select(hour => ShadowText.HourMinute(hour * 60)).ToArray();
+            StartHourBox.ItemsSource = hourTexts;
+            EndHourBox.ItemsSource = hourTexts;
+            CustomStepBox.ItemsSource = _stepValues.Select(step => WindowText.ShadowStep(step, false, _screenLanguage)).ToArray();
+            CustomTimeBox.SelectedIndex = schedule.Hours is null ? 0 : 1;
+            var shown = schedule.Hours ?? new ShadowHourRange(8, 16);
+            StartHourBox.SelectedIndex = Array.IndexOf(_hourValues, shown.Start);
+            EndHourBox.SelectedIndex = Array.IndexOf(_hourValues, shown.End);
+            CustomStepBox.SelectedIndex = Array.IndexOf(_stepValues, schedule.StepHours);
+            CustomRangeBox.IsChecked = schedule.DrawRange;
+        }
+        finally { _loadingCustom = loading; }
         }
     }
     private double HourValue(ComboBox box)
@@ -546,17 +579,19 @@ public partial class ShadowWindow : Window
         var options = Options();
         if (options is null)
         {
-            options = _savedOptions with { };
-            options.DayMode = (ShadowDayMode)(DayModeBox.SelectedIndex >= 3 ? 3 : Math.Max(0, DayModeBox.SelectedIndex));
-            options.Year = int.TryParse(YearBox.Text, out var year) && ShadowSun.SpringEquinoxDay(year) is not null ? year : _savedOptions.Year;
-            options.SpecifiedDate = DateBox.SelectedDate ?? _savedOptions.SpecifiedDate;
-            options.TimeBasis = (ShadowTimeBasis)(TimeBasisBox.SelectedIndex == 1 ? 1 : 0);
-            options.TimeMode = (ShadowTimeMode)(TimeModeBox.SelectedIndex == 1 ? 1 : 0);
-            options.StepHours = StepBox.SelectedIndex == 1 ? .5 : 1;
-            options.MaskText = MaskTextBox.IsChecked == true;
-            options.Presets = _presets;
-            options.SelectedPreset = DayModeBox.SelectedIndex is >= 4 and var selectedPreset && selectedPreset - 4 < _presets.Count ? _presets[selectedPreset - 4].Name : null;
-            options.CustomSchedule = ReadSchedule().IsValid(2000) ? ReadSchedule() : _savedOptions.CustomSchedule;
+            options = _savedOptions with
+            {
+                DayMode = (ShadowDayMode)(DayModeBox.SelectedIndex >= 3 ? 3 : Math.Max(0, DayModeBox.SelectedIndex)),
+                Year = int.TryParse(YearBox.Text, out var year) && ShadowSun.SpringEquinoxDay(year) is not null ? year : _savedOptions.Year,
+                SpecifiedDate = DateBox.SelectedDate ?? _savedOptions.SpecifiedDate,
+                TimeBasis = (ShadowTimeBasis)(TimeBasisBox.SelectedIndex == 1 ? 1 : 0),
+                TimeMode = (ShadowTimeMode)(TimeModeBox.SelectedIndex == 1 ? 1 : 0),
+                StepHours = StepBox.SelectedIndex == 1 ? .5 : 1,
+                MaskText = MaskTextBox.IsChecked == true,
+                Presets = _presets,
+                SelectedPreset = DayModeBox.SelectedIndex is >= 4 and var selectedPreset && selectedPreset - 4 < _presets.Count ? _presets[selectedPreset - 4].Name : null,
+                CustomSchedule = ReadSchedule().IsValid(2000) ? ReadSchedule() : _savedOptions.CustomSchedule,
+            };
         }
         if (ShadowPreference.Save(options, _preferencePath)) _savedOptions = options;
         else PresetMessage.Text = UiText.Get("ShadowWindowxaml.Text027");

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         FetchedImage image = counted
             ? await CountedFetchAsync(() => fetch(progress))
             : await fetch(progress);
-        return await RememberAsync(request, image, progress);
+        return await CacheImageAsync(request, image, progress);
     }
 
     private HazardPreview? _hazardPreview;
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
 
     private bool _openedFromCache;
     private bool _mapAddressSearchRunning;
-    private NorthSymbolStyle _selectedSymbol = NorthSymbolStyle.Question;
+    private NorthSymbolStyle _selectedSymbol = NorthSymbols.Default;
 
     private IPaperNorthPointPicker? _paperPointPicker;
 
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
         try
         {
             await Task.WhenAll(tables.Select(
-                table => ContinueTableFacesAsync(table, cancellation)));
+                table => ResumeFacesAsync(table, cancellation)));
         }
         catch (OperationCanceledException)
             when (cancellation.IsCancellationRequested)

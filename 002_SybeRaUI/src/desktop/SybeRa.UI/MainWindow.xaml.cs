@@ -78,12 +78,12 @@ public partial class MainWindow : Window {
             var pdfPlacement = HazardPhotoPlacement.Create(pdfPhoto, pdfHeading, pdfFrame);
             var pdfTiles = new HazardPdfCachedTiles(placeTiles,
                 new HazardPdfServerTiles(_client, pdfStatus), pdfStatus.RoofHeights,
-                HazardPdfGeometry.Views(pdfPlacement, HazardPdfPaper.A3Portrait)[0]);
+                HazardPdfGeometry.Views(pdfPlacement, HazardPdfPaper.A3)[0]);
             using var pdfScreen = UiText.Use(_screenLanguage);
             var pdfWindow = new HazardPdfWindow(pdfPhoto, pdfPlacement, pdfStatus.RoofHeights, transparency, _drawingPath,
                 pdfTiles, true,
                 (origin, token) => _client.AssessCoastAsync(origin, null, pdfStatus, token),
-                placeLabel: pdfPlaceLabel, documentLanguage: _documentLanguage) { Owner = window };
+                photoPlaceLabel: pdfPlaceLabel, documentLanguage: _documentLanguage) { Owner = window };
             ShowHazardPdfDialog(pdfWindow);
             return Task.CompletedTask;
         };
@@ -141,9 +141,7 @@ public partial class MainWindow : Window {
                 if (!currentRequest()) return;
                 var display = await Task.Run(() => {
                     var info = HazardText.Show(state.Selection.Layers.Count);
-                    var composed = BuildHazardBitmap(HazardLayerImageComposer.Compose(state.Source, currentPlacement ?? HazardPreview.Footprint(state.Source, heading, frame), request.Transparency,
-                        state.Cached.Where(cached => request.Layers.Any(layer => layer.Id == cached.Layer.Id)),
-                        HazardText.Missing));
+                    var composed = BuildHazardBitmap(state.Compose(currentPlacement ?? HazardPreview.Footprint(state.Source, heading, frame)));
                     return (info, composed);
                 });
                 if (!currentRequest()) return;

@@ -21,7 +21,7 @@ public static class ExportBundle
             : Export.FacesStatus.Included;
 
     public static void Write(
-        string folder, Export.ExportContext context, bool refetch, string reason, string supersedes,
+        string folder, Export.ExportContext context, bool refetch, string? reason, string? supersedes,
         Action<string, byte[]>? write = null)
     {
         write ??= (path, bytes) => FetchDisk.Write(path, bytes);
@@ -105,7 +105,7 @@ public static class ExportBundle
             dsm["crs"]!["zone"]!.GetValue<int>(), cellM, columns, rows,
             Enumerable.Repeat(short.MinValue, checked(columns * rows)).ToArray(),
             dsm["lowQuality"]!.GetValue<bool>(), dsm["imageryQuality"]!.GetValue<string>(),
-            Elevation: elevation, Slopes: null, SlopesState: "pending")
+            Elevation: elevation, Slopes: null, SlopesMissing: "pending")
         {
             ExportAlignment = dsm["alignment"]?.GetValue<string>(),
         };
@@ -116,8 +116,7 @@ public static class ExportBundle
             photo["imageryQuality"]!.GetValue<string>(), photo["imageryDate"]!.GetValue<string>(),
             photo["attribution"]!.GetValue<string>(), center, Usage: null,
             photo["upperLeftEastingM"]!.GetValue<double>(), photo["upperLeftNorthingM"]!.GetValue<double>(),
-            photo["crs"]!["zone"]!.GetValue<int>(), Heights: [table], HeightsState: "not-requested",
-            RoofSlopesState: "latest");
+            photo["crs"]!["zone"]!.GetValue<int>(), Heights: [table], HeightsMissing: "not-requested");
         var request = manifest["request"]!;
         var source = new Export.ExportRequest(
             request["input"]!.GetValue<string>(), center,

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
       string place = label is { Length: > 0 } ? label : center.ToString();
       PhotoSet? replaced = refetch ? OpenSet : null;
 
-      if (!refetch && await TryOpenCachedAsync(center, place, note, imageInput))
+      if (!refetch && await TryOpenCachedAsync(center, place, note, imageInput) is CacheOpenResult.Opened or CacheOpenResult.Stopped)
         return;
 
       if (!SaveCacheState()) // before the billed request, so it is never billed unsaved
@@ -114,8 +114,8 @@ public partial class MainWindow : Window
       {
         FetchedImage image = mosaic == null
           ? await FetchTileAsync(center, range, default)
-          : await FetchMosaicAsync(mosaic);
-        FetchProgress.Work(FetchStageKind.Load);
+          : await FinishMosaicAsync(mosaic);
+        FetchProgress.Work(FetchStageKind.Opening);
         BitmapSource bitmap = await Task.Run(() => Decode(image));
         if (_closed)
           return;
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
       FinishFrameDrag();
       _view.Reset();
       ExitPickMode();
-      ShowStep(ImportStep.Inspect);
+      ShowStep(ImportStep.Adjust);
       PrepareSeams();
       StartFaces();
     }
@@ -512,7 +512,7 @@ public partial class MainWindow : Window
         Canvas.SetTop(rectangle, box.Top);
         Overlay.Children.Add(rectangle);
 
-        if (_mode == PickMode.Frame)
+        if (_mode == PickMode.None)
         {
           foreach (CropGrip handle in Enum.GetValues<CropGrip>())
           {
@@ -563,7 +563,7 @@ public partial class MainWindow : Window
     }
   }
 
-  private bool ShowsFrame => _mode == PickMode.Frame || _mode == PickMode.Ground || _mode == PickMode.Roof;
+  private bool ShowsFrame => _mode == PickMode.None || _mode == PickMode.Ground || _mode == PickMode.Roof;
 
   internal static Point GripPoint(Rect frame, CropGrip grip)
   {
