@@ -27,8 +27,8 @@ if (!File.Exists(loaderPath))
 }
 
 var editor = new Editor(Console.In, Console.Out);
+// The drawing is named by its path, so it counts as saved (DWGTITLED 1).
 AcApp.DocumentManager.MdiActiveDocument = new Document(Path.GetFullPath(args[1]), editor);
-AcApp.SystemVariables["DWGTITLED"] = (short)1;
 
 // Commands are registered between commands, not inside the load event, as the loader may still be wiring up the
 // assembly that just loaded.
@@ -59,7 +59,11 @@ while (true)
         continue;
     editor.WriteMessage("\nCommand: " + name);
     if (Utils.Commands.TryGetValue(name, out CommandCallback? command))
+    {
+        editor.CommandActive = true;
         Guard(() => command());
+        editor.CommandActive = false;
+    }
     else
         editor.WriteMessage($"\nUnknown command \"{name.ToUpperInvariant()}\".  Press F1 for help.");
 }

@@ -113,6 +113,30 @@ internal sealed partial class RibbonSetup {
         }
     }
 
+    private static Autodesk.Windows.RibbonItem CreateButton(RibbonButtonPlan plan) {
+        var button = new Autodesk.Windows.RibbonButton {
+            Id = plan.Id,
+            Text = plan.Label,
+            ShowText = true,
+            ShowImage = true,
+            ToolTip = plan.ToolTip,
+            Size = plan.Large ? Autodesk.Windows.RibbonItemSize.Large : Autodesk.Windows.RibbonItemSize.Standard,
+            CommandHandler = new ButtonHandler(plan),
+        };
+        try {
+            SetIcons(button, plan.Icon);
+        } catch (System.IO.FileNotFoundException) {
+            // 絵は WPF で描く。WPF の無いホストでも、文字だけのボタンは出す。
+        }
+        return button;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void SetIcons(Autodesk.Windows.RibbonButton button, RibbonIcon icon) {
+        button.Image = RibbonIcons.Render(icon, 16);
+        button.LargeImage = RibbonIcons.Render(icon, 32);
+    }
+
     private sealed class ButtonHandler : ICommand {
         private readonly RibbonButtonPlan _plan;
 
@@ -131,7 +155,7 @@ internal sealed partial class RibbonSetup {
             using var _ = UiText.Use(LanguagePreference.Load().Screen);
             try {
                 switch (_plan.Action) {
-                    case RibbonAction.SendCommand:
+                    case RibbonAction.Command:
                         if (_plan.Macro is { } macro) {
                             Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(macro, true, false, false);
                         }

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using DrawingOrientation = SybeRa.Core.HazardOrientation;
 using DrawingPlacement = SybeRa.Core.HazardPhotoPlacement;
+using Exception = System.Exception;
 
 namespace SybeRa;
 
@@ -70,7 +71,7 @@ internal static class CoastCommands
         try
         {
             if (!Session.IsLoggedIn
-                && !Application.ShowModalWindow(new LoginWindow()).GetValueOrDefault())
+                && !ShadowCommands.LoginForCommand())
                 return;
             var client = Session.CreateClient();
             document.Editor.WriteMessage(UiText.Get("CoastCommands.Text002"));
@@ -160,7 +161,7 @@ internal static class CoastCommands
         {
             var drawing = CoastDrawing.Vector(point);
             var image = CoastGeometry.ToPhoto(photo, drawing);
-            if (!CoastGeometry.Inside(image.X, image.Y)) throw new ArgumentException();
+            if (!CoastGeometry.Inside(image.U, image.V)) throw new ArgumentException();
             return CoastGeometry.ToLatLng(placement, photo, drawing);
         }
         while (true)

@@ -32,7 +32,7 @@ namespace SybeRa
                 if (!PasteService.TryGetSavedDrawingPath(document, out var drawingPath)) return;
                 PasteService.EnsureModelSpace();
 
-                if (!PasteService.TryResolveImageFolder(editor, drawingPath, null, out _)) return;
+                if (!PasteService.TryResolveImageFolder(editor, drawingPath, null, out var _)) return;
 
                 editor.WriteMessage(UiText.Get("Commands.Text001"));
                 editor.UpdateScreen();

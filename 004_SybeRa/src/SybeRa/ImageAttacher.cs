@@ -42,6 +42,195 @@ public static partial class ImageAttacher {
       (Func<DateTimeOffset>)null);
   }
 
+  /// <summary>
+  /// 写真を図面の横のフォルダへ書き、ラスターとして <paramref name="origin"/> を左下に貼る。
+  /// 出典、方位記号とその注記、屋根の高さの印を添え、写真には撮影情報・出所・位置の XData を残す。
+  /// 用紙の指定があれば用紙にも方位記号を置く。
+  /// </summary>
+  /// <param name="zonesArePhotoProportional">写真に添えた図形の占める範囲を <see cref="AttachResult.Bounds"/> に返すか
+  /// (写しを並べるとき、次の写真も同じ割合で範囲を占める)。</param>
+  /// <param name="now">取得時刻が無い写真に記す時刻。null なら現在の時刻。</param>
+  public static AttachResult Attach(Database database, string drawingPath,
+    ImageFolder folder, ProcessedImage image, FetchedImage source,
+    double headingDeg, Point3d origin, NorthReference northReference,
+    RoofAnnotations roof, NorthSymbolStyle symbol, string? paperSheet,
+    IReadOnlyList<PaperNorthPosition>? paperPositions,
+    bool zonesArePhotoProportional = false, Func<DateTimeOffset>? now = null) {
+    using UiText.LanguageScope language = UiText.Use(
+      roof.DocumentLanguage ?? DocumentText.OutputLanguage);
+    System.IO.Directory.CreateDirectory(folder.Path);
+    string imagePath = "";
+    try {
+      using Transaction transaction =
+        database.TransactionManager.StartTransaction();
+      ObjectId dictionaryId = RasterImageDef.GetImageDictionary(database);
+      if (dictionaryId.IsNull)
+        dictionaryId = RasterImageDef.CreateImageDictionary(database);
+      var dictionary = (DBDictionary)transaction.GetObject(dictionaryId,
+        OpenMode.ForWrite);
+      string name = NewImageName(source.Center, folder.Path, dictionary);
+      string path = System.IO.Path.Combine(folder.Path, name + image.Extension);
+      using (var file = new System.IO.FileStream(path,
+          System.IO.FileMode.CreateNew, System.IO.FileAccess.Write)) {
+        imagePath = path;
+        file.Write(image.Bytes, 0, image.Bytes.Length);
+      }
+
+      double widthMm = ImageGeometry.LengthMm(image.WidthPx, source.PixelSizeM);
+      double heightMm = ImageGeometry.LengthMm(image.HeightPx,
+        source.PixelSizeM);
+      Point3d Local(double x, double y) =>
+        new Point3d(origin.X + x, origin.Y + y, origin.Z);
+
+      var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId,
+        OpenMode.ForRead);
+      var model = (BlockTableRecord)transaction.GetObject(
+        blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+      var added = new List<Entity>();
+      ObjectId Add(Entity entity) {
+        ObjectId id = model.AppendEntity(entity);
+        transaction.AddNewlyCreatedDBObject(entity, true);
+        added.Add(entity);
+        return id;
+      }
+
+      // 写真
+      ObjectId photoLayer = EnsureLayer(database, transaction, PhotoLayer);
+      var definition = new RasterImageDef { SourceFileName = imagePath };
+      definition.Load();
+      ObjectId definitionId = dictionary.SetAt(name, definition);
+      transaction.AddNewlyCreatedDBObject(definition, true);
+      var photo = new RasterImage();
+      photo.SetDatabaseDefaults(database);
+      photo.ImageDefId = definitionId;
+      photo.Orientation = new CoordinateSystem3d(origin,
+        new Vector3d(widthMm, 0, 0), new Vector3d(0, heightMm, 0));
+      photo.ImageTransparency = image.HasTransparency;
+      photo.LayerId = photoLayer;
+      ObjectId photoId = model.AppendEntity(photo);
+      transaction.AddNewlyCreatedDBObject(photo, true);
+      RasterImage.EnableReactors(true);
+      photo.AssociateRasterDef(definition);
+      string drawingDirectory = System.IO.Path.GetDirectoryName(
+        System.IO.Path.GetFullPath(drawingPath))!;
+      string storedPath = StoreRelativePath(definition, drawingDirectory,
+        imagePath);
+
+      // 出典
+      double textHeight = widthMm / AttributionHeightDivisor;
+      string attribution = DocumentText.Attribution(source);
+      ObjectId attributionLayer = EnsureLayer(database, transaction,
+        AttributionLayer);
+      Add(NoteText(database, attribution, textHeight,
+        Local(textHeight * RoofHeights.AttributionOffsetRatio,
+          textHeight * RoofHeights.AttributionOffsetRatio), attributionLayer));
+
+      // 方位記号と、どの北かの注記
+      double northRotationDeg = NorthReferences.ArrowRotationDeg(northReference,
+        source.GridConvergenceDeg, headingDeg, source.Center);
+      ObjectId northLayer = EnsureLayer(database, transaction, NorthLayer);
+      ObjectId northBlock = EnsureNorthBlock(database, transaction, blockTable,
+        symbol);
+      (double northX, double northY) = RoofDrawingPlan.NorthCenter(widthMm,
+        heightMm);
+      var north = new BlockReference(Local(northX, northY), northBlock);
+      north.SetDatabaseDefaults(database);
+      north.LayerId = northLayer;
+      north.ScaleFactors = new Scale3d(RoofDrawingPlan.NorthSize(widthMm,
+        heightMm));
+      north.Rotation = NormalizeRadians(northRotationDeg * Math.PI / 180);
+      Add(north);
+      string northLabel = NorthReferences.DrawingLabel(northReference);
+      (double labelX, double labelY) = RoofDrawingPlan.NorthLabelTop(widthMm,
+        heightMm);
+      MText label = NoteText(database, northLabel, textHeight,
+        Local(labelX - RoofHeightText.EstimatedWidth(northLabel, textHeight) / 2,
+          labelY), northLayer);
+      label.Attachment = AttachmentPoint.TopLeft;
+      Add(label);
+      NorthLabelXData.Write(database, transaction, label, northReference);
+
+      // 屋根の高さの印、免責、集計の行
+      ObjectId heightLayer = ObjectId.Null;
+      foreach (RoofDrawingItem item in RoofDrawingPlan.Build(roof, attribution,
+          northLabel, northRotationDeg, widthMm, heightMm, symbol)) {
+        ObjectId layer = attributionLayer;
+        if (item.Layer == RoofDrawingLayer.Height) {
+          if (heightLayer.IsNull)
+            heightLayer = EnsureLayer(database, transaction, HeightLayer);
+          layer = heightLayer;
+        }
+        Add(RoofItem(database, item, layer, Local));
+      }
+
+      // 写真の XData: 撮影情報、出所、位置
+      PhotoInfoXDataStore.Write(database, transaction, photo, new PhotoInfo(
+        source.FetchedAt ?? (now ?? (() => DateTimeOffset.UtcNow))(),
+        string.IsNullOrEmpty(source.ImageryDate) ? null : source.ImageryDate));
+      PhotoSourceXDataStore.Write(database, transaction, photo, source.Source);
+      HazardPhotoPlacement? placement = HazardPhotoPlacement.TryCreate(source,
+        image.Plan);
+      if (placement != null)
+        HazardPhotoXData.Write(database, transaction, photo, placement);
+
+      // 用紙の方位記号。用紙名だけの古い指定は、その用紙に載せる行として扱う。
+      if (paperPositions != null)
+        PaperNorthAttacher.SavePositions(database, transaction, paperPositions);
+      foreach (PaperNorthPosition position in paperPositions
+          ?? PaperNorthPositions.Legacy(paperSheet)) {
+        if (position.Enabled)
+          PaperNorthAttacher.Attach(database, transaction, position.Sheet,
+            northBlock, northLayer, northRotationDeg, position);
+      }
+
+      HazardViewBounds bounds = CaptureModelBounds(zonesArePhotoProportional,
+        added, origin, widthMm, heightMm);
+      transaction.Commit();
+      return new AttachResult(imagePath, storedPath, widthMm, heightMm,
+          northRotationDeg, northReference) {
+        PhotoId = photoId,
+        Placement = placement!,
+        Bounds = bounds
+      };
+    } catch {
+      TryDelete(imagePath);
+      throw;
+    }
+  }
+
+  private static Entity RoofItem(Database database, RoofDrawingItem item,
+      ObjectId layer, Func<double, double, Point3d> local) {
+    Point3d At(int index) => local(item.Points[index].X, item.Points[index].Y);
+    Entity entity;
+    switch (item.Kind) {
+      case RoofDrawingKind.Circle:
+        entity = new Circle(At(0), Vector3d.ZAxis, item.SizeMm);
+        break;
+      case RoofDrawingKind.Polygon:
+        var polygon = new Polyline();
+        for (int index = 0; index < item.Points.Count; index++)
+          polygon.AddVertexAt(index, new Point2d(At(index).X, At(index).Y),
+            0, 0, 0);
+        polygon.Closed = true;
+        entity = polygon;
+        break;
+      case RoofDrawingKind.Line:
+        entity = new Autodesk.AutoCAD.DatabaseServices.Line(At(0), At(1));
+        break;
+      default:
+        MText text = NoteText(database, item.Text, item.SizeMm, At(0), layer);
+        if (item.Kind == RoofDrawingKind.PlainText) {
+          // 集計の行は左上で揃え、縁取りはしない。
+          text.Attachment = AttachmentPoint.TopLeft;
+          text.BackgroundFill = false;
+        }
+        return text;
+    }
+    entity.SetDatabaseDefaults(database);
+    entity.LayerId = layer;
+    return entity;
+  }
+
   private static MText NoteText(Database database, string text,
       double height, Point3d location, ObjectId layer) {
     var note = new MText();
@@ -158,7 +347,7 @@ public static partial class ImageAttacher {
         case NorthSymbolKind.Line:
           entity = new Autodesk.AutoCAD.DatabaseServices.Line(At(0), At(1));
           break;
-        case NorthSymbolKind.Polyline:
+        case NorthSymbolKind.Outline:
           var polyline = new Polyline();
           for (int index = 0; index < item.Points.Count; index++)
             polyline.AddVertexAt(index, new Point2d(item.Points[index].X,
@@ -166,7 +355,7 @@ public static partial class ImageAttacher {
           polyline.Closed = true;
           entity = polyline;
           break;
-        case NorthSymbolKind.Solid:
+        case NorthSymbolKind.Fill:
           entity = new Solid(At(0), At(1), At(2));
           break;
         case NorthSymbolKind.Text:
@@ -184,7 +373,7 @@ public static partial class ImageAttacher {
       block.AppendEntity(entity);
       transaction.AddNewlyCreatedDBObject(entity, true);
       if (entity is DBText north) {
-        if (symbol != NorthSymbolStyle.MinimalNorth) {
+        if (symbol != NorthSymbolStyle.ArrowN) {
           north.TextStyleId = EnsureNorthTextStyle(database, transaction);
           north.WidthFactor = item.Width
             / (item.Size * (item.Text == "N" ? 0.5 : 1));

@@ -116,8 +116,8 @@ internal static class PasteService
 
     public static AttachResult Paste(Document document, string drawingPath, ImageFolder folder,
         FetchedImage image, double headingDeg, Point3d origin, RoofAnnotations roof,
-        ImageFileFormat format = ImageFileFormat.Jpeg, NorthReference north = NorthReference.TrueNorth,
-        CropFrame? frame = null, NorthSymbolStyle symbol = NorthSymbolStyle.Red,
+        ImageFileFormat format = ImageFileFormat.Jpeg, NorthReference north = NorthReference.True,
+        CropFrame? frame = null, NorthSymbolStyle symbol = NorthSymbolStyle.ArrowN,
         string? paperSheet = null, IReadOnlyList<PaperNorthPosition>? paperPositions = null,
         ProcessedImage? preparedPhoto = null)
     {
@@ -146,7 +146,7 @@ internal static class PasteService
         else
             result = ImageAttacher.Attach(document.Database, drawingPath, folder, processed, image, headingDeg,
                 origin, north, roof, symbol);
-        string offset = north == NorthReference.TrueNorth
+        string offset = north == NorthReference.True
             ? ""
             : $"({NorthReferences.OffsetText(north, image.GridConvergenceDeg, image.Center)})";
         string factorText = marks.Count > 0

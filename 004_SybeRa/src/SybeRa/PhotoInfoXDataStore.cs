@@ -11,10 +11,10 @@ internal static class PhotoInfoXDataStore
         // The registry record has to exist once per drawing before any entity
         // carries XData under the application.
         var registryTable = (RegAppTable)transaction.GetObject(database.RegAppTableId, OpenMode.ForRead);
-        if (!registryTable.Has(PhotoInfoXData.Application))
+        if (!registryTable.Has(PhotoInfoXData.ApplicationName))
         {
             registryTable.UpgradeOpen();
-            var record = new RegAppTableRecord { Name = PhotoInfoXData.Application };
+            var record = new RegAppTableRecord { Name = PhotoInfoXData.ApplicationName };
             registryTable.Add(record);
             transaction.AddNewlyCreatedDBObject(record, true);
         }
@@ -28,7 +28,7 @@ internal static class PhotoInfoXDataStore
     {
         try
         {
-            using ResultBuffer? resultBuffer = photo.GetXDataForApplication(PhotoInfoXData.Application);
+            using ResultBuffer? resultBuffer = photo.GetXDataForApplication(PhotoInfoXData.ApplicationName);
             return PhotoInfoXData.Decode(resultBuffer?.AsArray()
                 .Select(value => new PhotoInfoXDataValue((int)value.TypeCode, value.Value)).ToArray());
         }

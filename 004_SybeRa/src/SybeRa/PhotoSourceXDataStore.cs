@@ -8,10 +8,10 @@ internal static class PhotoSourceXDataStore
     internal static void Write(Database database, Transaction transaction, RasterImage photo, ImagerySource source)
     {
         var registryTable = (RegAppTable)transaction.GetObject(database.RegAppTableId, OpenMode.ForRead);
-        if (!registryTable.Has(PhotoSourceXData.Application))
+        if (!registryTable.Has(PhotoSourceXData.ApplicationName))
         {
             registryTable.UpgradeOpen();
-            var record = new RegAppTableRecord { Name = PhotoSourceXData.Application };
+            var record = new RegAppTableRecord { Name = PhotoSourceXData.ApplicationName };
             registryTable.Add(record);
             transaction.AddNewlyCreatedDBObject(record, true);
         }
@@ -35,7 +35,7 @@ internal static class PhotoSourceXDataStore
     {
         try
         {
-            using ResultBuffer? resultBuffer = photo.GetXDataForApplication(PhotoSourceXData.Application);
+            using ResultBuffer? resultBuffer = photo.GetXDataForApplication(PhotoSourceXData.ApplicationName);
             return resultBuffer?.AsArray()
                 .Select(value => new PhotoSourceXDataValue((int)value.TypeCode, value.Value))
                 .ToArray();

@@ -127,7 +127,7 @@ internal static class ShadowDrawingData
     {
         Core.ShadowPhotoDate embedded = Core.ShadowPhotoDates.Resolve(
             PhotoInfoXDataStore.Read(image), null, null);
-        if (embedded.Kind == Core.ShadowPhotoDateKind.Metadata)
+        if (embedded.Kind == Core.ShadowPhotoDateKind.Fetched)
             return embedded;
         DateTimeOffset? created = null, modified = null;
         try

@@ -9,7 +9,7 @@ namespace SybeRa;
 /// <param name="HeightMm">The raster height in millimeters.</param>
 /// <param name="NorthRotationDeg">The photo rotation relative to north, in degrees.</param>
 /// <param name="North">The north direction represented by <paramref name="NorthRotationDeg" />.</param>
-public sealed record AttachResult(string ImagePath, string StoredPath, double WidthMm, double HeightMm, double NorthRotationDeg, NorthReference North = NorthReference.ProjectTarget)
+public sealed record AttachResult(string ImagePath, string StoredPath, double WidthMm, double HeightMm, double NorthRotationDeg, NorthReference North = NorthReference.True)
 {
     /// <summary>Gets the new AutoCAD raster image object identifier.</summary>
     public ObjectId PhotoId { get; init; }

@@ -351,8 +351,8 @@ internal static class ShadowCommand
             double stepHour = Number(editor, "ShadowCli.Step", 1);
             ShadowTimeBasis basis = Choice(
                 editor, "ShadowCli.Basis", "JT", "T") == "J"
-                ? ShadowTimeBasis.ClockTime
-                : ShadowTimeBasis.SolarTime;
+                ? ShadowTimeBasis.JapanStandard
+                : ShadowTimeBasis.ApparentSolar;
             bool range = Choice(
                 editor, "ShadowCli.Range", "YN", "Y") == "Y";
 
@@ -428,7 +428,7 @@ internal static class ShadowCommand
             };
 
             string basisName = UiText.Get(
-                basis == ShadowTimeBasis.ClockTime
+                basis == ShadowTimeBasis.JapanStandard
                     ? "ShadowBasis.Standard"
                     : "ShadowBasis.Solar");
             double northDegrees = ShadowSetup.Normalize(
@@ -472,7 +472,7 @@ internal static class ShadowCommand
                                 "ShadowCli.Sun",
                                 ShadowText.Label(
                                     entry.SolarHour,
-                                    ShadowHourFormat.Hmm),
+                                    ShadowHourFormat.HoursAndMinutes),
                                 F(sun.AzimuthDeg),
                                 F(sun.ElevationDeg),
                                 F(shadow))}");
