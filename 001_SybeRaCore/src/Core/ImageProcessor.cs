@@ -48,7 +48,7 @@ public static class ImageProcessor
 
     /// <summary>
     /// 写真の大きさ・向き・貼る範囲から、書き出す画像の大きさと写し方を決める。
-    /// 範囲なしで向きが 0 なら写真そのまま、範囲なしで回すときは写真と同じ大きさの中で回す。
+    /// 範囲なしで向きが 0 なら写真そのまま(全体の切り抜き)、範囲なしで回すときは写真と同じ大きさの中で回す。
     /// 向きが 0 で範囲が画素の境に揃って写真の内側にあれば、ただの切り抜きにする。
     /// </summary>
     public static ImageProcessingPlan Plan(int widthPx, int heightPx, double headingDeg,
@@ -68,7 +68,7 @@ public static class ImageProcessor
         if (frame is null)
         {
             plan = upright
-                ? new(ImageProcessingMode.None, widthPx, heightPx)
+                ? new(ImageProcessingMode.PixelCrop, widthPx, heightPx)
                 : Turned(ImageProcessingMode.Square, widthPx, heightPx, area, widthPx, heightPx, heading);
         }
         else if (upright && PixelAligned(area, widthPx, heightPx) is var (cropX, cropY))
