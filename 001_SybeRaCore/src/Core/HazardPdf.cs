@@ -210,14 +210,7 @@ public static class HazardPdfMap
         {
             image.UnlockBits(data);
         }
-        using var stream = new MemoryStream();
-        using var parameters = new EncoderParameters(1);
-        parameters.Param[0] = new EncoderParameter(Encoder.Quality, 85L);
-        image.Save(
-            stream,
-            ImageCodecInfo.GetImageEncoders().Single(c => c.FormatID == ImageFormat.Jpeg.Guid),
-            parameters);
-        return stream.ToArray();
+        return ImageProcessor.Encode(image, ImageFileFormat.Jpeg);
     }
 
     public static PdfPicture Legend(

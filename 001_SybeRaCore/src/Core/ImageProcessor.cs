@@ -264,8 +264,6 @@ public static class ImageProcessor
     /// <summary><see cref="ImageProcessingPlan.OutputToSource"/> の逆。</summary>
     static (double X, double Y) SourceToOutput(ImageProcessingPlan plan, double x, double y)
     {
-        if (plan.Mode == ImageProcessingMode.None)
-            return (x, y);
         if (plan.Mode == ImageProcessingMode.PixelCrop)
             return (x - plan.CropX, y - plan.CropY);
         double theta = plan.Angle * Math.PI / 180.0;

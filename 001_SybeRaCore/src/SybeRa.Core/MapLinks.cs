@@ -67,7 +67,7 @@ public static class MapLinks
     {
         var center = CenterOf(target);
         double? ground = null;
-        if (image is not null && image.Center == center && RoofHeights.CanChooseGround(image)
+        if (image is not null && image.Center == center
             && RoofHeights.ReadGround(image, image.WidthPx / 2.0, image.HeightPx / 2.0) is { Kind: GroundReadingKind.Ok } reading)
             ground = reading.ElevationM;
         if (ground is null)

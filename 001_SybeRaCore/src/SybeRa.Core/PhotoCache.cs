@@ -372,7 +372,7 @@ public sealed class PhotoCache
     public int DaysLeft(PhotoSet set)
     {
         var now = DateTimeOffset.UtcNow;
-        return ExpiresAt(set, ReadTiles(), now) is { } expires ? DaysLeft(expires, now) : 0;
+        return ExpiresAt(set, ReadTiles(set.AllTileIds), now) is { } expires ? DaysLeft(expires, now) : 0;
     }
 
     /// <summary>
@@ -496,7 +496,7 @@ public sealed class PhotoCache
         if (LoadSet(id) is not { } set)
             return null;
         var now = DateTimeOffset.UtcNow;
-        var tiles = ReadTiles();
+        var tiles = ReadTiles(set.AllTileIds);
         if (ExpiresAt(set, tiles, now) is not { } expires)
             return null;
 
@@ -621,11 +621,14 @@ public sealed class PhotoCache
         => Entries(Path.Combine(Root, TilesFolder), directories: true).Select(Path.GetFileName).Where(IsId)!;
 
     /// <summary>読める写真すべて(期限切れも含む)です。</summary>
-    Dictionary<string, CachedTile> ReadTiles()
+    Dictionary<string, CachedTile> ReadTiles() => ReadTiles(TileIds());
+
+    /// <summary><paramref name="ids"/> のうち読める写真(期限切れも含む)です。</summary>
+    Dictionary<string, CachedTile> ReadTiles(IEnumerable<string> ids)
     {
         var tiles = new Dictionary<string, CachedTile>(StringComparer.Ordinal);
-        foreach (var id in TileIds())
-            if (ReadTile(id) is { } record)
+        foreach (var id in ids)
+            if (IsId(id) && ReadTile(id) is { } record)
                 tiles[id] = record.Tile;
         return tiles;
     }

@@ -89,7 +89,7 @@ public static partial class RoofHeights
     {
         var tables = image.Heights ?? Array.Empty<HeightTable>();
         foreach (var (index, cell) in Cells(image, tables, pixelX, pixelY))
-            if (tables[index].MeasurementValue(cell, groundSpecified) is not null) return (index, cell);
+            if (tables[index].HasMeasurement(cell, groundSpecified)) return (index, cell);
         return null;
     }
 

@@ -47,8 +47,8 @@ public static class LanguagePreference
             }
 
             return new LanguageOptions(
-                Read(root, "screen") ?? defaults.Screen,
-                Read(root, "document") ?? defaults.Document);
+                PastePreference.Choice<Language>(root, "screen") ?? defaults.Screen,
+                PastePreference.Choice<Language>(root, "document") ?? defaults.Document);
         }
         catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException
             or NotSupportedException or ArgumentException)
@@ -81,24 +81,5 @@ public static class LanguagePreference
         {
             return false;
         }
-    }
-
-    private static Language? Read(JsonElement root, string name)
-    {
-        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.String)
-        {
-            return null;
-        }
-
-        var text = value.GetString();
-        foreach (var choice in Languages.Choices)
-        {
-            if (string.Equals(choice.ToString(), text, StringComparison.OrdinalIgnoreCase))
-            {
-                return choice;
-            }
-        }
-
-        return null;
     }
 }

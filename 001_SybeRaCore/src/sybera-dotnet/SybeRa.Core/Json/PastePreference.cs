@@ -107,7 +107,8 @@ public static class PastePreference
             ? value.GetString()
             : null;
 
-    private static T? Choice<T>(JsonElement root, string name) where T : struct, Enum
+    /// <summary>名前(大文字小文字を問わない)が合う選び。無いか文字列でなければ null。</summary>
+    internal static T? Choice<T>(JsonElement root, string name) where T : struct, Enum
     {
         var text = Text(root, name);
         foreach (var choice in Enum.GetValues<T>())
