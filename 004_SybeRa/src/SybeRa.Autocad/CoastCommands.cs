@@ -105,7 +105,7 @@ internal static class CoastCommands
                 // the raster into xrefs: it can rebuild both placement metadata
                 // and the Google country/province context without reading a
                 // crossing child from the current drawing.
-                if (source is not null) (photoId, photo) = CoastSourcePhoto.Create(document, source);
+                if (source is not null) photoId = CoastSourcePhoto.Create(document, source);
                 else
                 {
                     var latest = HazardCommands.LatestPhoto(document.Database);

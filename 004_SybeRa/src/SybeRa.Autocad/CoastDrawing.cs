@@ -14,7 +14,7 @@ internal static class CoastDrawing
     /// <summary>Draws the coast lines, their labels and the note block on the photo's own plane, in the space that holds the photo.</summary>
     internal static void Draw(Document document, ObjectId photoId, CoastDrawingLayout plan)
     {
-        var c = new Ctx { database = document.Database, ids = new List<ObjectId>(), plan = plan };
+        var c = new Ctx { database = document.Database, plan = plan };
         using var transaction = c.database.TransactionManager.StartTransaction();
         var t = new Tx { transaction = transaction };
         var photo = (RasterImage)transaction.GetObject(photoId, OpenMode.ForRead);
@@ -46,19 +46,13 @@ internal static class CoastDrawing
     internal static DrawingVector Vector(Point3d p) => new(p.X, p.Y, p.Z);
     internal static Point3d Point(DrawingVector p) => new(p.X, p.Y, p.Z);
     internal static DrawingOrientation FromCad(CoordinateSystem3d orientation) => new(Vector(orientation.Origin), new(orientation.Xaxis.X, orientation.Xaxis.Y, orientation.Xaxis.Z), new(orientation.Yaxis.X, orientation.Yaxis.Y, orientation.Yaxis.Z));
-    private static ObjectId Layer(string name, short color, ref Ctx c, ref Tx t)
-    {
-        var exists = ((LayerTable)t.transaction.GetObject(c.database.LayerTableId, OpenMode.ForRead)).Has(name);
-        var id = ImageAttacher.EnsureLayer(c.database, t.transaction, name);
-        if (!exists) ((LayerTableRecord)t.transaction.GetObject(id, OpenMode.ForWrite)).Color = Color.FromColorIndex(ColorMethod.ByAci, color);
-        return id;
-    }
+    private static ObjectId Layer(string name, short color, ref Ctx c, ref Tx t) => ImageAttacher.EnsureLayer(c.database, t.transaction, name, color);
     private static void Entity(Entity entity, ObjectId layer, ref Ctx c, ref Tx t, ref Oriented o)
     {
         entity.SetDatabaseDefaults(c.database);
         entity.LayerId = layer;
         entity.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        c.ids.Add(o.space.AppendEntity(entity)); t.transaction.AddNewlyCreatedDBObject(entity, true);
+        o.space.AppendEntity(entity); t.transaction.AddNewlyCreatedDBObject(entity, true);
     }
     private static void Text(string value, DrawingVector at, ObjectId layer, double width, ref Ctx c, ref Tx t, ref Oriented o)
     {
@@ -69,7 +63,7 @@ internal static class CoastDrawing
         mtext.Attachment = AttachmentPoint.TopLeft; mtext.Normal = o.normal; mtext.Direction = o.photo.Orientation.Xaxis.GetNormal(); mtext.Location = Point(at);
         Entity(mtext, layer, ref c, ref t, ref o);
     }
-    private struct Ctx { public Database database; public List<ObjectId> ids; public CoastDrawingLayout plan; }
+    private struct Ctx { public Database database; public CoastDrawingLayout plan; }
     private struct Tx { public Transaction transaction; }
     private struct Oriented { public BlockTableRecord space; public Vector3d normal; public RasterImage photo; }
 }

@@ -1,7 +1,6 @@
 using SybeRa.Core;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using DrawingOrientation = SybeRa.Core.HazardOrientation;
 
 namespace SybeRa;
 
@@ -11,17 +10,14 @@ namespace SybeRa;
 /// </summary>
 internal static class CoastSourcePhoto
 {
-    /// <summary>The pasted photo and its orientation; a null id when the drawing is unsaved or the user cancels.</summary>
-    internal static (ObjectId, DrawingOrientation) Create(Document document, FetchedImage source)
+    /// <summary>The pasted photo; a null id when the drawing is unsaved or the user cancels.</summary>
+    internal static ObjectId Create(Document document, FetchedImage source)
     {
         var editor = document.Editor;
         if (!PasteService.TryGetSavedDrawingPath(document, out var drawingPath)
             || !PasteService.TryResolveImageFolder(editor, drawingPath, null, out var folder)
             || PasteService.PromptOrigin(editor) is not { } origin)
-            return (ObjectId.Null, null!);
-        var pasted = PasteService.Paste(document, drawingPath, folder, source, 0, origin, RoofAnnotations.None);
-        using var transaction = document.Database.TransactionManager.StartOpenCloseTransaction();
-        var photo = (RasterImage)transaction.GetObject(pasted.PhotoId, OpenMode.ForRead);
-        return (pasted.PhotoId, CoastDrawing.FromCad(photo.Orientation));
+            return ObjectId.Null;
+        return PasteService.Paste(document, drawingPath, folder, source, 0, origin, RoofAnnotations.None).PhotoId;
     }
 }

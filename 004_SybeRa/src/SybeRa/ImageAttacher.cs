@@ -16,7 +16,6 @@ public static partial class ImageAttacher {
   public const string NorthBlockName = "SYBERA_NORTH_2";
   public const string HeightLayer = "SYBERA_高さ";
   public const double RoofMarkRadiusRatio = 0.35;
-  public const double AttributionHeightDivisor = 150;
   public const double NorthSizeRatio = 0.08;
   public const double NorthLabelGapRatio = 0.95;
 
@@ -117,7 +116,7 @@ public static partial class ImageAttacher {
         imagePath);
 
       // 出典
-      double textHeight = widthMm / AttributionHeightDivisor;
+      double textHeight = RoofDrawingPlan.TextHeight(widthMm);
       string attribution = DocumentText.Attribution(source);
       ObjectId attributionLayer = EnsureLayer(database, transaction,
         AttributionLayer);
@@ -300,8 +299,12 @@ public static partial class ImageAttacher {
     return imagePath;
   }
 
+  /// <summary>
+  /// <paramref name="name"/> の画層。無ければ作り、<paramref name="newLayerColor"/> があればその色にする
+  /// (有る画層の色は変えない)。
+  /// </summary>
   internal static ObjectId EnsureLayer(Database database,
-      Transaction transaction, string name) {
+      Transaction transaction, string name, short? newLayerColor = null) {
     var layers = (LayerTable)transaction.GetObject(database.LayerTableId,
       OpenMode.ForRead);
     if (layers.Has(name)) {
@@ -316,6 +319,8 @@ public static partial class ImageAttacher {
     }
     layers.UpgradeOpen();
     var record = new LayerTableRecord { Name = name };
+    if (newLayerColor is short color)
+      record.Color = Color.FromColorIndex(ColorMethod.ByAci, color);
     ObjectId id = layers.Add(record);
     transaction.AddNewlyCreatedDBObject(record, true);
     return id;

@@ -92,16 +92,10 @@ internal static partial class HazardAttacher
         return layout.Images.Count;
     }
 
-    // The legend images ship in the UI assembly, as HazardPdfWindow reads them.
-    private static byte[] ReadLegend(HazardLayer layer)
-    {
-        using System.IO.Stream source = typeof(DrawingTextFont).Assembly.GetManifestResourceStream(
-                "SybeRa.HazardLegends." + layer.LegendFileName)
-            ?? throw new InvalidOperationException(UiText.Get("HazardPdfWindowxaml.Text011", Language.Japanese));
-        using System.IO.MemoryStream memory = new();
-        source.CopyTo(memory);
-        return memory.ToArray();
-    }
+    // The legend images ship in the UI assembly, as HazardPdfWindow reads them; a layer without a legend fails
+    // as a missing image does.
+    private static byte[] ReadLegend(HazardLayer layer) => HazardLegends.Read(layer)
+        ?? throw new InvalidOperationException(UiText.Get("HazardPdfWindowxaml.Text011", Language.Japanese));
 
     // A PNG's width and height, from its IHDR chunk.
     private static HazardLegendSize PngSize(byte[] png) => new(

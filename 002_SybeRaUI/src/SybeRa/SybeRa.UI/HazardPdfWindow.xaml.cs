@@ -153,7 +153,7 @@ public partial class HazardPdfWindow
             {
                 ProgressText.Text = UiText.Get("HazardPdfWindowxaml.Text007");
                 var font = await Task.Run(FontSource, cancellation.Token);
-                _result = await HazardPdfExport.SaveAsync(request, _tiles, font, ReadLegend, Store,
+                _result = await HazardPdfExport.SaveAsync(request, _tiles, font, HazardLegends.Read, Store,
                     new Progress<string>(text => ProgressText.Text = text), cancellation.Token, _assessCoast);
                 ProgressText.Text = UiText.Get("HazardPdfWindowxaml.Text008");
                 ResultText.Text = _result.Text;
@@ -175,16 +175,6 @@ public partial class HazardPdfWindow
             }
         }
         finally { if (cancellation is not null) cancellation.Dispose(); }
-    }
-
-    private static byte[]? ReadLegend(HazardLayer layer)
-    {
-        if (layer.LegendFileName is null) return null;
-        using var source = typeof(HazardPdfWindow).Assembly.GetManifestResourceStream("SybeRa.HazardLegends." + layer.LegendFileName)
-            ?? throw new InvalidOperationException(UiText.Get("HazardPdfWindowxaml.Text011", Core.Language.Japanese));
-        using var memory = new MemoryStream();
-        source.CopyTo(memory);
-        return memory.ToArray();
     }
 
     internal IReadOnlyList<RadioButton> Choices => BaseChoices.Children.OfType<StackPanel>()

@@ -80,7 +80,8 @@ internal static class ShadowDrawing
             }
         }
 
-        ObjectId layer = EnsureLayer(database, transaction);
+        ObjectId layer = ImageAttacher.EnsureLayer(database, transaction, ShadowPlan.LayerName,
+            ShadowPlan.NewLayerColor);
         ObjectId style;
         using (UiText.Use(language))
             style = ImageAttacher.EnsureJapaneseTextStyle(database, transaction);
@@ -136,17 +137,6 @@ internal static class ShadowDrawing
                 ShadowCommands.WriteLog($"日影図 {day.Plan.BlockName} を描きました({day.Handle})。");
         }
         return drawn;
-    }
-
-    private static ObjectId EnsureLayer(Database database, Transaction transaction)
-    {
-        bool exists = ((LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead))
-            .Has(ShadowPlan.LayerName);
-        ObjectId layer = ImageAttacher.EnsureLayer(database, transaction, ShadowPlan.LayerName);
-        if (!exists)
-            ((LayerTableRecord)transaction.GetObject(layer, OpenMode.ForWrite)).Color =
-                Color.FromColorIndex(ColorMethod.ByAci, ShadowPlan.NewLayerColor);
-        return layer;
     }
 
     private static ObjectId Append(BlockTableRecord space, Transaction transaction, Entity entity)
