@@ -200,7 +200,7 @@ public static class SybeRaServerApp
             var origin = body.Origin;
             if (origin?.Points is not { } points
                 || (origin.Kind == "point" ? points.Count != 1 : origin.Kind != "outline" || points.Count < 3)
-                || points.Any(p => !double.IsFinite(p.Lat) || !double.IsFinite(p.Lng) || p.Lat is < 0 or > 84 || p.Lng is < -180 or >= 180)
+                || points.Any(p => !CoastGeometry.ValidCoordinate(p))
                 || body.HeightM is { } height && !(height >= 0 && double.IsFinite(height)))
                 throw new Refusal(400, "bad-request", "海岸を調べる起点を確かめてください。");
             await context.Response.WriteAsJsonAsync(Coast.Assess(origin, body.HeightM));
@@ -214,8 +214,7 @@ public static class SybeRaServerApp
     private static World.Frame PhotoFrame(PhotoBody body)
     {
         if (!(body.PixelSizeM is >= 0.1 and <= 1) || !(body.RadiusM > 0) || body.RadiusM > body.PixelSizeM * SolarRange.RadiusLimitFactor + 1e-6
-            || !double.IsFinite(body.Center.Lat) || !double.IsFinite(body.Center.Lng)
-            || body.Center.Lat is < 0 or > 84 || body.Center.Lng is < -180 or >= 180)
+            || !CoastGeometry.ValidCoordinate(body.Center))
             throw new Refusal(400, "request-range", "取得の範囲を確かめてください。");
         return World.Frame.Around(body.Center, body.RadiusM, body.PixelSizeM);
     }
@@ -262,8 +261,8 @@ public static class SybeRaServerApp
     private static LatLng Point(HttpContext context) =>
         double.TryParse(context.Request.Query["lat"], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)
         && double.TryParse(context.Request.Query["lng"], NumberStyles.Float, CultureInfo.InvariantCulture, out var lng)
-        && lat is >= 0 and <= 84 && lng is >= -180 and < 180
-            ? new LatLng(lat, lng)
+        && new LatLng(lat, lng) is var point && CoastGeometry.ValidCoordinate(point)
+            ? point
             : throw new Refusal(400, "bad-request", "緯度・経度を確かめてください。");
 
     private static async Task<T> Body<T>(HttpContext context) where T : class

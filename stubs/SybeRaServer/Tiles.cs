@@ -28,10 +28,10 @@ internal static class Tiles
         var any = false;
         for (var row = 0; row < Size; row++)
         {
-            var lat = Lat(z, y * Size + row + 0.5);
             for (var column = 0; column < Size; column++)
             {
-                var ground = World.Ground(lat, Lng(z, x * Size + column + 0.5));
+                var point = At(z, x * Size + column + 0.5, y * Size + row + 0.5);
+                var ground = World.Ground(point.Lat, point.Lng);
                 (byte R, byte G, byte B)? color = null;
                 if (flood && level - ground is > 0 and var depth)
                 {
@@ -60,10 +60,8 @@ internal static class Tiles
     {
         var pale = layer == "pale";
         var pixels = new byte[Size * Size * 3];
-        var west = Lng(z, x * Size);
-        var east = Lng(z, (x + 1) * Size);
-        var north = Lat(z, y * Size);
-        var south = Lat(z, (y + 1) * Size);
+        var (north, west) = At(z, x * Size, y * Size);
+        var (south, east) = At(z, (x + 1) * Size, (y + 1) * Size);
         (double E, double N, int Zone)[]? corners = null;
         if (z >= 12 && south >= 0 && north <= 84)
         {
@@ -98,8 +96,7 @@ internal static class Tiles
         return ((byte)(200 + level / 5), (byte)(200 + level / 5), (byte)(196 + level / 5));
     }
 
-    private static double Lng(int z, double pixel) => pixel / (Size * (double)(1 << z)) * 360 - 180;
-
-    private static double Lat(int z, double pixel) =>
-        Math.Atan(Math.Sinh(Math.PI * (1 - 2 * pixel / (Size * (double)(1 << z))))) * 180 / Math.PI;
+    /// <summary>z の世界の画素(列, 行)の緯度・経度。</summary>
+    private static LatLng At(int z, double column, double row) =>
+        HazardPdfGeometry.LatLngAt(column / (Size * (double)(1 << z)), row / (Size * (double)(1 << z)));
 }

@@ -71,12 +71,7 @@ public static class ExportBundle
         var files = manifest["files"]!.AsArray();
         var index = Enumerable.Range(0, files.Count).Single(i => files[i]!["path"]!.GetValue<string>() == "faces.json");
         files[index] = ExportCleanup.ChangeState(files[index]!.AsObject(), "present", null);
-        manifest["status"] = Status(context.Image) switch
-        {
-            Export.ExportStatus.Complete => "complete",
-            Export.ExportStatus.FacesPending => "faces-pending",
-            _ => "partial",
-        };
+        manifest["status"] = Export.ExportModel.StatusName(Status(context.Image));
         ExportStore.RefreshPresent(folder, manifest);
         ExportStore.WriteObject(Path.Combine(folder, "manifest.json"), manifest);
     }

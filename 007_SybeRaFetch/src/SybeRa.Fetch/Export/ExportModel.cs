@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json.Nodes;
 using SybeRa.Core;
 
@@ -13,9 +12,6 @@ public static class ExportModel
 {
     /// <summary>一時のデータ(dsm と面)を使ってよい日数。取得の時刻から数える。</summary>
     public const int RetentionDays = 30;
-
-    private static readonly string[] Roles = ["photo", "photo-info", "dsm", "dsm-info", "roof-faces"];
-    private static readonly string[] Names = ["photo.png", "photo.json", "dsm.tif", "dsm.json", "faces.json"];
 
     public static string Utc(DateTimeOffset value) =>
         value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
@@ -32,7 +28,7 @@ public static class ExportModel
         var image = context.Image;
         var (east, north, zone) = Origin(image);
         double width = image.WidthPx * image.PixelSizeM, height = image.HeightPx * image.PixelSizeM;
-        return Bytes(new JsonObject
+        return ExportStore.Bytes(new JsonObject
         {
             ["schema"] = "sybera.sc.photo",
             ["version"] = 1,
@@ -81,7 +77,7 @@ public static class ExportModel
             ["imageryQuality"] = table.ImageryQuality,
         };
         if (table.ExportAlignment is { } alignment) model["alignment"] = alignment;
-        return Bytes(model);
+        return ExportStore.Bytes(model);
     }
 
     public static byte[] Faces(ExportContext context, FacesStatus status, string? slopesMissing)
@@ -142,7 +138,7 @@ public static class ExportModel
                 });
             }
         }
-        return Bytes(new JsonObject
+        return ExportStore.Bytes(new JsonObject
         {
             ["schema"] = "sybera.sc.faces",
             ["version"] = 1,
@@ -168,12 +164,12 @@ public static class ExportModel
         var list = new JsonArray();
         foreach (var file in files)
         {
-            int index = Array.IndexOf(Names, file.Path);
-            bool temporary = index >= 2;
+            int index = Array.IndexOf(ExportStore.FileNames, file.Path);
+            bool temporary = index >= ExportStore.DeliverableFiles;
             var item = new JsonObject
             {
                 ["path"] = file.Path,
-                ["role"] = Roles[index],
+                ["role"] = ExportStore.FileRoles[index],
                 ["retention"] = temporary ? "temporary" : "deliverable",
                 ["expiresAtUtc"] = temporary ? Utc(expires) : null,
                 ["state"] = file.State switch
@@ -189,19 +185,12 @@ public static class ExportModel
             item["sha256"] = file.Sha256;
             list.Add(item);
         }
-        return Bytes(new JsonObject
+        return ExportStore.Bytes(new JsonObject
         {
             ["schema"] = "sybera.sc.manifest",
             ["version"] = 1,
             ["exportId"] = context.ExportId,
-            ["status"] = status switch
-            {
-                ExportStatus.Complete => "complete",
-                ExportStatus.FacesPending => "faces-pending",
-                ExportStatus.Partial => "partial",
-                ExportStatus.Expired => "expired",
-                _ => "superseded",
-            },
+            ["status"] = StatusName(status),
             ["createdAtUtc"] = Utc(context.CreatedAtUtc),
             ["fetchedAtUtc"] = Utc(context.FetchedAtUtc),
             ["expiresAtUtc"] = Utc(expires),
@@ -238,6 +227,16 @@ public static class ExportModel
         });
     }
 
+    /// <summary>説明の status の文字。</summary>
+    internal static string StatusName(ExportStatus status) => status switch
+    {
+        ExportStatus.Complete => "complete",
+        ExportStatus.FacesPending => "faces-pending",
+        ExportStatus.Partial => "partial",
+        ExportStatus.Expired => "expired",
+        _ => "superseded",
+    };
+
     /// <summary>写真の左上と帯。サーバが添えなければ中心と大きさから求める。</summary>
     private static (double East, double North, int Zone) Origin(FetchedImage image)
     {
@@ -265,7 +264,4 @@ public static class ExportModel
         new(ring.Select(point => (JsonNode)new JsonArray(Math.Round(point.EastM, 3), Math.Round(point.NorthM, 3))).ToArray());
 
     private static double? Round(double? value, int digits) => value is double v ? Math.Round(v, digits) : null;
-
-    private static byte[] Bytes(JsonObject value) =>
-        Encoding.UTF8.GetBytes(value.ToJsonString(ExportStore.JsonOptions).Replace("\r\n", "\n", StringComparison.Ordinal) + "\n");
 }

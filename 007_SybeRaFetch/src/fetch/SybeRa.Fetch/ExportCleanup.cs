@@ -426,7 +426,7 @@ public sealed class ExportCleanup
         entry.ExpiresAtUtc = expiry;
         if (entry.RetentionOnly && runtime.Clock() >= expiry &&
             manifest["status"]?.GetValue<string>() == "expired" && !HasTemporary(manifest) && !entry.MetadataRefreshPending &&
-            !new[] { "dsm.tif", "dsm.json", "faces.json" }.Any(name => File.Exists(Path.Combine(staging, name))))
+            !ExportStore.TemporaryFileNames.Any(name => File.Exists(Path.Combine(staging, name))))
         {
             // Nothing is left to delete; stop reprocessing this retained folder.
             entry.RawDeleted = true;
