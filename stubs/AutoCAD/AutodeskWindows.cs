@@ -41,8 +41,6 @@ public sealed class RibbonItemCollection : ObservableCollection<RibbonItem>
 public class RibbonControl
 {
     public RibbonTabCollection Tabs { get; } = new();
-
-    public RibbonTab? FindTab(string id) => Tabs.FirstOrDefault(tab => tab.Id == id);
 }
 
 public class RibbonTab

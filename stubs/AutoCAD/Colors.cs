@@ -39,10 +39,6 @@ public sealed class Color : IEquatable<Color>
 
     public byte Blue { get; }
 
-    public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-
-    public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-
     /// <summary>0 by block, 256 by layer, the ACI for an index colour, the nearest basic ACI for an RGB colour.</summary>
     public short ColorIndex => ColorMethod switch
     {

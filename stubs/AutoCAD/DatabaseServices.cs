@@ -262,33 +262,6 @@ public sealed class ObjectIdCollection : IEnumerable, IDisposable
     }
 }
 
-public sealed class DBObjectCollection : IEnumerable, IDisposable
-{
-    private readonly List<DBObject> _objects = new();
-
-    public int Count => _objects.Count;
-
-    public DBObject this[int index] => _objects[index];
-
-    public int Add(DBObject value)
-    {
-        _objects.Add(value);
-        return _objects.Count - 1;
-    }
-
-    public void Remove(DBObject value) => _objects.Remove(value);
-
-    public bool Contains(DBObject value) => _objects.Contains(value);
-
-    public void Clear() => _objects.Clear();
-
-    public IEnumerator GetEnumerator() => _objects.GetEnumerator();
-
-    public void Dispose()
-    {
-    }
-}
-
 /// <summary>One value of XData or of an Xrecord: a DXF group code and its value.</summary>
 public readonly struct TypedValue : IEquatable<TypedValue>
 {
@@ -635,7 +608,6 @@ public sealed class Database : IDisposable
     private T AddSystemObject<T>(T target, ObjectId owner) where T : DBObject
     {
         AddObject(target, owner);
-        target.Open.Mode = null;
         return target;
     }
 
@@ -680,9 +652,6 @@ public static class SymbolUtilityServices
 {
     public static ObjectId GetBlockModelSpaceId(Database database) =>
         database.Get<BlockTable>(database.BlockTableId)[BlockTableRecord.ModelSpace];
-
-    public static ObjectId GetBlockPaperSpaceId(Database database) =>
-        database.Get<BlockTable>(database.BlockTableId)[BlockTableRecord.PaperSpace];
 }
 
 // ---------------------------------------------------------------------------------------------------------------
@@ -699,8 +668,6 @@ public class TransactionManager
 
     /// <summary>The innermost transaction started with StartTransaction that is still open; open-close ones are not counted.</summary>
     public Transaction? TopTransaction => _stack.Count == 0 ? null : _stack[^1];
-
-    public int NumberOfActiveTransactions => _stack.Count;
 
     public Transaction StartTransaction()
     {
@@ -923,8 +890,6 @@ public abstract class DBObject : IDisposable
     /// <summary>True for an object not (yet) in a drawing, and for one open for write.</summary>
     public bool IsWriteEnabled => Database is null || Open.Mode == OpenMode.ForWrite;
 
-    public bool IsReadEnabled => Database is null || Open.Mode is not null;
-
     public ObjectId ExtensionDictionary => _extensionDictionary;
 
     /// <summary>Opens the object for write in the transaction that opened it for read.</summary>
@@ -936,12 +901,6 @@ public abstract class DBObject : IDisposable
             transaction.OpenForWrite(this);
         else
             throw Errors.Status("eNotOpenForRead");
-    }
-
-    public void DowngradeOpen()
-    {
-        if (Database is not null && Open.Mode == OpenMode.ForWrite)
-            Open.Mode = OpenMode.ForRead;
     }
 
     public void Erase() => Erase(true);
@@ -1325,7 +1284,7 @@ public class BlockTableRecord : SymbolTableRecord, IEnumerable
 public sealed class LayerTableRecord : SymbolTableRecord
 {
     private Color _color = Color.FromColorIndex(ColorMethod.ByAci, 7);
-    private bool _isFrozen, _isOff, _isLocked;
+    private bool _isFrozen, _isOff;
     private LineWeight _lineWeight = LineWeight.ByLineWeightDefault;
 
     public Color Color
@@ -1355,16 +1314,6 @@ public sealed class LayerTableRecord : SymbolTableRecord
         {
             AssertWriteEnabled();
             _isOff = value;
-        }
-    }
-
-    public bool IsLocked
-    {
-        get => _isLocked;
-        set
-        {
-            AssertWriteEnabled();
-            _isLocked = value;
         }
     }
 
@@ -1729,7 +1678,6 @@ public sealed class Layout : PlotSettings
         {
             viewport.SetDatabaseDefaults(database);
             space.AppendEntity(viewport);
-            viewport.Open.Mode = null;
         }
     }
 }
@@ -1749,10 +1697,6 @@ public sealed class LayoutManager
         set => Working.SwitchLayout(value);
     }
 
-    public ObjectId GetLayoutId(string name) =>
-        Working.Layouts().FirstOrDefault(l => string.Equals(l.LayoutName, name, StringComparison.OrdinalIgnoreCase))
-            ?.ObjectId ?? ObjectId.Null;
-
     private static Database Working =>
         HostApplicationServices.WorkingDatabase ?? throw Errors.Status("eNoDatabase", "no working drawing");
 }
@@ -1766,7 +1710,6 @@ public abstract class Entity : DBObject
     private ObjectId _layerId;
     private Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
     private LineWeight _lineWeight = LineWeight.ByLayer;
-    private bool _visible = true;
     private Database? _defaults;
 
     /// <summary>The layer's name; setting it finds the layer in the entity's drawing (eKeyNotFound if there is none).</summary>
@@ -1825,18 +1768,6 @@ public abstract class Entity : DBObject
         }
     }
 
-    public bool Visible
-    {
-        get => _visible;
-        set
-        {
-            AssertWriteEnabled();
-            _visible = value;
-        }
-    }
-
-    public ObjectId BlockId => OwnerId;
-
     /// <summary>The box around the entity in world coordinates; eNullExtents for an entity with nothing to show.</summary>
     public Extents3d GeometricExtents
     {
@@ -1850,13 +1781,6 @@ public abstract class Entity : DBObject
 
     /// <summary>The box around the entity's own geometry (not around its parts' boxes), in world coordinates.</summary>
     public Extents3d GeometryExtentsBestFit() => GeometricExtents;
-
-    public Extents3d GeometryExtentsBestFit(Matrix3d parentXform)
-    {
-        var builder = new ExtentsBuilder();
-        CollectExtents(parentXform, builder, 0);
-        return builder.IsEmpty ? throw Errors.Status("eNullExtents") : builder.Result;
-    }
 
     /// <summary>Takes the drawing's current layer, colour by layer, line weight by layer (and its text defaults).</summary>
     public void SetDatabaseDefaults(Database database)
@@ -2031,18 +1955,6 @@ public sealed class Circle : Curve
         }
     }
 
-    public double Radius
-    {
-        get => _radius;
-        set
-        {
-            AssertWriteEnabled();
-            if (value <= 0)
-                throw Errors.Status("eInvalidInput", "radius " + value);
-            _radius = value;
-        }
-    }
-
     public override double StartParam => 0;
 
     /// <summary>A circle's parameter is the angle from its plane's X axis, 0 to 2π.</summary>
@@ -2068,11 +1980,11 @@ public sealed class Circle : Curve
 /// <summary>A lightweight polyline: 2D vertices with bulges in the plane of its normal at its elevation.</summary>
 public sealed class Polyline : Curve
 {
-    private readonly record struct Vertex(Point2d Point, double Bulge, double StartWidth, double EndWidth);
+    private readonly record struct Vertex(Point2d Point, double Bulge);
 
     private ImmutableList<Vertex> _vertices = ImmutableList<Vertex>.Empty;
     private bool _closed;
-    private double _elevation, _constantWidth;
+    private double _elevation;
     private Vector3d _normal = Vector3d.ZAxis;
 
     public int NumberOfVertices => _vertices.Count;
@@ -2107,56 +2019,12 @@ public sealed class Polyline : Curve
         }
     }
 
-    public double ConstantWidth
-    {
-        get => _constantWidth;
-        set
-        {
-            AssertWriteEnabled();
-            _constantWidth = value;
-            _vertices = _vertices.Select(v => v with { StartWidth = value, EndWidth = value }).ToImmutableList();
-        }
-    }
-
     public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
     {
         AssertWriteEnabled();
         if (index < 0 || index > _vertices.Count)
             throw Errors.Status("eInvalidIndex", index.ToString(CultureInfo.InvariantCulture));
-        _vertices = _vertices.Insert(index, new Vertex(pt, bulge, startWidth, endWidth));
-    }
-
-    public void RemoveVertexAt(int index)
-    {
-        AssertWriteEnabled();
-        CheckIndex(index);
-        _vertices = _vertices.RemoveAt(index);
-    }
-
-    public void SetPointAt(int index, Point2d pt)
-    {
-        AssertWriteEnabled();
-        CheckIndex(index);
-        _vertices = _vertices.SetItem(index, _vertices[index] with { Point = pt });
-    }
-
-    public void SetBulgeAt(int index, double bulge)
-    {
-        AssertWriteEnabled();
-        CheckIndex(index);
-        _vertices = _vertices.SetItem(index, _vertices[index] with { Bulge = bulge });
-    }
-
-    public Point2d GetPoint2dAt(int index)
-    {
-        CheckIndex(index);
-        return _vertices[index].Point;
-    }
-
-    public double GetBulgeAt(int index)
-    {
-        CheckIndex(index);
-        return _vertices[index].Bulge;
+        _vertices = _vertices.Insert(index, new Vertex(pt, bulge));
     }
 
     /// <summary>The vertex in world coordinates.</summary>
@@ -2214,20 +2082,6 @@ public sealed class Polyline : Curve
 public sealed class Vertex2d : Entity
 {
     private Point3d _position;
-    private double _bulge, _startWidth, _endWidth, _tangent;
-
-    public Vertex2d()
-    {
-    }
-
-    public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent)
-    {
-        _position = position;
-        _bulge = bulge;
-        _startWidth = startWidth;
-        _endWidth = endWidth;
-        _tangent = tangent;
-    }
 
     /// <summary>The vertex in the polyline's own (OCS) coordinates.</summary>
     public Point3d Position
@@ -2239,22 +2093,6 @@ public sealed class Vertex2d : Entity
             _position = value;
         }
     }
-
-    public double Bulge
-    {
-        get => _bulge;
-        set
-        {
-            AssertWriteEnabled();
-            _bulge = value;
-        }
-    }
-
-    public double StartWidth => _startWidth;
-
-    public double EndWidth => _endWidth;
-
-    public double Tangent => _tangent;
 
     public Vertex2dType VertexType { get; internal set; }
 
@@ -2288,94 +2126,28 @@ public sealed class PolylineVertex3d : Entity
         extents.Add(_position.TransformBy(transform));
 }
 
-/// <summary>A polyline whose vertices are objects of their own (Vertex2d / PolylineVertex3d); enumerates their ids.</summary>
-public abstract class VertexPolyline<TVertex> : Curve, IEnumerable where TVertex : Entity
+/// <summary>
+///     A polyline whose vertices are objects of their own (Vertex2d / PolylineVertex3d); enumerates their ids. The
+///     plug-in only reads such polylines, never makes one, so the stand-in's have no vertices.
+/// </summary>
+public abstract class VertexPolyline : Curve, IEnumerable
 {
-    private ImmutableList<TVertex> _vertices = ImmutableList<TVertex>.Empty;
-    private bool _closed;
-
-    public new bool Closed
-    {
-        get => _closed;
-        set
-        {
-            AssertWriteEnabled();
-            _closed = value;
-        }
-    }
-
-    internal override bool IsClosed => _closed;
-
-    public ObjectId AppendVertex(TVertex vertexToAppend)
-    {
-        AssertWriteEnabled();
-        if (vertexToAppend.Database is not null)
-            throw Errors.Status("eAlreadyInDb");
-        _vertices = _vertices.Add(vertexToAppend);
-        return Database is null ? ObjectId.Null : Database.AddObject(vertexToAppend, ObjectId);
-    }
-
-    public IEnumerator GetEnumerator() => Vertices().Select(v => v.ObjectId).ToList().GetEnumerator();
+    public IEnumerator GetEnumerator() => Enumerable.Empty<ObjectId>().GetEnumerator();
 
     public override double StartParam => 0;
 
-    /// <summary>As for Polyline, the parameter is the index of the (fit or simple) vertex.</summary>
-    public override double EndParam
-    {
-        get
-        {
-            int count = Points().Count;
-            return count == 0 ? 0 : _closed ? count : count - 1;
-        }
-    }
+    public override double EndParam => 0;
 
-    public override Point3d GetPointAtParameter(double value)
-    {
-        IReadOnlyList<(Point3d Point, double Bulge)> points = Points();
-        if (points.Count == 0)
-            throw Errors.Status("eDegenerateGeometry", "no vertices");
-        CheckParameter(value);
-        if (points.Count == 1)
-            return points[0].Point;
-        int segment = Math.Min((int)Math.Floor(value), Math.Max(0, (int)EndParam - 1));
-        return SegmentAt(points[segment], points[(segment + 1) % points.Count], value - segment);
-    }
+    internal override bool IsClosed => false;
+
+    public override Point3d GetPointAtParameter(double value) => throw Errors.Status("eDegenerateGeometry", "no vertices");
 
     internal override void CollectExtents(Matrix3d transform, ExtentsBuilder extents, int depth)
     {
-        IReadOnlyList<(Point3d Point, double Bulge)> points = Points();
-        foreach ((Point3d point, _) in points)
-            extents.Add(point.TransformBy(transform));
-        int segments = _closed ? points.Count : points.Count - 1;
-        for (int i = 0; i < segments; i++)
-        {
-            if (points[i].Bulge == 0)
-                continue;
-            for (int step = 1; step < 32; step++)
-                extents.Add(SegmentAt(points[i], points[(i + 1) % points.Count], step / 32.0).TransformBy(transform));
-        }
     }
-
-    internal IEnumerable<TVertex> Vertices() => _vertices.Where(v => v is { IsErased: false, Database: not null } ||
-                                                                    (Database is null && !v.IsErased));
-
-    internal override void OnAddedToDatabase()
-    {
-        foreach (TVertex vertex in _vertices.Where(v => v.Database is null))
-        {
-            Database!.AddObject(vertex, ObjectId);
-            vertex.Open.Mode = null;
-        }
-    }
-
-    /// <summary>The world points the curve passes through, with the bulge of the segment that starts at each.</summary>
-    internal abstract IReadOnlyList<(Point3d Point, double Bulge)> Points();
-
-    internal abstract Point3d SegmentAt((Point3d Point, double Bulge) start, (Point3d Point, double Bulge) end,
-        double fraction);
 }
 
-public sealed class Polyline2d : VertexPolyline<Vertex2d>
+public sealed class Polyline2d : VertexPolyline
 {
     private double _elevation;
     private Vector3d _normal = Vector3d.ZAxis;
@@ -2403,29 +2175,10 @@ public sealed class Polyline2d : VertexPolyline<Vertex2d>
     /// <summary>The vertex in world coordinates.</summary>
     public Point3d VertexPosition(Vertex2d vertex) =>
         new Point3d(vertex.Position.X, vertex.Position.Y, _elevation).TransformBy(Matrix3d.PlaneToWorld(_normal));
-
-    internal override IReadOnlyList<(Point3d Point, double Bulge)> Points() =>
-        Vertices().Where(v => v.VertexType != Vertex2dType.SplineControlVertex)
-            .Select(v => (VertexPosition(v), v.Bulge)).ToList();
-
-    internal override Point3d SegmentAt((Point3d Point, double Bulge) start, (Point3d Point, double Bulge) end,
-        double fraction)
-    {
-        Matrix3d toPlane = Matrix3d.WorldToPlane(_normal);
-        Point3d a = start.Point.TransformBy(toPlane), b = end.Point.TransformBy(toPlane);
-        Point2d point = SegmentPoint(new Point2d(a.X, a.Y), new Point2d(b.X, b.Y), start.Bulge, fraction);
-        return new Point3d(point.X, point.Y, _elevation).TransformBy(Matrix3d.PlaneToWorld(_normal));
-    }
 }
 
-public sealed class Polyline3d : VertexPolyline<PolylineVertex3d>
+public sealed class Polyline3d : VertexPolyline
 {
-    internal override IReadOnlyList<(Point3d Point, double Bulge)> Points() =>
-        Vertices().Where(v => v.VertexType != Vertex3dType.ControlVertex).Select(v => (v.Position, 0.0)).ToList();
-
-    internal override Point3d SegmentAt((Point3d Point, double Bulge) start, (Point3d Point, double Bulge) end,
-        double fraction) =>
-        start.Point + (end.Point - start.Point) * fraction;
 }
 
 /// <summary>A filled triangle or quadrilateral (points in the order 0, 1, 3, 2 round its edge).</summary>
@@ -2442,14 +2195,6 @@ public sealed class Solid : Entity
 
     public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) =>
         _points = ImmutableArray.Create(pointer1, pointer2, pointer3, pointer4);
-
-    public Point3d GetPointAt(short index) => _points[index];
-
-    public void SetPointAt(short index, Point3d point)
-    {
-        AssertWriteEnabled();
-        _points = _points.SetItem(index, point);
-    }
 
     internal override void CollectExtents(Matrix3d transform, ExtentsBuilder extents, int depth)
     {
@@ -2482,50 +2227,11 @@ public sealed class DBPoint : Entity
         extents.Add(_position.TransformBy(transform));
 }
 
-/// <summary>A flat area bounded by a closed curve (the stand-in keeps the boundary as points).</summary>
+/// <summary>A flat area bounded by a closed curve. The plug-in only names the type, so the stand-in's has no boundary.</summary>
 public sealed class Region : Entity
 {
-    private ImmutableArray<Point3d> _boundary = ImmutableArray<Point3d>.Empty;
-
-    /// <summary>One region for each closed curve of the collection.</summary>
-    public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments)
-    {
-        var regions = new DBObjectCollection();
-        foreach (DBObject item in curveSegments)
-        {
-            if (item is not Curve { Closed: true } curve)
-                continue;
-            var boundary = new List<Point3d>();
-            double start = curve.StartParam, end = curve.EndParam;
-            int steps = curve is Circle ? 64 : Math.Max(1, (int)Math.Round(end - start)) * 16;
-            for (int i = 0; i < steps; i++)
-                boundary.Add(curve.GetPointAtParameter(start + (end - start) * i / steps));
-            regions.Add(new Region { _boundary = boundary.ToImmutableArray() });
-        }
-
-        if (regions.Count == 0)
-            throw Errors.Status("eInvalidInput", "no closed curve");
-        return regions;
-    }
-
-    /// <summary>The enclosed area (of the boundary's projection on its own plane).</summary>
-    public double Area
-    {
-        get
-        {
-            if (_boundary.Length < 3)
-                return 0;
-            var sum = new Vector3d(0, 0, 0);
-            for (int i = 0; i < _boundary.Length; i++)
-                sum += (_boundary[i] - Point3d.Origin).CrossProduct(_boundary[(i + 1) % _boundary.Length] - Point3d.Origin);
-            return sum.Length / 2;
-        }
-    }
-
     internal override void CollectExtents(Matrix3d transform, ExtentsBuilder extents, int depth)
     {
-        foreach (Point3d point in _boundary)
-            extents.Add(point.TransformBy(transform));
     }
 }
 
@@ -2874,11 +2580,6 @@ public sealed class MText : Entity
         }
     }
 
-    /// <summary>The width the text takes (the wrapping width when there is one).</summary>
-    public double ActualWidth => Measure().Width;
-
-    public double ActualHeight => Measure().Height;
-
     internal override void TakeTextDefaults(Database database)
     {
         _textStyleId = database.Textstyle;
@@ -3209,12 +2910,6 @@ public sealed class RasterImageDef : DBObject
         _isLoaded = true;
     }
 
-    public void Unload(bool modifyDatabase)
-    {
-        AssertWriteEnabled();
-        _isLoaded = false;
-    }
-
     /// <summary>The full path the stored name leads to: as given when absolute, else beside the drawing; eFileNotFound otherwise.</summary>
     public string LocateActivePath()
     {
@@ -3262,10 +2957,7 @@ public sealed class RasterImageDef : DBObject
         if (!existing.IsNull)
             return existing;
         var named = database.Get<DBDictionary>(database.NamedObjectsDictionaryId);
-        var dictionary = new DBDictionary();
-        ObjectId id = named.AddEntry(DictionaryName, dictionary);
-        dictionary.Open.Mode = null;
-        return id;
+        return named.AddEntry(DictionaryName, new DBDictionary());
     }
 }
 

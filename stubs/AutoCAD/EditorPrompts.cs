@@ -222,8 +222,6 @@ public sealed class PromptSelectionOptions
 {
     public string MessageForAdding { get; set; } = "";
 
-    public string MessageForRemoval { get; set; } = "";
-
     public bool SingleOnly { get; set; }
 }
 

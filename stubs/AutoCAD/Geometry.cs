@@ -18,8 +18,6 @@ public readonly struct Point2d : IEquatable<Point2d>
 
     public double Y { get; }
 
-    public double GetDistanceTo(Point2d point) => Math.Sqrt((X - point.X) * (X - point.X) + (Y - point.Y) * (Y - point.Y));
-
     public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
 
     public static Point2d operator +(Point2d p, Vector2d v) => new(p.X + v.X, p.Y + v.Y);
@@ -84,8 +82,6 @@ public readonly struct Point3d : IEquatable<Point3d>
     public double Z { get; }
 
     public double DistanceTo(Point3d point) => (this - point).Length;
-
-    public Vector3d GetVectorTo(Point3d point) => point - this;
 
     public Point3d TransformBy(Matrix3d leftSide) => leftSide.Apply(this);
 
@@ -216,8 +212,6 @@ public readonly struct CoordinateSystem3d : IEquatable<CoordinateSystem3d>
 
     public Vector3d Yaxis { get; }
 
-    public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis).GetNormal();
-
     public static bool operator ==(CoordinateSystem3d a, CoordinateSystem3d b) => a.Equals(b);
 
     public static bool operator !=(CoordinateSystem3d a, CoordinateSystem3d b) => !a.Equals(b);
@@ -247,10 +241,6 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
     public static Matrix3d Displacement(Vector3d vector) =>
         new(new double[] { 1, 0, 0, vector.X, 0, 1, 0, vector.Y, 0, 0, 1, vector.Z, 0, 0, 0, 1 });
 
-    public static Matrix3d Scaling(double scaleAll, Point3d center) =>
-        Displacement(center - Point3d.Origin) * Axes(new Vector3d(scaleAll, 0, 0), new Vector3d(0, scaleAll, 0),
-            new Vector3d(0, 0, scaleAll)) * Displacement(Point3d.Origin - center);
-
     /// <summary>Rotation by <paramref name="angle" /> radians about <paramref name="axis" /> through <paramref name="center" /> (right hand).</summary>
     public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
     {
@@ -266,14 +256,12 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
         return Displacement(center - Point3d.Origin) * rotation * Displacement(Point3d.Origin - center);
     }
 
-    /// <summary>From the plane with this normal (its arbitrary axes) to the world; the inverse of WorldToPlane.</summary>
+    /// <summary>From the plane with this normal (its arbitrary axes) to the world.</summary>
     public static Matrix3d PlaneToWorld(Vector3d normal)
     {
         (Vector3d x, Vector3d y) = ArbitraryAxes(normal);
         return Axes(x, y, normal.GetNormal());
     }
-
-    public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
 
     public CoordinateSystem3d CoordinateSystem3d => new(new Point3d(M(0, 3), M(1, 3), M(2, 3)),
         new Vector3d(M(0, 0), M(1, 0), M(2, 0)), new Vector3d(M(0, 1), M(1, 1), M(2, 1)));

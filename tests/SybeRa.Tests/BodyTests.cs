@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -26,24 +25,10 @@ public class BodyTests
             Copy(Path.Combine(version, "net10"), Path.Combine(bundle, "versions", Path.GetFileName(version), "net10"));
         var dump = Path.Combine(bundle, "dump.json");
 
-        var start = new ProcessStartInfo("dotnet")
-        {
-            ArgumentList =
-            {
-                Path.Combine(AppContext.BaseDirectory, "AutoCAD.Host.dll"), Path.Combine(bundle, "loader"),
-                Path.Combine(bundle, "a.dwg"),
-            },
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        };
-        start.Environment.Remove("SYBERA_DEVICE_TOKEN");
-        using var host = Process.Start(start)!;
         // Each loader command runs the body's entry, or says it has none: AERIAL and AERIALLOGIN open their windows
         // (WPF, which this machine lacks), -AERIAL stops at the sign-in.
-        host.StandardInput.Write($"AERIALDUMP\n{dump}\n-AERIAL\nAERIAL\nAERIALLOGIN\n");
-        host.StandardInput.Close();
-        var output = host.StandardOutput.ReadToEnd();
-        host.WaitForExit();
+        var output = HostTests.RunHost(Path.Combine(bundle, "loader"), Path.Combine(bundle, "a.dwg"),
+            $"AERIALDUMP\n{dump}\n-AERIAL\nAERIAL\nAERIALLOGIN\n");
 
         Assert.Contains("を読み込みました", File.ReadAllText(Path.Combine(bundle, "versions", "update.log")));
         Assert.DoesNotContain("本体を読み込めませんでした", output);

@@ -25,15 +25,17 @@ public class DrawingTests
     private static FetchedImage Photo()
     {
         using var bitmap = new Bitmap(100, 80, PixelFormat.Format24bppRgb);
-        using var stream = new MemoryStream();
-        bitmap.Save(stream, ImageFormat.Png);
-        return new FetchedImage(stream.ToArray(), 100, 80, 0.5, 0.3, "", "2023年度", "国土地理院", Tokyo,
+        return new FetchedImage(ImageProcessor.EncodeBitmapFile(bitmap), 100, 80, 0.5, 0.3, "", "2023年度", "国土地理院", Tokyo,
             Source: ImagerySource.Gsi) { FetchedAt = new DateTimeOffset(2025, 5, 1, 0, 0, 0, TimeSpan.Zero) };
     }
 
-    internal static List<Entity> ModelSpace(Database database, Transaction transaction) =>
-        [.. ((BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForRead))
+    // The entities of a block (model space, a layout's paper space or a block definition), opened for read.
+    internal static List<Entity> Entities(ObjectId block, Transaction transaction) =>
+        [.. ((BlockTableRecord)transaction.GetObject(block, OpenMode.ForRead))
             .Cast<ObjectId>().Select(id => (Entity)transaction.GetObject(id, OpenMode.ForRead))];
+
+    internal static List<Entity> ModelSpace(Database database, Transaction transaction) =>
+        Entities(SymbolUtilityServices.GetBlockModelSpaceId(database), transaction);
 
     // The rest of the paste (photo file, raster, north symbol, attribution, XData) is PasteJobTests' -AERIAL.
     [Fact]

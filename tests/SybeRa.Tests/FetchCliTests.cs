@@ -1,9 +1,6 @@
-using System.Net.Http;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Builder;
 using SybeRa.Core;
 using SybeRa.Fetch;
-using SybeRaServer;
 using Xunit;
 
 namespace SybeRa.Tests;
@@ -13,21 +10,13 @@ namespace SybeRa.Tests;
 public sealed class FetchCliTests : IAsyncLifetime
 {
     readonly string _temp = Directory.CreateTempSubdirectory("sybera-fetch-").FullName;
-    readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = false });
-    WebApplication _app = null!;
-    AccountStore _accounts = null!;
-    Uri _url = null!;
+    ServerStandIn _server = null!;
 
-    public async Task InitializeAsync()
-    {
-        (_app, _accounts) = await SybeRaServerApp.StartAsync();
-        _url = new Uri(_app.Urls.First());
-    }
+    public async Task InitializeAsync() => _server = await ServerStandIn.StartAsync();
 
     public async Task DisposeAsync()
     {
-        _http.Dispose();
-        await _app.DisposeAsync();
+        await _server.DisposeAsync();
         Directory.Delete(_temp, true);
     }
 
@@ -46,17 +35,11 @@ public sealed class FetchCliTests : IAsyncLifetime
         },
         OneDriveFolders = () => [],
         Clock = now is { } at ? () => at : () => DateTimeOffset.UtcNow,
-        CreateClient = () => new ServerClient(_http, _url, () => token, null, null),
+        CreateClient = () => new ServerClient(_server.Http, _server.Url, () => token, null, null),
     };
 
-    async Task<string> DeviceAsync(bool paid)
-    {
-        var registration = await new ServerClient(_http, _url)
-            .RegisterDeviceAsync("fetch@example.co.jp", "secret", Guid.NewGuid().ToString("N"), "PC-1");
-        if (paid)
-            _accounts.MarkPaid(registration.DeviceToken);
-        return registration.DeviceToken;
-    }
+    async Task<string> DeviceAsync(bool paid) =>
+        (await _server.RegisterAsync("fetch@example.co.jp", Guid.NewGuid().ToString("N"), paid)).Registration.DeviceToken;
 
     static async Task<(int Exit, JsonObject Json, string Error)> RunAsync(FetchRuntime runtime, params string[] args)
     {

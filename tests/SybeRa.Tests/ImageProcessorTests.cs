@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
 using SybeRa.Core;
 using Xunit;
 
@@ -18,9 +17,7 @@ public class ImageProcessorTests
         for (var y = 0; y < height; y++)
             for (var x = 0; x < width; x++)
                 bitmap.SetPixel(x, y, pixel(x, y));
-        using var stream = new MemoryStream();
-        bitmap.Save(stream, ImageFormat.Png);
-        return stream.ToArray();
+        return ImageProcessor.EncodeBitmapFile(bitmap);
     }
 
     static Bitmap Decode(ProcessedImage image) => new(new MemoryStream(image.Bytes));
@@ -133,11 +130,4 @@ public class ImageProcessorTests
         Assert.Throws<ImageTooLargeException>(() =>
             ImageProcessor.RotateAndCrop(photo, 0, ImageFileFormat.Png, CropFrame.Centered(20_000, 20_000), null));
     }
-}
-
-static class UnixDrawing
-{
-    // System.Drawing.Common 6 runs on libgdiplus only when this switch is on before its first use.
-    [ModuleInitializer]
-    internal static void Enable() => AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
 }

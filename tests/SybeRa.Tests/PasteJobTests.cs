@@ -1,13 +1,10 @@
 using System.Drawing;
-using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Microsoft.AspNetCore.Builder;
 using SybeRa.Core;
-using SybeRaServer;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -19,30 +16,16 @@ namespace SybeRa.Tests;
 [Collection("AutoCAD stand-in")]
 public sealed class PasteJobTests : IAsyncLifetime
 {
-    readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = false });
-    readonly string? _url = Environment.GetEnvironmentVariable(PluginSettings.LocalServerEnvironmentVariable);
-    readonly string? _token = Environment.GetEnvironmentVariable(DeviceLogin.TokenEnvironmentVariable);
-    WebApplication _app = null!;
+    ServerStandIn _server = null!;
     ServerClient _client = null!;
 
     public async Task InitializeAsync()
     {
-        (_app, var accounts) = await SybeRaServerApp.StartAsync();
-        var url = new Uri(_app.Urls.First());
-        var registration = await new ServerClient(_http, url).RegisterDeviceAsync("user@example.co.jp", "secret", "m1", "PC-1");
-        accounts.MarkPaid(registration.DeviceToken);
-        _client = new ServerClient(_http, url, () => registration.DeviceToken, null, null);
-        Environment.SetEnvironmentVariable(PluginSettings.LocalServerEnvironmentVariable, url.ToString());
-        Environment.SetEnvironmentVariable(DeviceLogin.TokenEnvironmentVariable, registration.DeviceToken);
+        _server = await ServerStandIn.StartAsync();
+        _client = await _server.SignInPlugInAsync();
     }
 
-    public async Task DisposeAsync()
-    {
-        Environment.SetEnvironmentVariable(PluginSettings.LocalServerEnvironmentVariable, _url);
-        Environment.SetEnvironmentVariable(DeviceLogin.TokenEnvironmentVariable, _token);
-        _http.Dispose();
-        await _app.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _server.DisposeAsync();
 
     [Fact]
     public async Task AerialCommandLine_PastesTheFetchedPhotoWithItsNorthAttributionAndXData_AndRefusesAnEmptyAddress()
@@ -175,13 +158,7 @@ public sealed class PasteJobTests : IAsyncLifetime
     }
 
     // HazardPdfWindow's legends: the images that ship in the UI assembly.
-    static byte[]? Legend(HazardLayer layer)
-    {
-        using var source = typeof(PasteRequest).Assembly.GetManifestResourceStream("SybeRa.HazardLegends." + layer.LegendFileName);
-        using var memory = new MemoryStream();
-        source?.CopyTo(memory);
-        return source is null ? null : memory.ToArray();
-    }
+    static byte[]? Legend(HazardLayer layer) => HazardLegends.Read(layer);
 
     // HazardPdfFont reads Windows' fonts through WPF; here every character has a glyph of its own code.
     sealed class TestFont : IPdfFontSource

@@ -26,9 +26,7 @@ public sealed class PhotoCacheTests : IDisposable
     {
         using var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
         using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(Color.DarkGreen);
-        using var stream = new MemoryStream();
-        bitmap.Save(stream, ImageFormat.Png);
-        return stream.ToArray();
+        return ImageProcessor.EncodeBitmapFile(bitmap);
     }
 
     static HeightTable Table(string? facesJob) =>

@@ -1,9 +1,6 @@
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
-using Microsoft.AspNetCore.Builder;
 using SybeRa.Core;
-using SybeRaServer;
 using Xunit;
 
 namespace SybeRa.Tests;
@@ -13,37 +10,21 @@ public sealed class ServerClientTests : IAsyncLifetime
 {
     static readonly LatLng Tokyo = new(35.681236, 139.767125);
 
-    readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = false });
-    WebApplication _app = null!;
-    AccountStore _accounts = null!;
-    Uri _url = null!;
+    ServerStandIn _server = null!;
 
-    public async Task InitializeAsync()
-    {
-        (_app, _accounts) = await SybeRaServerApp.StartAsync();
-        _url = new Uri(_app.Urls.First());
-    }
+    public async Task InitializeAsync() => _server = await ServerStandIn.StartAsync();
 
-    public async Task DisposeAsync()
-    {
-        _http.Dispose();
-        await _app.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _server.DisposeAsync();
 
-    async Task<(ServerClient Client, DeviceRegistration Registration)> RegisterAsync(bool paid)
-    {
-        var registration = await new ServerClient(_http, _url).RegisterDeviceAsync("user@example.co.jp", "secret", "machine-1", "PC-1");
-        if (paid)
-            _accounts.MarkPaid(registration.DeviceToken);
-        return (new ServerClient(_http, _url, () => registration.DeviceToken, null, null), registration);
-    }
+    Task<(ServerClient Client, DeviceRegistration Registration)> RegisterAsync(bool paid) =>
+        _server.RegisterAsync("user@example.co.jp", "machine-1", paid);
 
     static async Task<ServerException> Refused(Func<Task> call) => await Assert.ThrowsAsync<ServerException>(call);
 
     [Fact]
     public async Task SignIn_RegistersUnpaidDevices_AndRefusesTheirFetches()
     {
-        var noPassword = await Refused(() => new ServerClient(_http, _url).RegisterDeviceAsync("user@example.co.jp", "", "m", "PC"));
+        var noPassword = await Refused(() => new ServerClient(_server.Http, _server.Url).RegisterDeviceAsync("user@example.co.jp", "", "m", "PC"));
         Assert.Equal(("invalid-credentials", 401), (noPassword.Code, noPassword.StatusCode));
 
         var (client, registration) = await RegisterAsync(paid: false);
@@ -54,23 +35,23 @@ public sealed class ServerClientTests : IAsyncLifetime
         var refused = await Refused(() => client.FetchImageAsync(Tokyo, SolarRange.Choices[0]));
         Assert.Equal(("plan-unassigned", 403, false), (refused.Code, refused.StatusCode, refused.MayHaveBeenBilled));
 
-        var unknown = await Refused(() => new ServerClient(_http, _url, () => "no-such-token", null, null).GetDeviceStatusAsync());
+        var unknown = await Refused(() => new ServerClient(_server.Http, _server.Url, () => "no-such-token", null, null).GetDeviceStatusAsync());
         Assert.Equal(("device-token-invalid", 401), (unknown.Code, unknown.StatusCode));
-        var loggedOut = await Refused(() => new ServerClient(_http, _url).GetDeviceStatusAsync());
+        var loggedOut = await Refused(() => new ServerClient(_server.Http, _server.Url).GetDeviceStatusAsync());
         Assert.Equal(("not-logged-in", 0), (loggedOut.Code, loggedOut.StatusCode));
     }
 
     [Fact]
     public async Task Client_RefusesPlainHttpElsewhere_AndReportsAClosedPortAsUnreachable()
     {
-        var insecure = await Refused(() => new ServerClient(_http, new Uri("http://sybera.example"), () => "t", null, null).GetDeviceStatusAsync());
+        var insecure = await Refused(() => new ServerClient(_server.Http, new Uri("http://sybera.example"), () => "t", null, null).GetDeviceStatusAsync());
         Assert.Equal(("insecure-server", 0), (insecure.Code, insecure.StatusCode));
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var unreachable = await Refused(() => new ServerClient(_http, new Uri($"http://127.0.0.1:{port}"), () => "t", null, null).GetDeviceStatusAsync());
+        var unreachable = await Refused(() => new ServerClient(_server.Http, new Uri($"http://127.0.0.1:{port}"), () => "t", null, null).GetDeviceStatusAsync());
         Assert.Equal(("unreachable", 0, false), (unreachable.Code, unreachable.StatusCode, unreachable.MayHaveBeenBilled));
     }
 

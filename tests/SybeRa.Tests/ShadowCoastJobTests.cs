@@ -1,12 +1,9 @@
-using System.Net.Http;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Internal;
-using Microsoft.AspNetCore.Builder;
 using SybeRa.Core;
-using SybeRaServer;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -17,30 +14,19 @@ namespace SybeRa.Tests;
 [Collection("AutoCAD stand-in")]
 public sealed class ShadowCoastJobTests : IAsyncLifetime
 {
-    readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = false });
     readonly string _folder = Directory.CreateTempSubdirectory("sybera-job-").FullName;
-    readonly string? _url = Environment.GetEnvironmentVariable(PluginSettings.LocalServerEnvironmentVariable);
-    readonly string? _token = Environment.GetEnvironmentVariable(DeviceLogin.TokenEnvironmentVariable);
-    WebApplication _app = null!;
+    ServerStandIn _server = null!;
     ServerClient _client = null!;
 
     public async Task InitializeAsync()
     {
-        (_app, var accounts) = await SybeRaServerApp.StartAsync();
-        var url = new Uri(_app.Urls.First());
-        var registration = await new ServerClient(_http, url).RegisterDeviceAsync("user@example.co.jp", "secret", "m1", "PC-1");
-        accounts.MarkPaid(registration.DeviceToken);
-        _client = new ServerClient(_http, url, () => registration.DeviceToken, null, null);
-        Environment.SetEnvironmentVariable(PluginSettings.LocalServerEnvironmentVariable, url.ToString());
-        Environment.SetEnvironmentVariable(DeviceLogin.TokenEnvironmentVariable, registration.DeviceToken);
+        _server = await ServerStandIn.StartAsync();
+        _client = await _server.SignInPlugInAsync();
     }
 
     public async Task DisposeAsync()
     {
-        Environment.SetEnvironmentVariable(PluginSettings.LocalServerEnvironmentVariable, _url);
-        Environment.SetEnvironmentVariable(DeviceLogin.TokenEnvironmentVariable, _token);
-        _http.Dispose();
-        await _app.DisposeAsync();
+        await _server.DisposeAsync();
         Directory.Delete(_folder, true);
     }
 
@@ -91,8 +77,7 @@ public sealed class ShadowCoastJobTests : IAsyncLifetime
             var handle = new Handle(Convert.ToInt64(result[(result.LastIndexOf("handle=", StringComparison.Ordinal) + 7)..], 16));
             var reference = (BlockReference)transaction.GetObject(document.Database.GetObjectId(false, handle, 0), OpenMode.ForRead);
             Assert.Equal(ShadowPlan.LayerName, reference.Layer);
-            var drawn = ((BlockTableRecord)transaction.GetObject(reference.BlockTableRecord, OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(id => (Entity)transaction.GetObject(id, OpenMode.ForRead)).ToList();
+            var drawn = DrawingTests.Entities(reference.BlockTableRecord, transaction);
             // an outline per building and hour, the two range outlines and the legend's sample
             Assert.Equal(14 + 2 + 1, drawn.OfType<Polyline>().Count());
             var texts = drawn.OfType<DBText>().Select(label => label.TextString).ToList();
@@ -124,8 +109,7 @@ public sealed class ShadowCoastJobTests : IAsyncLifetime
 
         Assert.EndsWith(UiText.Get("CoastCommands.Text010"), text);
         using var transaction = document.Database.TransactionManager.StartOpenCloseTransaction();
-        var entities = ((BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(document.Database),
-            OpenMode.ForRead)).Cast<ObjectId>().Select(id => (Entity)transaction.GetObject(id, OpenMode.ForRead)).ToList();
+        var entities = DrawingTests.ModelSpace(document.Database, transaction);
         // the line to the shore and its arrowhead
         Assert.Equal(3, entities.OfType<Line>().Count(line => line.Layer == CoastDrawingPlan.DistanceLayer));
         Assert.Contains(entities.OfType<MText>(), label => label.Layer == CoastDrawingPlan.DistanceLayer && label.Text.StartsWith("海岸線まで 210 m", StringComparison.Ordinal));
