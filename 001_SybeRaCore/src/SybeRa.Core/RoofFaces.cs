@@ -117,7 +117,7 @@ public static class RoofFaces
         // Staged roofs (§4.3): `unit` stays the roof a map point records, the tier under a storey
         // of it stays that same roof everywhere (§4.2), and the parts measure a facet against
         // the stage it sits in (§6.8).
-        bool staged = members.All(member => RoofFaceMap.For(tables[member.Table]).HasTiers);
+        bool staged = members.Any(member => RoofFaceMap.For(tables[member.Table]).HasTiers);
         var stageIndex = new Dictionary<(int Table, int Stage), int>();
         var stageParent = new List<int>();
         var stageArea = new List<double>();
