@@ -38,7 +38,7 @@ public static class HazardPdfLayout
         if (string.IsNullOrWhiteSpace(label)) return Array.Empty<string>();
         var raw = new string(label.Select(c => char.IsWhiteSpace(c) ? ' ' : c).ToArray());
         // 単独のサロゲートは描けないので拒否する。
-        if (raw.Any(char.IsSurrogate)) throw new PdfFontException();
+        if (raw.Where((c, i) => char.IsHighSurrogate(c) ? i + 1 >= raw.Length || !char.IsLowSurrogate(raw[i + 1]) : char.IsLowSurrogate(c) && (i == 0 || !char.IsHighSurrogate(raw[i - 1]))).Any()) throw new PdfFontException();
         try { MapUrlParser.Parse(raw); return Array.Empty<string>(); }
         catch (FormatException) { }
         var normalized = raw.Normalize(NormalizationForm.FormKC).Trim();
