@@ -85,6 +85,37 @@ public class RoofHeightsTests
         At(13, 9, 9, touched.Highest);
     }
 
+    [Fact]
+    public void Extremes_MeasureAFaceAgainstItsStorey_WhereOnlyOneSeamedTableHasTiers()
+    {
+        // A flat 6 m roof, 12 × 10 m west of the photo, runs on over the seam into the photo's
+        // table: there 4 × 10 m of it is tier 0, and tier 1 is an upper storey of two faces, 9 m
+        // over 4 cells and 8 m over 20. Against the whole roof (184 cells) the 9 m face is 2 %,
+        // under the 5 % a face needs; against its storey (24 cells) it is 13 %.
+        static HeightTable Roof(double east, int columns, short[] faces, RoofPlane[] planes, int[]? tiers)
+        {
+            var values = faces.Select(face => (short)(face < 0 ? 0 : planes[face].ZM * 10)).ToArray();
+            return Table(east, North, columns, 10, 0) with
+            {
+                Values = values,
+                Slopes = new RoofSlopeTable(faces, planes.Select(_ => (RoofSlope?)new RoofSlope(0)).ToArray()),
+                Elevation = new ElevationTable(50, values),
+                Planes = new RoofPlaneTable(
+                    50, 1.0, columns, planes.Select(plane => (RoofPlane?)plane).ToArray(), [], TierOfFace: tiers),
+            };
+        }
+        static RoofPlane Flat(double heightM) => new(0, 0, heightM, 0, -1);
+        var west = Roof(East - 12, 12, new short[120], [Flat(6)], null);
+        var faces = Enumerable.Range(0, 80).Select(cell => (short)(
+            cell % 8 < 4 ? 0 : cell < 8 ? 1 : cell < 48 ? 2 : RoofSlopeTable.NoFace)).ToArray();
+        var image = Photo(west, Roof(East, 8, faces, [Flat(6), Flat(9), Flat(8)], [0, 1, 1]));
+
+        var onLowerRoof = new RoofPoint(2, 10, 6, false);
+        var wholePhoto = new CropFrame(-10, -10, 10, 10);
+        var building = Assert.Single(RoofExtremes.Compute(image, [onLowerRoof], 0, wholePhoto, null));
+        Assert.Equal(9, building.Highest.HeightM, 6);
+    }
+
     static void At(double x, double y, double heightM, RoofExtremePoint point)
     {
         Assert.Equal((x, y), (point.X, point.Y));
