@@ -83,23 +83,23 @@ public static class VersionSelector
         string? crashedTrial = null;
         string? carriedTrying = null;
         var carriedCount = 0;
-        if (canWrite && before.Trying is { } binding)
+        if (canWrite && before.Trying is { } trying)
         {
             var count = Math.Max(1, before.TryingCount);
-            if (binding != before.Current && RollbackIn(binding, before))
+            if (trying != before.Current && RollbackIn(trying, before))
             {
                 if (count >= CrashLimit)
                 {
-                    crashedTrial = binding;
-                    before.MarkFailed(binding);
-                    before.Transient.Remove(binding);
-                    log?.Write($"版 {binding}({runtime})は続けて {count} 回、読む途中で AutoCAD ごと止まったので、失敗に記録します。");
+                    crashedTrial = trying;
+                    before.MarkFailed(trying);
+                    before.Transient.Remove(trying);
+                    log?.Write($"版 {trying}({runtime})は続けて {count} 回、読む途中で AutoCAD ごと止まったので、失敗に記録します。");
                 }
                 else
                 {
-                    carriedTrying = binding;
+                    carriedTrying = trying;
                     carriedCount = count;
-                    log?.Write($"版 {binding}({runtime})は前の起動で読み終えた印がありません({count} 回目)。もう一度だけ試します。");
+                    log?.Write($"版 {trying}({runtime})は前の起動で読み終えた印がありません({count} 回目)。もう一度だけ試します。");
                 }
             }
 
@@ -156,7 +156,7 @@ public static class VersionSelector
                     ? RollbackIn(version, before)
                     : rebuild && versions.Skip(i + 1).Any(v => v != version && !before.HasFailed(v) && CanRollBack(v)))
                 {
-                    if (!canWrite || !Initialize(version, (carriedTrying == version ? carriedCount : 0) + 1))
+                    if (!canWrite || !MarkTrying(version, (carriedTrying == version ? carriedCount : 0) + 1))
                     {
                         unavailable.Add(version);
                         skipped.Add(version);
@@ -169,7 +169,7 @@ public static class VersionSelector
                 var result = activate(version, FolderFor(versionsDirectory, version, runtime));
                 if (counted)
                 {
-                    Initialize(null, 0);
+                    MarkTrying(null, 0);
                 }
 
                 if (result.Result == ActivationResult.Loaded)
@@ -208,7 +208,7 @@ public static class VersionSelector
             }
         }
 
-        bool Initialize(string? version, int count)
+        bool MarkTrying(string? version, int count)
         {
             var record = before.Clone();
             record.Trying = version;
@@ -252,7 +252,7 @@ public static class VersionSelector
             }
 
             // 戻り先に使えない版は失敗に記録して選ばない。
-            bool RunnableOwn(string version)
+            bool UsableAsPrevious(string version)
             {
                 var outcome = inspect?.Invoke(version, FolderFor(versionsDirectory, version, runtime));
                 if (outcome is not null && outcome.Result == ActivationResult.Broken)
@@ -288,8 +288,8 @@ public static class VersionSelector
             {
                 if (running == trial)
                 {
-                    after.Previous = new[] { before.Current, before.Previous }.FirstOrDefault(v => v != running && Loadable(v) && RunnableOwn(v!))
-                        ?? installed.FirstOrDefault(v => PluginVersionNumber.IsNewer(running, v) && !after.HasFailed(v) && RunnableOwn(v));
+                    after.Previous = new[] { before.Current, before.Previous }.FirstOrDefault(v => v != running && Loadable(v) && UsableAsPrevious(v!))
+                        ?? installed.FirstOrDefault(v => PluginVersionNumber.IsNewer(running, v) && !after.HasFailed(v) && UsableAsPrevious(v));
                     after.Current = running;
                 }
                 else if (running != before.Current)
@@ -312,7 +312,7 @@ public static class VersionSelector
                     {
                         after.Current = running;
                         after.Previous = (rebuild || abandoned)
-                            ? installed.FirstOrDefault(v => PluginVersionNumber.IsNewer(running, v) && !after.HasFailed(v) && RunnableOwn(v))
+                            ? installed.FirstOrDefault(v => PluginVersionNumber.IsNewer(running, v) && !after.HasFailed(v) && UsableAsPrevious(v))
                             : null;
                     }
                 }
