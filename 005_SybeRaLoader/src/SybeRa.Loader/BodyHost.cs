@@ -132,8 +132,8 @@ internal static class BodyHost
 
     private static ActivationOutcome Activate(AssemblyLoadContext context, string version, string folder)
     {
-        ActivationOutcome buildingIssue = BodyInspector.Inspect(folder, version, Environment.Version.Major, BodyLayout.Default);
-        if (buildingIssue != null) return buildingIssue;
+        ActivationOutcome problem = BodyInspector.Inspect(folder, version, Environment.Version.Major, BodyLayout.Default);
+        if (problem != null) return problem;
 
         string mainName = Path.GetFileNameWithoutExtension(BodyLayout.Default.MainFile);
         if (context.Assemblies.Any(a => a.GetName().Name == mainName))
