@@ -11,17 +11,17 @@ namespace SybeRa.Fetch;
 public sealed class ExportCleanup
 {
     private readonly FetchRuntime runtime;
-    private readonly ExportStore Exports;
+    private readonly ExportStore store;
     public const int ScanDepth = 8, ScanDirectories = 10000, ScanManifests = 1000;
     public ExportCleanup(FetchRuntime runtime, ExportStore store)
     {
         this.runtime = runtime;
-        Exports = store;
+        this.store = store;
     }
     public CleanupReport Run(string? scan = null, bool waitForIndex = true)
     {
-        using var lockStream = Exports.LockIndex(waitForIndex ? null : TimeSpan.Zero);
-        var entries = Exports.ReadIndex();
+        using var lockStream = store.LockIndex(waitForIndex ? null : TimeSpan.Zero);
+        var entries = store.ReadIndex();
         var knownRoots = new List<string>();
         foreach (var entry in entries.Where(e => e.ExportRoot is not null))
             try { knownRoots.Add(ExportLocations.Boundary(entry!)); } catch (Exception e) when (IsFileFailure(e)) { }
@@ -211,7 +211,7 @@ public sealed class ExportCleanup
                 entry.DeleteFailedSinceUtc ??= runtime.Clock();
             }
         }
-        Exports.WriteIndex(entries);
+        store.WriteIndex(entries);
         return new CleanupReport(deleted, entries.Count(e => e.DeleteFailures > 0 || e.SupersedeFailures > 0 || e.CaseRestoreFailures > 0), entries.Count(e => IsOverdue(e, runtime.Clock())), limited)
         {
             MissingOverdueExports = entries.Count(e => e.MissingFolder && e.MissingLocationConfirmed && IsOverdue(e, runtime.Clock()))
