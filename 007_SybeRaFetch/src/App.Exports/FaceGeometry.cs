@@ -15,26 +15,26 @@ public static class FaceGeometry {
 		RoofSlopeTable slopes = table.Slopes ?? throw new ArgumentException("面の格子と位置を確かめてください。");
 		if (table.OriginEastingM is not double east || table.OriginNorthingM is not double north) throw new ArgumentException("面の格子と位置を確かめてください。");
 		var map = RoofFaceMap.For(table);
-		int f = slopes.ById.Count;
-		var contours = RoofFaceContours.Trace(slopes.FaceIds.Select(id => id >= 0 && id < f ? id + 1 : 0).ToArray(), table.Columns, table.Rows, f,
+		int faceCount = slopes.ById.Count;
+		var contours = RoofFaceContours.Trace(slopes.FaceIds.Select(id => id >= 0 && id < faceCount ? id + 1 : 0).ToArray(), table.Columns, table.Rows, faceCount,
 			table.CellSizeM, table.Columns * table.CellSizeM, table.Rows * table.CellSizeM);
 		List<FaceMetrics> result = [];
-		double?[] minimums = new double?[f], maximums = new double?[f];
+		double?[] minimums = new double?[faceCount], maximums = new double?[faceCount];
 		for (int p = 0; p < slopes.FaceIds.Length; p++) {
 			int id = slopes.FaceIds[p];
-			if (id < 0 || id >= f || (table.Planes?.ElevationAt(id, p) ?? table.Elevation?.At(p)) is not double e) continue;
+			if (id < 0 || id >= faceCount || (table.Planes?.ElevationAt(id, p) ?? table.Elevation?.At(p)) is not double e) continue;
 			minimums[id] = Math.Min(minimums[id] ?? e, e);
 			maximums[id] = Math.Max(maximums[id] ?? e, e);
 		}
-		for (int f2 = 0; f2 < f; f2++) {
+		for (int face = 0; face < faceCount; face++) {
 			AbsolutePlane? plane = null; double? ground = null;
-			if (table.Planes is { } t && f2 < t.ByFace.Count && t.ByFace[f2] is { } p) {
+			if (table.Planes is { } t && face < t.ByFace.Count && t.ByFace[face] is { } p) {
 				plane = Absolute(t, p, east, north);
 				if (p.GroundM is double g) ground = t.BaseM + g;
 			}
-			int building = map.BuildingOfFace[f2];
-			result.Add(new(f2, building < 0 ? null : building, map.CellsOfFace[f2], plane, ground, minimums[f2], maximums[f2],
-				minimums[f2] - ground, maximums[f2] - ground, Polygons(contours[f2], east, north)));
+			int building = map.BuildingOfFace[face];
+			result.Add(new(face, building < 0 ? null : building, map.CellsOfFace[face], plane, ground, minimums[face], maximums[face],
+				minimums[face] - ground, maximums[face] - ground, Polygons(contours[face], east, north)));
 		}
 		return result;
 	}

@@ -80,15 +80,15 @@ public static class ExportLocations
     public static bool ConfirmMissing(string path, Func<string, FileAttributes> attributes)
     {
         if (!Path.IsPathFullyQualified(path)) return false;
-        var relative = Normalize(path);
-        var expectedRoot = Path.GetPathRoot(relative);
+        var full = Normalize(path);
+        var expectedRoot = Path.GetPathRoot(full);
         bool absent = false, exact = false;
-        for (var current = relative; current != null; current = Path.GetDirectoryName(current))
+        for (var current = full; current != null; current = Path.GetDirectoryName(current))
         {
             try
             {
                 if (!attributes(current).HasFlag(FileAttributes.Directory)
-                    || ExportStore.SamePath(current, relative)) return false;
+                    || ExportStore.SamePath(current, full)) return false;
                 exact = true;
             }
             catch (Exception failure) when (failure is FileNotFoundException or DirectoryNotFoundException)
@@ -155,23 +155,23 @@ public static class ExportLocations
         .IsMatch(name, @"\Asolar_-?[0-9]+\.[0-9]{6}_-?[0-9]+\.[0-9]{6}_[0-9a-fA-F]{4}\z");
     internal static string? InferredRoot(string folder, IReadOnlyList<string>? knownRoots = null)
     {
-        var backup = Path.GetDirectoryName(folder); string? found;
-        if (!string.Equals(Path.GetFileName(backup), "SYBERA", StringComparison.OrdinalIgnoreCase))
+        var parent = Path.GetDirectoryName(folder); string? found;
+        if (!string.Equals(Path.GetFileName(parent), "SYBERA", StringComparison.OrdinalIgnoreCase))
         {
-            found = Path.GetDirectoryName(backup);
+            found = Path.GetDirectoryName(parent);
             return found;
         }
         try
         {
-            var value = ExportStore.ReadCase(backup)["caseFolder"];
+            var value = ExportStore.ReadCase(parent)["caseFolder"];
             if (value != null)
             {
-                if (Path.IsPathFullyQualified(value.GetValue<string>())) return Path.GetDirectoryName(backup);
+                if (Path.IsPathFullyQualified(value.GetValue<string>())) return Path.GetDirectoryName(parent);
             }
-            else if (File.Exists(Path.Combine(backup, "case.json"))) return null;
+            else if (File.Exists(Path.Combine(parent, "case.json"))) return null;
         }
         catch (Exception failure) when (ExportCleanup.IsFileFailure(failure)) { }
-        var grandparent = Path.GetDirectoryName(backup);
+        var grandparent = Path.GetDirectoryName(parent);
         return grandparent != null && knownRoots?.Any(root => ExportStore.SamePath(root, grandparent)) == true
             ? grandparent : null;
     }

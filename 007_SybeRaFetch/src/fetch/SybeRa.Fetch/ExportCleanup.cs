@@ -563,8 +563,8 @@ public sealed class ExportCleanup
         oldManifest["status"] = "superseded";
         oldManifest["supersededBy"] = successor.ExportId;
         SaveManifest(Path.Combine(oldFolder, "manifest.json"), oldManifest);
-        var index = entries.FirstOrDefault(e => ExportStore.SamePath(e.ExportFolder, oldFolder));
-        if (index is not null) { index.FacesJob = null; index.MetadataRefreshPending = refreshPending; index.RawDeleted = !deleteFailed && !refreshPending && !HasTemporary(oldManifest); if (deleteFailed) { index.DeleteFailures++; index.DeleteFailedSinceUtc ??= runtime.Clock(); } else { index.DeleteFailures = 0; index.DeleteFailedSinceUtc = null; } }
+        var oldEntry = entries.FirstOrDefault(e => ExportStore.SamePath(e.ExportFolder, oldFolder));
+        if (oldEntry is not null) { oldEntry.FacesJob = null; oldEntry.MetadataRefreshPending = refreshPending; oldEntry.RawDeleted = !deleteFailed && !refreshPending && !HasTemporary(oldManifest); if (deleteFailed) { oldEntry.DeleteFailures++; oldEntry.DeleteFailedSinceUtc ??= runtime.Clock(); } else { oldEntry.DeleteFailures = 0; oldEntry.DeleteFailedSinceUtc = null; } }
         if (!deleteFailed) successor.PendingSupersedes = null;
         return !deleteFailed;
     }
