@@ -155,11 +155,10 @@ public static class ExportLocations
         .IsMatch(name, @"\Asolar_-?[0-9]+\.[0-9]{6}_-?[0-9]+\.[0-9]{6}_[0-9a-fA-F]{4}\z");
     internal static string? InferredRoot(string folder, IReadOnlyList<string>? knownRoots = null)
     {
-        var parent = Path.GetDirectoryName(folder); string? found;
+        var parent = Path.GetDirectoryName(folder);
         if (!string.Equals(Path.GetFileName(parent), "SYBERA", StringComparison.OrdinalIgnoreCase))
         {
-            found = Path.GetDirectoryName(parent);
-            return found;
+            return Path.GetDirectoryName(parent);
         }
         try
         {
