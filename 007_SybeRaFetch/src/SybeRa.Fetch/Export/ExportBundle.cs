@@ -91,7 +91,7 @@ public static class ExportBundle
         var photo = ExportStore.ReadObject(Path.Combine(folder, "photo.json"));
         var dsm = ExportStore.ReadObject(Path.Combine(folder, "dsm.json"));
         int columns = dsm["columns"]!.GetValue<int>(), rows = dsm["rows"]!.GetValue<int>();
-        if (columns <= 0 || rows <= 0 || (long)columns * rows > 16_777_216) throw new InvalidDataException();
+        if (columns <= 0 || rows <= 0 || (long)columns * rows > Core.RoofHeightPackage.MaxCells) throw new InvalidDataException();
         double cellM = dsm["cellSizeM"]!.GetValue<double>();
         if (cellM <= 0 || !double.IsFinite(cellM)) throw new InvalidDataException();
         var elevation = ReadElevation(Path.Combine(folder, "dsm.tif"), columns, rows);
@@ -149,15 +149,15 @@ public static class ExportBundle
             }
             stream.Position = next;
         }
-        if (tags[256][0] != columns || tags[257][0] != rows || tags[278][0] != 16)
+        if (tags[256][0] != columns || tags[257][0] != rows || tags[278][0] != Export.GeoTiffWriter.RowsPerStrip)
             throw new InvalidDataException();
         var offsets = tags[273]; var byteCounts = tags[279];
-        var strips = (rows + 15) / 16; if (offsets.Length != strips || offsets.Length != byteCounts.Length)
+        var strips = (rows + Export.GeoTiffWriter.RowsPerStrip - 1) / Export.GeoTiffWriter.RowsPerStrip; if (offsets.Length != strips || offsets.Length != byteCounts.Length)
             throw new InvalidDataException();
         var values = new double?[checked(columns * rows)];
         for (int strip = 0; strip < strips; strip++)
         {
-            int rowsIn = Math.Min(16, rows - strip * 16), expected = rowsIn * columns;
+            int rowsIn = Math.Min(Export.GeoTiffWriter.RowsPerStrip, rows - strip * Export.GeoTiffWriter.RowsPerStrip), expected = rowsIn * columns;
             if ((ulong)byteCounts[strip] > (ulong)expected * 8 + 65_536 || (long)offsets[strip] + byteCounts[strip] > stream.Length)
                 throw new InvalidDataException();
             stream.Position = offsets[strip];
@@ -167,8 +167,8 @@ public static class ExportBundle
             for (int i = 0; i < expected; i++)
             {
                 float value = raw.ReadSingle();
-                if (value != -9999f)
-                    values[strip * 16 * columns + i] =
+                if (value != Export.GeoTiffWriter.NoData)
+                    values[strip * Export.GeoTiffWriter.RowsPerStrip * columns + i] =
                         float.IsFinite(value) ? Math.Round((double)value, 1, MidpointRounding.ToEven)
                                               : throw new InvalidDataException();
             }
