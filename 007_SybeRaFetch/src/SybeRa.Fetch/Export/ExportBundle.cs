@@ -158,7 +158,7 @@ public static class ExportBundle
         for (int strip = 0; strip < strips; strip++)
         {
             int rowsIn = Math.Min(Export.GeoTiffWriter.RowsPerStrip, rows - strip * Export.GeoTiffWriter.RowsPerStrip), expected = rowsIn * columns;
-            if ((ulong)byteCounts[strip] > (ulong)expected * 8 + 65_536 || (long)offsets[strip] + byteCounts[strip] > stream.Length)
+            if (byteCounts[strip] > (ulong)expected * 8 + 65_536 || (long)offsets[strip] + byteCounts[strip] > stream.Length)
                 throw new InvalidDataException();
             stream.Position = offsets[strip];
             using var source = new MemoryStream(reader.ReadBytes(checked((int)byteCounts[strip])));
@@ -169,7 +169,7 @@ public static class ExportBundle
                 float value = raw.ReadSingle();
                 if (value != Export.GeoTiffWriter.NoData)
                     values[strip * Export.GeoTiffWriter.RowsPerStrip * columns + i] =
-                        float.IsFinite(value) ? Math.Round((double)value, 1, MidpointRounding.ToEven)
+                        float.IsFinite(value) ? Math.Round(value, 1, MidpointRounding.ToEven)
                                               : throw new InvalidDataException();
             }
             if (z.ReadByte() != -1) throw new InvalidDataException();
