@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace SybeRa.Core;
 
-/// <summary>航空写真から塩害判定の高さ(屋上の最高地盤面)を読む。e47 と同じ規則</summary>
+/// <summary>航空写真から塩害判定の高さ(屋上の最高地盤面)を読む</summary>
 /// <remarks>高さ図は元画像の外へ補間しないから、図の外の原点からは読めない。</remarks>
 public static class CoastRoofHeight
 {

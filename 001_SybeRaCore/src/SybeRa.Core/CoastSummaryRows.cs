@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace SybeRa.Core;
 
-/// <summary>画面ごと表や説明文書にそのまま置く表の行(見出し・値。e52)</summary>
+/// <summary>画面ごと表や説明文書にそのまま置く表の行(見出し・値)</summary>
 /// <remarks>行の並びも中身も共有するから、値が両者で食い違わない。</remarks>
 public sealed record CoastSummaryRow(string Heading, string Value);
 

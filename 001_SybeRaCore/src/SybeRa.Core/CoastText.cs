@@ -5,16 +5,16 @@ using System.Linq;
 
 namespace SybeRa.Core;
 
-/// <summary>海から・海からの風と保存文書に書く短い説明。e46</summary>
+/// <summary>海から・海からの風と保存文書に書く短い説明。</summary>
 public static class CoastText
 {
     /// <summary>海が向きをもたない菱形原点で海から・海からの風を使うよう伝える文</summary>
     public static string ProOnly => UiText.Get("CoastText.Text004");
-    /// <summary>潮風の期間・範囲の説明(e48 改正対応)</summary>
+    /// <summary>潮風の期間・範囲の説明(改正対応)</summary>
     public static string SaltNote => UiText.Get("CoastText.Text003");
-    /// <summary>地域区分の境界と色で推定した粗さの注意(e49)</summary>
+    /// <summary>地域区分の境界と色で推定した粗さの注意</summary>
     public static string RoughnessNote => UiText.Get("CoastText.Text002");
-    /// <summary>OpenStreetMap の地図情報に要する表記(ODbL、e48)</summary>
+    /// <summary>OpenStreetMap の地図情報に要する表記(ODbL)</summary>
     public static string OsmCredit => UiText.Get("CoastText.Text001");
     private static string[] Directions => [UiText.Get("Document.Text056"), UiText.Get("Document.Text057"), UiText.Get("Document.Text058"), UiText.Get("Document.Text059"), UiText.Get("North.East"), UiText.Get("Document.Text060"), UiText.Get("Document.Text061"), UiText.Get("Document.Text062"), UiText.Get("Document.Text063"), UiText.Get("Document.Text064"), UiText.Get("Document.Text065"), UiText.Get("Document.Text066"), UiText.Get("North.West"), UiText.Get("Document.Text067"), UiText.Get("Document.Text068"), UiText.Get("Document.Text069")];
     /// <summary>方位を16方位の言いかたにする(真北から、北東 22.5°で始まる)</summary>
@@ -32,12 +32,12 @@ public static class CoastText
     {
         return UiText.Format("Document.Text045", [Math.Round(value, MidpointRounding.AwayFromZero).ToString("0", CultureInfo.InvariantCulture)]);
     }
-    /// <summary>距離と方位の言いかたを 1 つに合わせる(e52)</summary>
+    /// <summary>距離と方位の言いかたを 1 つに合わせる</summary>
     public static string Distance(double value, double azimuth)
     {
         return (value < 1 ? UiText.Get("Document.Text070") : Meters(value)) + "(" + Direction(azimuth) + ")";
     }
-    /// <summary>海から・海からの風の値だけ(e52)</summary>
+    /// <summary>海から・海からの風の値だけ</summary>
     public static string CoastValue(CoastDistance coast)
     {
         return coast.Touches ? UiText.Get("Document.Text071") : Distance(coast.DistanceM, coast.AzimuthDeg);
@@ -47,12 +47,12 @@ public static class CoastText
     {
         return coast.Touches ? CoastValue(coast) : UiText.Format("Document.Text046", [CoastValue(coast)]);
     }
-    /// <summary>海に入った報告の書いかた(e52)</summary>
+    /// <summary>海に入った報告の書いかた</summary>
     public static string ShoreTouchText(CoastShoreline shore)
     {
         return UiText.Format("Document.Text049", [shore.Kind == "lake" ? UiText.Get("Document.Text047") : UiText.Get("Document.Text048")]);
     }
-    /// <summary>海から・海からの幅の言いかた(報告と断り書き。e52)</summary>
+    /// <summary>海から・海からの幅の言いかた(報告と断り書き)</summary>
     public static string Across(CoastShoreline shore)
     {
         if (shore.AcrossM is { } m)
@@ -61,7 +61,7 @@ public static class CoastText
         }
         return shore.AcrossAtLeastM is { } ge ? UiText.Format("Document.Text051", [ge.ToString("0", CultureInfo.InvariantCulture)]) : UiText.Get("Document.Text072");
     }
-    /// <summary>海からの幅の値だけ。縦に並べる画面ごと表で行を分けるために切る(e52)</summary>
+    /// <summary>海からの幅の値だけ。縦に並べる画面ごと表で行を分けるために切る</summary>
     public static string Shore(CoastShoreline shore, CoastOrigin origin)
     {
         return (shore.Touches ? ShoreTouchText(shore) + (shore.Kind == "lake" && !string.IsNullOrWhiteSpace(shore.LakeName) ? "(" + shore.LakeName + ")" : "") : UiText.Format("Document.Text052", [shore.Kind == "lake" ? (UiText.Get("Document.Text047") + (string.IsNullOrWhiteSpace(shore.LakeName) ? "" : "(" + shore.LakeName + ")")) : UiText.Get("Document.Text048"), Distance(shore.DistanceM, shore.AzimuthDeg)])) + "(" + Across(shore) + ")・" + CoastGeometry.OriginText(origin, shore.From);
