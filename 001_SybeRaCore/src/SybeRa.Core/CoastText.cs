@@ -102,7 +102,7 @@ public static class CoastText
     /// <summary>規制の本文の行(1 か所ごと)</summary>
     public static IReadOnlyList<string> AuthorityLines(CoastAuthority authority)
     {
-        var municipality = authority.Municipality is { } municipality2 ? municipality2.Prefecture + municipality2.Name + "・" : "";
+        var municipality = authority.Municipality is { } place ? place.Prefecture + place.Name + "・" : "";
         if (authority.Authorities.Count == 0)
         {
             return [UiText.Get("Document.Text083") + municipality + UiText.Get("Document.Text082")];

@@ -77,7 +77,7 @@ public static class HazardPdfNames
             var tooLong = files.Append("00_一覧表.pdf").Append(new string('x', 42)).Any(file => Path.Combine(folder, file).Length >= 260);
             if (tooLong || Path.Combine(parent, ".aerial-pdf-" + new string('x', 32)).Length >= 260) return UiText.Get("HazardPdfRules.Text009");
         }
-        catch (Exception error2) when (error2 is ArgumentException or NotSupportedException or PathTooLongException)
+        catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
         {
             return UiText.Get("HazardPdfRules.Text010");
         }

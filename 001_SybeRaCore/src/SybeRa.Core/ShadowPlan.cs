@@ -169,9 +169,9 @@ public static class ShadowPlan
                 {
                     new ShadowPoint(note.X, y + textHeight * 0.4), new(note.X + textHeight * 2, y + textHeight * 0.4)
                 }, RangeColor, false, textHeight * RangeWidthFactor, 0, ""));
-                foreach (var value2 in new[] { UiText.Format("Document.Text043", ShadowText.Label(hours.Start, hourFormat), ShadowText.Label(hours.End, hourFormat)), UiText.Get("Document.Text036") })
+                foreach (var line in new[] { UiText.Format("Document.Text043", ShadowText.Label(hours.Start, hourFormat), ShadowText.Label(hours.End, hourFormat)), UiText.Get("Document.Text036") })
                 {
-                    items.Add(Text(ShadowDrawingRole.RangeLegend, new ShadowPoint(note.X + textHeight * 2.6, y), value2, textHeight, RangeColor));
+                    items.Add(Text(ShadowDrawingRole.RangeLegend, new ShadowPoint(note.X + textHeight * 2.6, y), line, textHeight, RangeColor));
                     y -= textHeight * 1.6;
                 }
             }

@@ -244,8 +244,8 @@ internal sealed class RoofSeamMap
     public static double? PlaneElevation(IReadOnlyList<HeightTable> tables, (int Table, int Cell) source, int table, int cell)
     {
         var sourceTable = tables[source.Table];
-        if (sourceTable.Planes is not { } source2) return null;
-        if (source.Table == table) return source2.ElevationAt(source.Cell, cell);
+        if (sourceTable.Planes is not { } sourcePlanes) return null;
+        if (source.Table == table) return sourcePlanes.ElevationAt(source.Cell, cell);
         var target = tables[table];
         if (target.OriginEastingM is not { } targetEasting || target.OriginNorthingM is not { } targetNorthing ||
             sourceTable.OriginEastingM is not { } sourceEasting || sourceTable.OriginNorthingM is not { } sourceNorthing ||
@@ -254,7 +254,7 @@ internal sealed class RoofSeamMap
         var col = cell - row * target.Columns;
         var easting = targetEasting + (col + 0.5) * target.CellSizeM - sourceEasting;
         var northing = sourceNorthing - (targetNorthing - (row + 0.5) * target.CellSizeM);
-        return source2.ElevationAtOffset(source.Cell, easting, northing);
+        return sourcePlanes.ElevationAtOffset(source.Cell, easting, northing);
     }
 
     /// <summary>材料面の地盤高.つないだ組に属すればその組の値、そうでなければ面の値に基準高を足した値.</summary>
