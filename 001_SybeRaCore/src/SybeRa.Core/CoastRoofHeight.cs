@@ -91,8 +91,8 @@ public static class CoastRoofHeight
             for (int index = 0, previous = (ring.Length - 1); index < ring.Length; previous = (index++))
             {
                 var current = ring[index];
-                var after = ring[previous];
-                if ((current.northing > pointY) != (after.northing > pointY) && (pointX < (((after.easting - current.easting) * (pointY - current.northing)) / (after.northing - current.northing) + current.easting)))
+                var prior = ring[previous];
+                if ((current.northing > pointY) != (prior.northing > pointY) && (pointX < (((prior.easting - current.easting) * (pointY - current.northing)) / (prior.northing - current.northing) + current.easting)))
                 {
                     inside = !inside;
                 }

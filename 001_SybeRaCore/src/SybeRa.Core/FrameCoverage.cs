@@ -16,9 +16,9 @@ internal static class FrameCoverage
         var pixels = new List<(double X, double Y)>(4);
         foreach (var (localX, localY) in corners)
         {
-            var east = localX * cos - localY * sin;
-            var north = localX * sin + localY * cos;
-            pixels.Add((east + photoWidthPx / 2.0, north + photoHeightPx / 2.0));
+            var imageX = localX * cos - localY * sin;
+            var imageY = localX * sin + localY * cos;
+            pixels.Add((imageX + photoWidthPx / 2.0, imageY + photoHeightPx / 2.0));
         }
         return new Polygon(pixels);
     }

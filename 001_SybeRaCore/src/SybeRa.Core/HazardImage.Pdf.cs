@@ -32,8 +32,8 @@ public static class PdfTrueTypeSubset
         // TrueType specification requires 'head' checksumAdjustment to be zeroed
         // before the whole-file checksum is computed.
         values["head"].AsSpan(8, 4).Clear();
-        int previous = 12 + values.Count * 16;
-        var output = new byte[previous + values.Values.Sum(b => (b.Length + 3) & ~3)];
+        int dataStart = 12 + values.Count * 16;
+        var output = new byte[dataStart + values.Values.Sum(b => (b.Length + 3) & ~3)];
         W32(output, 0, 0x00010000);
         W16(output, 4, values.Count);
 
@@ -43,7 +43,7 @@ public static class PdfTrueTypeSubset
         W16(output, 8, entrySelector);
         W16(output, 10, values.Count * 16 - searchRange * 16);
 
-        int table = 0, offsetPosition = previous, checksumAt = 0;
+        int table = 0, offsetPosition = dataStart, checksumAt = 0;
         foreach (var value in values)
         {
             int at = 12 + table++ * 16;

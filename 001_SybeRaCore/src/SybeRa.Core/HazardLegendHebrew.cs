@@ -32,11 +32,11 @@ public static class HazardLegendTranslation
       if (labels.Count == 0) return original;
       using var source = new MemoryStream(original);
       using var bitmap = new Bitmap(source);
-      using var resized = new Bitmap(bitmap.Width, bitmap.Height, PixelFormat.Format32bppArgb);
+      using var copy = new Bitmap(bitmap.Width, bitmap.Height, PixelFormat.Format32bppArgb);
       for (int y = 0; y < bitmap.Height; y++)
          for (int x = 0; x < bitmap.Width; x++)
-            resized.SetPixel(x, y, bitmap.GetPixel(x, y));
-      using var graphics = Graphics.FromImage(resized);
+            copy.SetPixel(x, y, bitmap.GetPixel(x, y));
+      using var graphics = Graphics.FromImage(copy);
       using var bold = new Font(DocumentText.Typeface(language), 14, GraphicsUnit.Point);
       using var small = new Font(DocumentText.Typeface(language), 11, GraphicsUnit.Point);
       if (paintLabels && !string.Equals(bold.FontFamily.GetName(1033), DocumentText.Typeface(language), StringComparison.OrdinalIgnoreCase))
@@ -61,7 +61,7 @@ public static class HazardLegendTranslation
          graphics.Restore(state);
       }
       using var result = new MemoryStream();
-      resized.Save(result, ImageFormat.Png);
+      copy.Save(result, ImageFormat.Png);
       return result.ToArray();
    }
 }

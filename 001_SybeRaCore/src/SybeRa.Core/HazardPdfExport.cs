@@ -114,8 +114,8 @@ public static class HazardPdfExport
             Report(progress, screenLanguage, "PdfScreen.Writing", ++current, expected);
             try
             {
-                byte[]? gif = legend(layer);
-                if (layer.LegendFileName is not null && gif is null) throw new InvalidOperationException();
+                byte[]? legendImage = legend(layer);
+                if (layer.LegendFileName is not null && legendImage is null) throw new InvalidOperationException();
                 var layerPages = new List<HazardPdfPage>();
                 for (int i = 0; i < 2; i++)
                 {
@@ -125,7 +125,7 @@ public static class HazardPdfExport
                         try
                         {
                             layerPages.Add(HazardPdfLayout.Map(r.Paper, views[i], r.Placement, images[i][layer.Id],
-                                backgrounds[i], gif, r.Background, r.Photo.Source, r.Created, font, token, bicubic[i]));
+                                backgrounds[i], legendImage, r.Background, r.Photo.Source, r.Created, font, token, bicubic[i]));
                             continue;
                         }
                         catch (OperationCanceledException) { throw; }
@@ -176,14 +176,14 @@ public static class HazardPdfExport
         }
 
         token.ThrowIfCancellationRequested();
-        var images2d = images.SelectMany(d => d.Values).ToArray();
+        var allImages = images.SelectMany(d => d.Values).ToArray();
         HazardRaster? cover = backgrounds[0];
         var overview = new HazardPdfOverview(views[0], r.Placement,
             cover is null ? [] : HazardPdfMap.Jpeg(cover, new HazardRaster(1, 1, new byte[4]), token),
             cover?.Width ?? 0, cover?.Height ?? 0);
         IReadOnlyList<HazardPdfPage> pages = HazardPdfLayout.Index(r.Paper, rows, r.Placement.ToLatLng(.5, .5), r.Created,
-            r.Background, r.Photo.Source, images2d.SelectMany(im => im.Prefectures),
-            images2d.Any(im => im.KyotoRemoved), font, bicubic.Any(m => m),
+            r.Background, r.Photo.Source, allImages.SelectMany(im => im.Prefectures),
+            allImages.Any(im => im.KyotoRemoved), font, bicubic.Any(m => m),
             coastRows, r.PhotoPlaceLabel, overview);
         bytes.Add(IndexFileName, HazardPdfWriter.Write(UiText.Get("Document.Text005"), r.Created, pages, font, token));
         HazardPdfWriter.Wrap(UiText.Get("Document.Text027"), 4096, 10, font);
@@ -205,7 +205,7 @@ public static class HazardPdfExport
         }
         // Reflect a failed individual save in the always-attempted index as well.
         pages = HazardPdfLayout.Index(r.Paper, rows, r.Placement.ToLatLng(.5, .5), r.Created, r.Background, r.Photo.Source,
-            images2d.SelectMany(im => im.Prefectures), images2d.Any(im => im.KyotoRemoved),
+            allImages.SelectMany(im => im.Prefectures), allImages.Any(im => im.KyotoRemoved),
             font, bicubic.Any(m => m), coastRows, r.PhotoPlaceLabel, overview);
         store.WriteNew(directory, IndexFileName, HazardPdfWriter.Write(UiText.Get("Document.Text005"), r.Created, pages, font, token), token);
         return new HazardPdfResult(directory, rows);

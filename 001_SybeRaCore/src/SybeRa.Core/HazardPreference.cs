@@ -179,9 +179,9 @@ public sealed class HazardPreview
                 p.ToUtm(0, 0), p.ToUtm(1, 0), p.ToUtm(0, 1), p.ToUtm(1, 1)
             })
             .ToArray();
-        var east = corners.Min(p => p.E); var eastMax = corners.Max(p => p.E);
-        var north = corners.Min(p => p.N); var northMax = corners.Max(p => p.N);
-        return new HazardPhotoPlacement(native.Zone, east, eastMax - east, 0, north, 0, northMax - north);
+        var eastMin = corners.Min(p => p.E); var eastMax = corners.Max(p => p.E);
+        var northMin = corners.Min(p => p.N); var northMax = corners.Max(p => p.N);
+        return new HazardPhotoPlacement(native.Zone, eastMin, eastMax - eastMin, 0, northMin, 0, northMax - northMin);
     }
 
     /// <summary>Covers means the held tiles leave no hole for <c>needed</c>, at the same zoom.</summary>

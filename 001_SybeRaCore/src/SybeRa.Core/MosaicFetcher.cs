@@ -83,7 +83,7 @@ public static class MosaicFetcher
 
     private sealed class Pump
     {
-        private readonly ITileSlots _session;
+        private readonly ITileSlots _slots;
         private readonly Func<int, Task<FetchedImage>> _fetchTile;
         private readonly Action<int, int>? _onProgress;
         private readonly Func<bool>? _shouldStop;
@@ -92,16 +92,16 @@ public static class MosaicFetcher
         private readonly List<(Task<FetchedImage> Task, int Index)> _inFlight = [];
         private Exception? _failure;
 
-        public Pump(ITileSlots session, Func<int, Task<FetchedImage>> fetchTile,
+        public Pump(ITileSlots slots, Func<int, Task<FetchedImage>> fetchTile,
             Action<int, int>? onProgress, Func<bool>? shouldStop, int parallelism)
         {
             if (parallelism < 1) throw new ArgumentOutOfRangeException(nameof(parallelism));
-            _session = session;
+            _slots = slots;
             _fetchTile = fetchTile;
             _onProgress = onProgress;
             _shouldStop = shouldStop;
             _parallelism = parallelism;
-            _waiting = new Queue<int>(session.Missing());
+            _waiting = new Queue<int>(slots.Missing());
         }
 
         public Task[] InFlight => _inFlight.Select(entry => entry.Task).ToArray();
@@ -150,7 +150,7 @@ public static class MosaicFetcher
 
             try
             {
-                _session.Store(index, task.GetAwaiter().GetResult());
+                _slots.Store(index, task.GetAwaiter().GetResult());
             }
             catch (Exception ex)
             {
@@ -162,7 +162,7 @@ public static class MosaicFetcher
             // ends the run like any other failure, once the requests in flight have landed.
             try
             {
-                _onProgress?.Invoke(_session.Fetched, _session.Total);
+                _onProgress?.Invoke(_slots.Fetched, _slots.Total);
             }
             catch (Exception ex)
             {

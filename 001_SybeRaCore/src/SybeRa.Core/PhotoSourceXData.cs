@@ -28,12 +28,12 @@ public static class PhotoSourceXData
         if (values is not { Count: 3 } ||
             values[0] is not { Code: ApplicationNameCode, Value: ApplicationName and string } ||
             values[1] is not { Code: IntegerCode, Value: Version and int } ||
-            values[2] is not { Code: StringCode, Value: string layer })
+            values[2] is not { Code: StringCode, Value: string source })
         {
             return null;
         }
 
-        return layer switch
+        return source switch
         {
             "Gsi" => ImagerySource.Gsi,
             "Google" => ImagerySource.Google,

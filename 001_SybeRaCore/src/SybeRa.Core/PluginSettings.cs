@@ -73,7 +73,7 @@ public sealed record PluginSettings(Uri ServerUrl, Uri SiteUrl)
                 string.IsNullOrEmpty(service.UserInfo) &&
                 (service.Scheme == Uri.UriSchemeHttps || service.IsLoopback))
                 serverUrl = service;
-            if (ReadUrl(document.RootElement, "siteUrl") is { } user) siteUrl = user;
+            if (ReadUrl(document.RootElement, "siteUrl") is { } site) siteUrl = site;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {

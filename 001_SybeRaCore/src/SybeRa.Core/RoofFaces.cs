@@ -143,15 +143,15 @@ public static class RoofFaces
         foreach (RoofBuildingKey member in members)
         {
             RoofFaceMap map = RoofFaceMap.For(tables[member.Table]);
-            double cell = tables[member.Table].CellSizeM;
+            double cellSize = tables[member.Table].CellSizeM;
             for (int j = 0; j < map.BuildingOfFace.Length; j++)
             {
                 if (map.BuildingOfFace[j] != member.Building || map.UnitOfFace[j] < 0) continue;
                 // A class one member staged is staged where another did not (§4.2): this
                 // face's area joins its seam unit's stage, below.
                 double
-                    faceArea = seams.WeightOf(member.Table, j) is double wave ? wave
-                        : map.CellsOfFace[j] * cell * cell,
+                    faceArea = seams.WeightOf(member.Table, j) is double weight ? weight
+                        : map.CellsOfFace[j] * cellSize * cellSize,
                     area = faceArea;
                 RoofFaceKey key = seams.Canonical(new RoofFaceKey(member.Table, map.UnitOfFace[j]));
                 areaOfKey[key] = areaOfKey.GetValueOrDefault(key) + area;
@@ -203,7 +203,7 @@ public static class RoofFaces
                     keys[j] = seams.Canonical(new RoofFaceKey(t, map.UnitOfFace[j]));
                     (faceShare[j], absorbedShare[j]) = Share(
                         t, map, j, keys[j],
-                        seams.WeightOf(t, j) is double wave ? wave
+                        seams.WeightOf(t, j) is double weight ? weight
                             : map.CellsOfFace[j] * tables[t].CellSizeM * tables[t].CellSizeM);
                 }
             }
@@ -217,12 +217,12 @@ public static class RoofFaces
                 RoofFaceMap other = RoofFaceMap.For(tables[fromTable]);
                 int otherBuilding = other.BuildingOfFace[fromFace];
                 if (otherBuilding < 0) continue;
-                RoofBuildingKey campaign = seams.Canonical(new RoofBuildingKey(fromTable, otherBuilding));
-                if (campaign != lead) continue;
+                RoofBuildingKey otherLead = seams.Canonical(new RoofBuildingKey(fromTable, otherBuilding));
+                if (otherLead != lead) continue;
                 RoofFaceKey key = seams.Canonical(new RoofFaceKey(fromTable, other.UnitOfFace[fromFace]));
                 (double add, double faceAdd) = Share(
                     fromTable, other, fromFace, key,
-                    seams.WeightOf(fromTable, fromFace) is double wave ? wave
+                    seams.WeightOf(fromTable, fromFace) is double weight ? weight
                         : other.CellsOfFace[fromFace] * tables[fromTable].CellSizeM * tables[fromTable].CellSizeM);
                 absorbed.Add(new RoofAbsorbedFace(fromTable * 32768 + fromFace,
                     fromTable, fromFace, key, add, faceAdd));

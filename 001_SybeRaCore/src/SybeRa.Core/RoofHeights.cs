@@ -135,9 +135,9 @@ public static partial class RoofHeights
     public static bool InFrame(RoofPoint point, int photoWidthPx, int photoHeightPx,
         double headingDeg, CropFrame frame)
     {
-        var (rightPx, upPx) = ToFrame(point.X, point.Y, photoWidthPx, photoHeightPx, headingDeg);
+        var (rightPx, downPx) = ToFrame(point.X, point.Y, photoWidthPx, photoHeightPx, headingDeg);
         return rightPx >= frame.Left && rightPx <= frame.Right
-            && upPx >= frame.Top && upPx <= frame.Bottom;
+            && downPx >= frame.Top && downPx <= frame.Bottom;
     }
 
     public static IReadOnlyList<RoofMark> Marks(
@@ -190,9 +190,9 @@ public static partial class RoofHeights
         double pixelX, double pixelY, int photoWidthPx, int photoHeightPx,
         double headingDeg, CropFrame frame, double pixelSizeM)
     {
-        var (rightPx, upPx) = ToFrame(pixelX, pixelY, photoWidthPx, photoHeightPx, headingDeg);
+        var (rightPx, downPx) = ToFrame(pixelX, pixelY, photoWidthPx, photoHeightPx, headingDeg);
         var xPx = rightPx - ((frame.Left + frame.Right) / 2.0) + frame.WidthPx / 2.0;
-        var yPx = upPx - ((frame.Top + frame.Bottom) / 2.0) + frame.HeightPx / 2.0;
+        var yPx = downPx - ((frame.Top + frame.Bottom) / 2.0) + frame.HeightPx / 2.0;
         return (ImageGeometry.LengthMm(xPx, pixelSizeM),
                 ImageGeometry.LengthMm(frame.HeightPx - yPx, pixelSizeM));
     }
@@ -200,10 +200,10 @@ public static partial class RoofHeights
     internal static bool InFrame(double pixelX, double pixelY, int photoWidthPx, int photoHeightPx,
         double headingDeg, CropFrame frame)
     {
-        var (rightPx, upPx) =
+        var (rightPx, downPx) =
             ToFrame(pixelX, pixelY, photoWidthPx, photoHeightPx, headingDeg);
         return rightPx >= frame.Left && rightPx <= frame.Right
-            && upPx >= frame.Top && upPx <= frame.Bottom;
+            && downPx >= frame.Top && downPx <= frame.Bottom;
     }
 
     public static RoofAnnotations Annotations(
@@ -268,7 +268,7 @@ public static partial class RoofHeights
 
     // The marked point rotated by the heading into the frame's own axes:
     // x-right, y-down, with the image centre at the origin.
-    private static (double RightPx, double UpPx) ToFrame(
+    private static (double RightPx, double DownPx) ToFrame(
         double pixelX, double pixelY, int widthPx, int heightPx, double headingDeg)
     {
         var radians = headingDeg * Math.PI / 180.0;

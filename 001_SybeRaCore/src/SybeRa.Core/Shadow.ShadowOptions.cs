@@ -65,13 +65,13 @@ public sealed record ShadowOptions
     {
         using (UiText.Use(documentLanguage))
         {
-            var year = ShadowSun.SpringEquinoxDay(Year)
+            var equinoxDay = ShadowSun.SpringEquinoxDay(Year)
                 ?? throw new ArgumentException("年は1980～2099で入力してください。");
             if (DayMode == ShadowDayMode.Custom && !CustomSchedule.IsValid(Year))
                 throw new ArgumentException("自由に決める日付・時刻・刻みを確かめてください。");
             var days = DayMode switch
             {
-                ShadowDayMode.SpringEquinox => [(3, year, UiText.Get("Window.SpringDay"))],
+                ShadowDayMode.SpringEquinox => [(3, equinoxDay, UiText.Get("Window.SpringDay"))],
                 ShadowDayMode.StandardDays =>
                 [
                     (12, 22, UiText.Get("Window.WinterSolstice")),

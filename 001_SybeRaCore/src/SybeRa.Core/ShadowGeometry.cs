@@ -249,7 +249,7 @@ public static class ShadowGeometry
     {
         var remaining = new List<Segment>(segments);
         var loops = new List<IReadOnlyList<ShadowPoint>>();
-        var chainBound = false;
+        var unclosed = false;
         while (remaining.Count > 0)
         {
             var first = remaining[0]; remaining.RemoveAt(0);
@@ -269,9 +269,9 @@ public static class ShadowGeometry
                 polygon.RemoveAt(polygon.Count - 1);
                 if (polygon.Count >= 3) loops.Add(polygon.ToArray());
             }
-            else chainBound = true;
+            else unclosed = true;
         }
-        return chainBound ? null : loops;
+        return unclosed ? null : loops;
     }
 
     internal static IReadOnlyList<ShadowPoint> SimplifyRing(

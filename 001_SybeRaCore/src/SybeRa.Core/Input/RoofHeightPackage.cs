@@ -213,9 +213,9 @@ public static class RoofHeightPackage
                 var id = element.GetProperty("id").GetInt32();
                 var tier = value.GetInt32();
                 if (tier < 0 || tier >= count || id < 0 || id >= byFace.Length
-                    || byFace[id] is not { } faceAsValue || byGroup.TryGetValue(faceAsValue.Group, out var known) && known != tier)
+                    || byFace[id] is not { } plane || byGroup.TryGetValue(plane.Group, out var known) && known != tier)
                     return null;
-                byGroup[faceAsValue.Group] = tier;
+                byGroup[plane.Group] = tier;
                 tiers[id] = tier;
                 used[tier] = true;
                 filled++;
@@ -420,8 +420,8 @@ public static class RoofHeightPackage
             list.Add(element.GetProperty("usable").GetBoolean() ? new RoofSlope(angle) : null);
             // 書き出し案内に載せる指標。キーのない応答はなしで読む
             faces.Add(new RoofFaceExportInfo(
-                element.TryGetProperty("reason", out var rsn) && rsn.ValueKind == JsonValueKind.String
-                    ? rsn.GetString() : null,
+                element.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.String
+                    ? reason.GetString() : null,
                 element.TryGetProperty("fitCells", out var cells) && cells.ValueKind == JsonValueKind.Number
                     && cells.TryGetInt32(out var cellCount) ? cellCount : null,
                 OptionalNumber(element, "rmsM")));

@@ -260,11 +260,11 @@ internal sealed class RoofSeamMap
     /// <summary>材料面の地盤高.つないだ組に属すればその組の値、そうでなければ面の値に基準高を足した値.</summary>
     public double? GroundOf(IReadOnlyList<HeightTable> tables, (int Table, int Cell) source)
     {
-        var plane = tables[source.Table].Planes;
-        if (plane is null || source.Cell < 0 || source.Cell >= plane.ByFace.Count ||
-            plane.ByFace[source.Cell] is not { } face) return null;
+        var planes = tables[source.Table].Planes;
+        if (planes is null || source.Cell < 0 || source.Cell >= planes.ByFace.Count ||
+            planes.ByFace[source.Cell] is not { } face) return null;
         if (JoinedOf(tables, source) is { } joined) return joined.GroundM;
-        return face.GroundM is { } local ? plane.BaseM + local : null;
+        return face.GroundM is { } local ? planes.BaseM + local : null;
     }
     public RoofSeamUnit? JoinedOf(IReadOnlyList<HeightTable> tables, (int Table, int Cell) source)
     {
