@@ -48,7 +48,7 @@ public static partial class RoofExtremes
 
 		var keys = new List<RoofBuildingKey>();
 		var faceContacted = new HashSet<RoofFaceKey>();
-		var sourcesHit = new HashSet<(int Table, int Unit)>();
+		var sourcesHit = new HashSet<(int Table, int Face)>();
 		var slopes = RoofFaces.SlopeOncePerFace(image, points, headingDeg, frame, groundM is not null);
 		var slopesByKey = new Dictionary<RoofBuildingKey, List<RoofSlope>>();
 		var seams = RoofSeamMap.For(tables);
@@ -166,7 +166,7 @@ public static partial class RoofExtremes
 
 	private static void Scan(FetchedImage image, IReadOnlyList<HeightTable> tables, RoofSeamMap seams,
 			RoofBuildingPart part, double headingDeg, CropFrame frame, double? groundM, double minShare,
-			HashSet<RoofFaceKey> faceContacted, HashSet<(int Table, int Unit)> sourcesHit, Best best)
+			HashSet<RoofFaceKey> faceContacted, HashSet<(int Table, int Face)> sourcesHit, Best best)
 	{
 		var table = tables[part.Table];
 		if (table.Columns <= 0 || !(image.PixelSizeM > 0))
@@ -206,7 +206,7 @@ public static partial class RoofExtremes
 				var key = default(RoofFaceKey);
 				if (seams.DonorOf(part.Table, cell) is null)
 				{
-					var face = source.Cell;
+					var face = source.Face;
 					if (face < part.UsableFaces.Length && part.UsableFaces[face])
 					{
 						share = part.ShareOfFace[face];
@@ -217,7 +217,7 @@ public static partial class RoofExtremes
 				{
 					foreach (var piece in part.Absorbed)
 					{
-						if (piece.Table == source.Table && piece.Face == source.Cell)
+						if (piece.Table == source.Table && piece.Face == source.Face)
 						{
 							share = piece.Share;
 							key = piece.Key;

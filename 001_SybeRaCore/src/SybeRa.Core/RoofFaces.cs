@@ -25,10 +25,10 @@ public static class RoofFaces
         if (cell is null) return null;
         var tables = image.Heights;
         RoofSeamMap seams = RoofSeamMap.For(tables);
-        (int Table, int Unit)? source = seams.SourceOf(tables, cell.Value.Table, cell.Value.Cell);
+        (int Table, int Face)? source = seams.SourceOf(tables, cell.Value.Table, cell.Value.Cell);
         if (source is null) return null;
         var map = RoofFaceMap.For(tables[source.Value.Table]);
-        int unit = map.UnitOfFace[source.Value.Unit];
+        int unit = map.UnitOfFace[source.Value.Face];
         return unit < 0 ? null : seams.Canonical(new RoofFaceKey(source.Value.Table, unit));
     }
 
@@ -45,8 +45,8 @@ public static class RoofFaces
         if (cell is null) return null;
         var tables = image.Heights;
         RoofSeamMap seams = RoofSeamMap.For(tables);
-        (int Table, int Cell)? donor = seams.DonorOf(cell.Value.Table, cell.Value.Cell);
-        (int Table, int Unit) resolved;
+        (int Table, int Face)? donor = seams.DonorOf(cell.Value.Table, cell.Value.Cell);
+        (int Table, int Face) resolved;
         if (donor is not null) resolved = donor.Value;
         else
         {
@@ -56,7 +56,7 @@ public static class RoofFaces
             if (raw < 0 || raw >= buildingTable.ById.Count) return null;
             resolved = (cell.Value.Table, raw);
         }
-        int building = RoofFaceMap.For(tables[resolved.Table]).BuildingOfFace[resolved.Unit];
+        int building = RoofFaceMap.For(tables[resolved.Table]).BuildingOfFace[resolved.Face];
         return building < 0 ? null : seams.Canonical(new RoofBuildingKey(resolved.Table, building));
     }
 
@@ -69,10 +69,10 @@ public static class RoofFaces
     {
         if (seams.IsEmpty) return false;
         if (seams.MembersOf(lead).Count > 1) return true;
-        foreach ((int tableIndex, int cell) in seams.Donors)
+        foreach ((int tableIndex, int face) in seams.Donors)
         {
             if (tableIndex != lead.Table || tables[tableIndex].Slopes is null) continue;
-            if (RoofFaceMap.For(tables[tableIndex]).BuildingOfFace[cell] == lead.Building)
+            if (RoofFaceMap.For(tables[tableIndex]).BuildingOfFace[face] == lead.Building)
                 return true;
         }
         return false;
@@ -433,13 +433,13 @@ public static class RoofFaces
                 (int Table, int Cell)? located = RoofHeights.Locate(
                     image, (rj + 0.5) * cell, pixelY, groundSpecified);
                 if (located is null) continue;
-                (int Table, int Cell)? source =
+                (int Table, int Face)? source =
                     seams.SourceOf(tables, located.Value.Table, located.Value.Cell);
                 if (source is null) continue;
-                int[]? faceLabels = labelOfUnit[source.Value.Table];
-                if (faceLabels is null) continue;
-                int face = maps[source.Value.Table]!.UnitOfFace[source.Value.Cell];
-                if (face >= 0) labels[ri * rasterW + rj] = faceLabels[face];
+                int[]? unitLabels = labelOfUnit[source.Value.Table];
+                if (unitLabels is null) continue;
+                int unit = maps[source.Value.Table]!.UnitOfFace[source.Value.Face];
+                if (unit >= 0) labels[ri * rasterW + rj] = unitLabels[unit];
             }
         }
         List<IReadOnlyList<ViewPoint>>[] loops = RoofFaceContours.Trace(

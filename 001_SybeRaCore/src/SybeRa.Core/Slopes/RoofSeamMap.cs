@@ -174,7 +174,7 @@ internal sealed class RoofSeamMap
     }
 
     /// <summary>(表, マス) の材料面.消されていないマスは null.</summary>
-    public (int Table, int Cell)? DonorOf(int table, int cell)
+    public (int Table, int Face)? DonorOf(int table, int cell)
     {
         if (table < 0 || table >= _donors.Length || _donors[table] is not { } donors) return null;
         var donor = donors[cell];
@@ -224,10 +224,10 @@ internal sealed class RoofSeamMap
 
     public bool IsDonor(int table, int face) => _donorCodes.Contains(table * FaceSpan + face);
 
-    public IEnumerable<(int Table, int Cell)> Donors =>
+    public IEnumerable<(int Table, int Face)> Donors =>
         _donorCodes.Select(code => (code / FaceSpan, code % FaceSpan));
 
-    public IEnumerable<(int DonorTable, int DonorCell, int C0, int R0, int C1, int R1)> AbsorbedIn(int owner)
+    public IEnumerable<(int DonorTable, int DonorFace, int C0, int R0, int C1, int R1)> AbsorbedIn(int owner)
     {
         foreach (var pair in _absorbBoxes)
             if (pair.Key.Owner == owner)
@@ -236,16 +236,16 @@ internal sealed class RoofSeamMap
     }
 
     /// <summary>対応表で描かれるときの材料面.吸収されたマスは吸収先の面、それ以外は自身の面.面が無ければ null.</summary>
-    public (int Table, int Cell)? SourceOf(IReadOnlyList<HeightTable> tables, int table, int cell) =>
+    public (int Table, int Face)? SourceOf(IReadOnlyList<HeightTable> tables, int table, int cell) =>
         DonorOf(table, cell)
         ?? (tables[table].Slopes?.FaceAt(cell) is { } face ? (table, face) : null);
 
     /// <summary>材料面の当てはめ平面の、表 table のマス cell での高さ.</summary>
-    public static double? PlaneElevation(IReadOnlyList<HeightTable> tables, (int Table, int Cell) source, int table, int cell)
+    public static double? PlaneElevation(IReadOnlyList<HeightTable> tables, (int Table, int Face) source, int table, int cell)
     {
         var sourceTable = tables[source.Table];
         if (sourceTable.Planes is not { } sourcePlanes) return null;
-        if (source.Table == table) return sourcePlanes.ElevationAt(source.Cell, cell);
+        if (source.Table == table) return sourcePlanes.ElevationAt(source.Face, cell);
         var target = tables[table];
         if (target.OriginEastingM is not { } targetEasting || target.OriginNorthingM is not { } targetNorthing ||
             sourceTable.OriginEastingM is not { } sourceEasting || sourceTable.OriginNorthingM is not { } sourceNorthing ||
@@ -254,24 +254,24 @@ internal sealed class RoofSeamMap
         var col = cell - row * target.Columns;
         var easting = targetEasting + (col + 0.5) * target.CellSizeM - sourceEasting;
         var northing = sourceNorthing - (targetNorthing - (row + 0.5) * target.CellSizeM);
-        return sourcePlanes.ElevationAtOffset(source.Cell, easting, northing);
+        return sourcePlanes.ElevationAtOffset(source.Face, easting, northing);
     }
 
     /// <summary>材料面の地盤高.つないだ組に属すればその組の値、そうでなければ面の値に基準高を足した値.</summary>
-    public double? GroundOf(IReadOnlyList<HeightTable> tables, (int Table, int Cell) source)
+    public double? GroundOf(IReadOnlyList<HeightTable> tables, (int Table, int Face) source)
     {
         var planes = tables[source.Table].Planes;
-        if (planes is null || source.Cell < 0 || source.Cell >= planes.ByFace.Count ||
-            planes.ByFace[source.Cell] is not { } face) return null;
+        if (planes is null || source.Face < 0 || source.Face >= planes.ByFace.Count ||
+            planes.ByFace[source.Face] is not { } face) return null;
         if (JoinedOf(tables, source) is { } joined) return joined.GroundM;
         return face.GroundM is { } local ? planes.BaseM + local : null;
     }
-    public RoofSeamUnit? JoinedOf(IReadOnlyList<HeightTable> tables, (int Table, int Cell) source)
+    public RoofSeamUnit? JoinedOf(IReadOnlyList<HeightTable> tables, (int Table, int Face) source)
     {
         if (Units.Count == 0 || tables[source.Table].Slopes is null) return null;
         var unitOfFace = RoofFaceMap.For(tables[source.Table]).UnitOfFace;
-        if (source.Cell < 0 || source.Cell >= unitOfFace.Length) return null;
-        return UnitOf(source.Table, unitOfFace[source.Cell]);
+        if (source.Face < 0 || source.Face >= unitOfFace.Length) return null;
+        return UnitOf(source.Table, unitOfFace[source.Face]);
     }
 
     public override string ToString() => $"継ぎ目の対応(取り込み {AbsorbedCells} マス・つないだ組 {Units.Count} 個)";
