@@ -156,7 +156,6 @@ public sealed record CropFrame(double Left, double Top, double Right, double Bot
     /// <summary>詳細表示・診断ログ用</summary>
     public override string ToString()
     {
-        IFormatProvider culture = CultureInfo.InvariantCulture;
-        return string.Create(culture, $"貼る範囲 左 {Left:0.#} 上 {Top:0.#} 右 {Right:0.#} 下 {Bottom:0.#}(画素)");
+        return string.Create(CultureInfo.InvariantCulture, $"貼る範囲 左 {Left:0.#} 上 {Top:0.#} 右 {Right:0.#} 下 {Bottom:0.#}(画素)");
     }
 }

@@ -25,8 +25,7 @@ public static class HazardPdfExport
         if (!r.ProAllowed) throw new InvalidOperationException(UiText.Get("HazardPdfWindowxaml.Text002", Language.Japanese));
         if (!HazardPdfBaseMaps.Choices(r.Photo.Source, true).Single(c => c.Choice == r.Background).Allowed)
             throw new InvalidOperationException(UiText.Get("PdfScreen.MapUnavailable", Language.Japanese));
-        int transparency = r.Transparency;
-        if (transparency is < 0 or > 90) throw new ArgumentException(UiText.Get("PdfScreen.Transparency", Language.Japanese));
+        if (r.Transparency is < 0 or > 90) throw new ArgumentException(UiText.Get("PdfScreen.Transparency", Language.Japanese));
         // Fails early if the place label cannot be laid out on the page.
         _ = HazardPdfLayout.AddressLines(r.PhotoPlaceLabel, HazardPdfGeometry.Paper(r.Paper).Width - 2 * 28, font);
         HazardLayer[] layers = HazardCatalog.Layers.Where(l => l.IsUsable).ToArray();

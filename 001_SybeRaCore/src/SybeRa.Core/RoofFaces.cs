@@ -150,9 +150,8 @@ public static class RoofFaces
                 // A class one member staged is staged where another did not (§4.2): this
                 // face's area joins its seam unit's stage, below.
                 double
-                    faceArea = seams.WeightOf(member.Table, j) is double weight ? weight
-                        : map.CellsOfFace[j] * cellSize * cellSize,
-                    area = faceArea;
+                    area = seams.WeightOf(member.Table, j) is double weight ? weight
+                        : map.CellsOfFace[j] * cellSize * cellSize;
                 RoofFaceKey key = seams.Canonical(new RoofFaceKey(member.Table, map.UnitOfFace[j]));
                 areaOfKey[key] = areaOfKey.GetValueOrDefault(key) + area;
                 whole += area;

@@ -69,11 +69,10 @@ public static class Utm
         double tau = Math.Sin(xiPrime) / Hypot(Math.Sinh(etaPrime), Math.Cos(xiPrime));
         double tauPrime = Math.Asinh(tau);
         double phi = Math.Atan(tau);
-        double target = tauPrime;
         for (int i = 0; i < 10; i++)
         {
             double sinPhi = Math.Sin(phi);
-            double f = Math.Asinh(Math.Tan(phi)) - E * Math.Atanh(E * sinPhi) - target;
+            double f = Math.Asinh(Math.Tan(phi)) - E * Math.Atanh(E * sinPhi) - tauPrime;
             double derivative = (1 - E * E) / (Math.Cos(phi) * (1 - E * E * sinPhi * sinPhi));
             phi -= f / derivative;
         }
