@@ -113,7 +113,7 @@ public sealed record CropFrame(double Left, double Top, double Right, double Bot
         if (coverage is null)
             return CoversOnlyPhoto(photoWidthPx, photoHeightPx, headingDeg);
         var framePolygon = FrameCoverage.FramePolygon(this, photoWidthPx, photoHeightPx, headingDeg);
-        return FrameCoverage.UncoveredArea(framePolygon, coverage) <= 0.5;
+        return FrameCoverage.UncoveredArea(framePolygon, coverage) <= FillPlanner.CoverageTolerancePx2;
     }
 
     /// <summary>並行移動</summary>

@@ -27,7 +27,7 @@ public static class HazardPdfExport
             throw new InvalidOperationException(UiText.Get("PdfScreen.MapUnavailable", Language.Japanese));
         if (r.Transparency is < 0 or > 90) throw new ArgumentException(UiText.Get("PdfScreen.Transparency", Language.Japanese));
         // Fails early if the place label cannot be laid out on the page.
-        _ = HazardPdfLayout.AddressLines(r.PhotoPlaceLabel, HazardPdfGeometry.Paper(r.Paper).Width - 2 * 28, font);
+        _ = HazardPdfLayout.AddressLines(r.PhotoPlaceLabel, HazardPdfGeometry.Paper(r.Paper).Width - 2 * HazardPdfTypography.Margin, font);
         HazardLayer[] layers = HazardCatalog.Layers.Where(l => l.IsUsable).ToArray();
         var files = HazardPdfNames.Files(layers);
         string? bad = HazardPdfNames.PathError(r.Parent, r.FolderName, files.Values);

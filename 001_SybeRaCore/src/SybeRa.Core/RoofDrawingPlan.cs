@@ -40,7 +40,7 @@ public static class RoofDrawingPlan
     {
         var textHeight = TextHeight(widthMm);
         var topY = NorthLabelTop(widthMm, heightMm).Y - textHeight * 2.6;
-        return (widthMm + textHeight, topY - line * textHeight * 1.6);
+        return (widthMm + textHeight, topY - line * textHeight * RoofExtremeText.LineStepRatio);
     }
 
     public static IReadOnlyList<UpBox> ColumnBoxes(
@@ -89,7 +89,7 @@ public static class RoofDrawingPlan
         if (!string.IsNullOrEmpty(roof.Disclaimer))
             items.Add(new RoofDrawingItem(
                 RoofDrawingKind.BandedText, RoofDrawingRole.Disclaimer, RoofDrawingLayer.Attribution,
-                new[] { (textHeight, textHeight * 2.8) }, textHeight, roof.Disclaimer));
+                new[] { (textHeight, textHeight * RoofHeights.DisclaimerOffsetRatio) }, textHeight, roof.Disclaimer));
 
         var summaryLines = roof.SummaryLines;
         var avoid = RoofHeights.NoteBoxes(attribution, roof.Disclaimer, textHeight)

@@ -223,7 +223,7 @@ public static class RoofFaces
                     fromTable, other, fromFace, key,
                     seams.WeightOf(fromTable, fromFace) is double weight ? weight
                         : other.CellsOfFace[fromFace] * tables[fromTable].CellSizeM * tables[fromTable].CellSizeM);
-                absorbed.Add(new RoofAbsorbedFace(fromTable * 32768 + fromFace,
+                absorbed.Add(new RoofAbsorbedFace(fromTable * RoofSeamMap.FaceSpan + fromFace,
                     fromTable, fromFace, key, add, faceAdd));
                 (minI, maxI, minJ, maxJ) = Union((minI, maxI, minJ, maxJ), (i0, i1, j0, j1));
                 has = true;

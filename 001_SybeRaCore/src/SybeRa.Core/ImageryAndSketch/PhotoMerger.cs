@@ -96,7 +96,7 @@ public static class PhotoMerger
     /// <summary>Keeps the merged canvas at no more than 10000 pixels per axis.</summary>
     private static PixelRect KeepWithinMax(PixelRect canvas, PixelRect current)
     {
-        const int max = 10000;
+        const int max = FillPlanner.MaxCompositeSidePx;
         var (x, width) = Fit(canvas.X, canvas.Width, current.X, current.Right, max);
         var (y, height) = Fit(canvas.Y, canvas.Height, current.Y, current.Bottom, max);
         return new PixelRect(x, y, width, height);
