@@ -88,9 +88,9 @@ public static class HazardTilePlanner
     {
         var licensed = HazardCatalog.RequireUsable(layers);
         CheckSize(width, height);
-        int finest = licensed.Max(layer => layer.MinZoom);
-        int coarsest = licensed.Min(layer => layer.MaxZoom);
-        for (int z = coarsest; z >= finest; z--)
+        int coarsest = licensed.Max(layer => layer.MinZoom);
+        int finest = licensed.Min(layer => layer.MaxZoom);
+        for (int z = finest; z >= coarsest; z--)
         {
             var range = RangeAtZoom(placement, z);
             if (range.Count > MaxTiles)
