@@ -589,11 +589,11 @@ namespace SybeRa.Core
                             grid.Face[at] = (short)face;
                             double elevation = double.NaN;
                             if (sameCell && sheet.Elevations is { } heights && heights[own] != short.MinValue)
-                                elevation = sheet.ElevationBase + heights[own] * RoofSeamJoin.LocalMaxGradientDiff;
+                                elevation = sheet.ElevationBase + heights[own] * HeightTable.UnitM;
                             grid.Elevation[at] = elevation;
                             byte bits = 0;
                             if (!double.IsNaN(elevation)
-                                && (face >= 0 || value * RoofSeamJoin.LocalMaxGradientDiff >= RoofSeamJoin.FitRmsFactor))
+                                && (face >= 0 || value * HeightTable.UnitM >= HeightTable.RoofMinHeightM))
                                 bits |= Roof;
                             if (face >= 0 && sheet.WarpedFaces[face]) bits |= Warped;
                             grid.Flags[at] = bits;
@@ -785,9 +785,9 @@ namespace SybeRa.Core
                                     || verdicts.TryGetValue(shown.Index * 32768 + neighborFace, out int verdict) && (verdict & FaceBlocked) != 0) continue;
                                 if (!verdicts.ContainsKey(shown.Index * 32768 + neighborFace)) continue;
                             }
-                            else if (shown.Values[neighborOwn] * RoofSeamJoin.LocalMaxGradientDiff < RoofSeamJoin.FitRmsFactor) continue;
+                            else if (shown.Values[neighborOwn] * HeightTable.UnitM < HeightTable.RoofMinHeightM) continue;
                             double expected = c0 + a0 * (grid.C0 + neighborColumn + 0.5) * cell - b0 * (grid.R0 + neighborRow + 0.5) * cell;
-                            if (Math.Abs(shown.ElevationBase + heights[neighborOwn] * RoofSeamJoin.LocalMaxGradientDiff - expected) <= tolerance + Slack)
+                            if (Math.Abs(shown.ElevationBase + heights[neighborOwn] * HeightTable.UnitM - expected) <= tolerance + Slack)
                                 Claim(shown, neighborOwn);
                         }
                 }
@@ -836,7 +836,7 @@ namespace SybeRa.Core
                 {
                     int at = rowStart + column;
                     if (sheet.Faces![at] == face && heights[at] != short.MinValue)
-                        differences[count++] = sheet.ElevationBase + heights[at] * LocalMaxGradientDiff
+                        differences[count++] = sheet.ElevationBase + heights[at] * HeightTable.UnitM
                             - (plane.C + plane.A * (column + 0.5) * sheet.Cell - plane.B * northing);
                 }
             }
