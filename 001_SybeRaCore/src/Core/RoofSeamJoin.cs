@@ -342,7 +342,7 @@ namespace SybeRa.Core
                 int other = owner[at];
                 int otherFace = grid.Face[at];
                 if (other < 0 || other == origin.Index || otherFace < 0 || !touched[other]) continue;
-                int code = other * 32768 + otherFace;
+                int code = other * RoofSeamMap.FaceSpan + otherFace;
                 if (!verdicts.TryGetValue(code, out int verdict))
                 {
                     verdict = FaceSeen;
@@ -366,8 +366,8 @@ namespace SybeRa.Core
             }
             linked.Sort((first, second) =>
             {
-                double firstArea = state.Sheets[first / 32768].AreaOf(first % 32768);
-                double secondArea = state.Sheets[second / 32768].AreaOf(second % 32768);
+                double firstArea = state.Sheets[first / RoofSeamMap.FaceSpan].AreaOf(first % RoofSeamMap.FaceSpan);
+                double secondArea = state.Sheets[second / RoofSeamMap.FaceSpan].AreaOf(second % RoofSeamMap.FaceSpan);
                 return firstArea == secondArea ? first.CompareTo(second) : secondArea.CompareTo(firstArea);
             });
             byte[] visited = grid.Scratch;
@@ -490,7 +490,7 @@ namespace SybeRa.Core
                         int other = owner[at];
                         int otherFace = grid.Face[at];
                         if (grid.Mask[at] == 0 || other < 0 || other == origin.Index || otherFace < 0) continue;
-                        int code = other * 32768 + otherFace;
+                        int code = other * RoofSeamMap.FaceSpan + otherFace;
                         if (!verdicts.TryGetValue(code, out int verdict) || (verdict & FaceLinked) == 0) continue;
                         Sheet sheet = state.Sheets[other];
                         var (otherA, otherB, otherC) = sheet.Plane(otherFace)!.Value;
@@ -504,8 +504,8 @@ namespace SybeRa.Core
                 foreach (int code in linked)
                 {
                     if (!groups.TryGetValue(code, out List<double>? differences)) continue;
-                    int otherSheet = code / 32768;
-                    int otherFace = code % 32768;
+                    int otherSheet = code / RoofSeamMap.FaceSpan;
+                    int otherFace = code % RoofSeamMap.FaceSpan;
                     double difference = Median(differences.ToArray(), differences.Count);
                     bool accept = Math.Abs(difference) <= LinkMaxStepM + Slack;
                     if (accept)
@@ -738,7 +738,7 @@ namespace SybeRa.Core
             const int FaceBlocked = 2;
             Sheet[] sheets = state.Sheets;
             int width = grid.W, height = grid.H;
-            int code = origin.Index * 32768 + face;
+            int code = origin.Index * RoofSeamMap.FaceSpan + face;
             double cell = origin.Cell;
             int building = origin.Map!.BuildingOfFace[face];
             HashSet<int> met = new();
@@ -755,14 +755,14 @@ namespace SybeRa.Core
                 if (shown.Index != origin.Index)
                 {
                     state.Involved.Add(shown.Index);
-                    if (grid.Face[at] >= 0) met.Add(shown.Index * 32768 + grid.Face[at]);
+                    if (grid.Face[at] >= 0) met.Add(shown.Index * RoofSeamMap.FaceSpan + grid.Face[at]);
                     for (int direction = 0; direction < 4; direction++)
                     {
                         int neighborRow = rowG + (direction == 0 ? -1 : direction == 1 ? 1 : 0);
                         int neighborColumn = colG + (direction == 2 ? -1 : direction == 3 ? 1 : 0);
                         if (neighborRow < 0 || neighborColumn < 0 || neighborRow >= height || neighborColumn >= width) continue;
                         int neighbor = neighborRow * width + neighborColumn;
-                        if (grid.Owner[neighbor] == shown.Index && grid.Face[neighbor] >= 0) met.Add(shown.Index * 32768 + grid.Face[neighbor]);
+                        if (grid.Owner[neighbor] == shown.Index && grid.Face[neighbor] >= 0) met.Add(shown.Index * RoofSeamMap.FaceSpan + grid.Face[neighbor]);
                     }
                     for (int rowSign = -1; rowSign <= 1; rowSign++)
                         for (int columnSign = -1; columnSign <= 1; columnSign++)
@@ -782,8 +782,8 @@ namespace SybeRa.Core
                             if (neighborFace >= 0)
                             {
                                 if (shown.WarpedFaces[neighborFace] || shown.Index == origin.Index
-                                    || verdicts.TryGetValue(shown.Index * 32768 + neighborFace, out int verdict) && (verdict & FaceBlocked) != 0) continue;
-                                if (!verdicts.ContainsKey(shown.Index * 32768 + neighborFace)) continue;
+                                    || verdicts.TryGetValue(shown.Index * RoofSeamMap.FaceSpan + neighborFace, out int verdict) && (verdict & FaceBlocked) != 0) continue;
+                                if (!verdicts.ContainsKey(shown.Index * RoofSeamMap.FaceSpan + neighborFace)) continue;
                             }
                             else if (shown.Values[neighborOwn] * HeightTable.UnitM < HeightTable.RoofMinHeightM) continue;
                             double expected = c0 + a0 * (grid.C0 + neighborColumn + 0.5) * cell - b0 * (grid.R0 + neighborRow + 0.5) * cell;
@@ -795,8 +795,8 @@ namespace SybeRa.Core
             if (building >= 0)
                 foreach (int value in met)
                 {
-                    Sheet other = sheets[value / 32768];
-                    int otherBuilding = other.Map!.BuildingOfFace[value % 32768];
+                    Sheet other = sheets[value / RoofSeamMap.FaceSpan];
+                    int otherBuilding = other.Map!.BuildingOfFace[value % RoofSeamMap.FaceSpan];
                     if (otherBuilding < 0) continue;
                     if (state.Buildings.Join(state.BuildingBase[origin.Index] + building, state.BuildingBase[other.Index] + otherBuilding))
                         state.AnyBuildingJoined = true;
