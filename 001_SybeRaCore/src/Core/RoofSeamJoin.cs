@@ -243,12 +243,12 @@ namespace SybeRa.Core
                 if (sheet.Index != origin.Index)
                     foreach (UtmBox box in sheet.Shown)
                     {
-                        int x0 = (int)Math.Floor((origin.OriginN - box.North) / cell) - 1;
-                        int x1 = (int)Math.Ceiling((origin.OriginN - box.South) / cell) + 1;
-                        int y0 = (int)Math.Floor((box.West - origin.OriginE) / cell) - 1;
-                        int y1 = (int)Math.Ceiling((box.East - origin.OriginE) / cell) + 1;
-                        if (x1 > minRow && x0 < maxRow && y1 > minColumn && y0 < maxColumn)
-                        { censusR0 = Math.Min(censusR0, x0); censusR1 = Math.Max(censusR1, x1); censusC0 = Math.Min(censusC0, y0); censusC1 = Math.Max(censusC1, y1); }
+                        int boxR0 = (int)Math.Floor((origin.OriginN - box.North) / cell) - 1;
+                        int boxR1 = (int)Math.Ceiling((origin.OriginN - box.South) / cell) + 1;
+                        int boxC0 = (int)Math.Floor((box.West - origin.OriginE) / cell) - 1;
+                        int boxC1 = (int)Math.Ceiling((box.East - origin.OriginE) / cell) + 1;
+                        if (boxR1 > minRow && boxR0 < maxRow && boxC1 > minColumn && boxC0 < maxColumn)
+                        { censusR0 = Math.Min(censusR0, boxR0); censusR1 = Math.Max(censusR1, boxR1); censusC0 = Math.Min(censusC0, boxC0); censusC1 = Math.Max(censusC1, boxC1); }
                     }
             minRow = Math.Max(minRow, censusR0 - probe); maxRow = Math.Min(maxRow, censusR1 + probe);
             minColumn = Math.Max(minColumn, censusC0 - probe); maxColumn = Math.Min(maxColumn, censusC1 + probe);
@@ -704,10 +704,10 @@ namespace SybeRa.Core
                     double dn = (Smoothed(i - offset, j) - Smoothed(i + offset, j)) / (2 * offset * cell);
                     if (double.IsNaN(de) || double.IsNaN(dn)) continue;
                     de = Math.Round(de, 9); dn = Math.Round(dn, 9);
-                    bool localGradientOpposes = Hypot(de - a0, dn - b0) > LocalMaxGradientDiff + Slack;
-                    bool flatBetter = de * a0 + dn * b0 < -Slack && Hypot(de, dn) >= LocalFlat - Slack
+                    bool localGradientDeparts = Hypot(de - a0, dn - b0) > LocalMaxGradientDiff + Slack;
+                    bool localGradientOpposes = de * a0 + dn * b0 < -Slack && Hypot(de, dn) >= LocalFlat - Slack
                         && gradientMag >= LocalFlat - Slack;
-                    if (localGradientOpposes || flatBetter) grid.Flags[at] &= unchecked((byte)~Target);
+                    if (localGradientDeparts || localGradientOpposes) grid.Flags[at] &= unchecked((byte)~Target);
                 }
         }
 
@@ -742,7 +742,7 @@ namespace SybeRa.Core
             double cell = origin.Cell;
             int building = origin.Map!.BuildingOfFace[face];
             HashSet<int> met = new();
-            (origin.Got ??= new long[origin.FaceCount])[face] += region.Count;
+            (origin.Absorbed ??= new long[origin.FaceCount])[face] += region.Count;
             state.AbsorbedCells += region.Count;
             state.Involved.Add(origin.Index);
             foreach (int at in region)
@@ -968,7 +968,7 @@ namespace SybeRa.Core
             public bool[] WarpedFaces = Array.Empty<bool>();
             public UtmBox[] Shown = Array.Empty<UtmBox>();
             public RoofSeamDonors? Donors;
-            public long[]? Got;
+            public long[]? Absorbed;
 
             public (double A, double B, double C)? Plane(int face)
             {
@@ -1177,12 +1177,12 @@ namespace SybeRa.Core
             {
                 if (AbsorbedCells == 0 && !AnyUnitJoined && !AnyBuildingJoined)
                 {
-                    RoofSeamDonors[] none = new RoofSeamDonors[Sheets.Length];
-                    RoofSeamUnit[][] flat0 = new RoofSeamUnit[Sheets.Length][];
-                    RoofBuildingKey[][] none0 = new RoofBuildingKey[Sheets.Length][];
+                    RoofSeamDonors[] noDonors = new RoofSeamDonors[Sheets.Length];
+                    RoofSeamUnit[][] noUnits = new RoofSeamUnit[Sheets.Length][];
+                    RoofBuildingKey[][] noBuildings = new RoofBuildingKey[Sheets.Length][];
                     Dictionary<RoofBuildingKey, RoofBuildingKey[]> noGroups = new();
-                    double[][] gained0 = new double[Sheets.Length][];
-                    return new RoofSeamMap(none, flat0, none0, noGroups, gained0, Boxes, 0, Array.Empty<RoofSeamUnit>(), Sources);
+                    double[][] noWeights = new double[Sheets.Length][];
+                    return new RoofSeamMap(noDonors, noUnits, noBuildings, noGroups, noWeights, Boxes, 0, Array.Empty<RoofSeamUnit>(), Sources);
                 }
                 // One joined unit per set of faces, with every member's area
                 // credited from the cells it shows and the cells it absorbed.
@@ -1207,10 +1207,10 @@ namespace SybeRa.Core
                     long[] shown = CountShown(Sheets, sheet);
                     double[] weight = new double[sheet.FaceCount];
                     for (int face = 0; face < sheet.FaceCount; face++)
-                        weight[face] = (shown[face] + (sheet.Got?[face] ?? 0)) * sheet.Cell * sheet.Cell;
+                        weight[face] = (shown[face] + (sheet.Absorbed?[face] ?? 0)) * sheet.Cell * sheet.Cell;
                     weights[table] = weight;
                 }
-                RoofSeamUnit[][] flats = new RoofSeamUnit[Sheets.Length][];
+                RoofSeamUnit[][] unitsByTable = new RoofSeamUnit[Sheets.Length][];
                 List<RoofSeamUnit> groups = new();
                 foreach (var set in sets.Where(pair => pair.Value.Count > 1).OrderBy(pair => pair.Key))
                 {
@@ -1218,31 +1218,31 @@ namespace SybeRa.Core
                     RoofSeamUnit built = MakeUnit(lead, set.Value, weights);
                     groups.Add(built);
                     foreach (RoofFaceKey member in set.Value)
-                        (flats[member.Table] ??= new RoofSeamUnit[Sheets[member.Table].Map!.UnitCount])[member.Unit] = built;
+                        (unitsByTable[member.Table] ??= new RoofSeamUnit[Sheets[member.Table].Map!.UnitCount])[member.Unit] = built;
                 }
                 // Join every pair of buildings that meet between two lists.
-                Dictionary<int, List<RoofBuildingKey>> sets0 = new();
+                Dictionary<int, List<RoofBuildingKey>> buildingSets = new();
                 for (int table = 0; table < Sheets.Length; table++)
                 {
                     int count = Sheets[table].Map?.BoxOfBuilding.Length ?? 0;
                     for (int building = 0; building < count; building++)
                     {
                         int root = Buildings.Find(BuildingBase[table] + building);
-                        if (!sets0.TryGetValue(root, out List<RoofBuildingKey>? list)) sets0[root] = list = new();
+                        if (!buildingSets.TryGetValue(root, out List<RoofBuildingKey>? list)) buildingSets[root] = list = new();
                         list.Add(new RoofBuildingKey(table, building));
                     }
                 }
-                RoofBuildingKey[][] flat1 = new RoofBuildingKey[Sheets.Length][];
-                Dictionary<RoofBuildingKey, RoofBuildingKey[]> groups0 = new();
-                foreach (List<RoofBuildingKey> list in sets0.Values.Where(list => list.Count > 1))
+                RoofBuildingKey[][] buildingsByTable = new RoofBuildingKey[Sheets.Length][];
+                Dictionary<RoofBuildingKey, RoofBuildingKey[]> buildingMembers = new();
+                foreach (List<RoofBuildingKey> list in buildingSets.Values.Where(list => list.Count > 1))
                 {
                     RoofBuildingKey lead = list[0];
-                    groups0[lead] = list.ToArray();
+                    buildingMembers[lead] = list.ToArray();
                     foreach (RoofBuildingKey member in list)
-                        (flat1[member.Table] ??= Enumerable.Range(0, Sheets[member.Table].Map!.BoxOfBuilding.Length)
+                        (buildingsByTable[member.Table] ??= Enumerable.Range(0, Sheets[member.Table].Map!.BoxOfBuilding.Length)
                             .Select(building => new RoofBuildingKey(member.Table, building)).ToArray())[member.Building] = lead;
                 }
-                return new RoofSeamMap(Sheets.Select(sheet => sheet.Donors).ToArray(), flats, flat1, groups0, weights,
+                return new RoofSeamMap(Sheets.Select(sheet => sheet.Donors).ToArray(), unitsByTable, buildingsByTable, buildingMembers, weights,
                     Boxes, AbsorbedCells, groups, Sources);
             }
 
@@ -1266,7 +1266,7 @@ namespace SybeRa.Core
 
             private RoofSeamUnit MakeUnit(RoofFaceKey lead, List<RoofFaceKey> members, double[][] weights)
             {
-                double weight = 0, weightedTan = 0, area = 0, areaTan = 0, highest = double.NegativeInfinity;
+                double weight = 0, weightedTan = 0, area = 0, areaTan = 0, largestArea = double.NegativeInfinity;
                 double? ground = null;
                 HashSet<RoofFaceKey> membership = new(members);
                 foreach (int table in members.Select(member => member.Table).Distinct().OrderBy(table => table))
@@ -1285,9 +1285,9 @@ namespace SybeRa.Core
                         weightedTan += carried * tan;
                         area += ownArea;
                         areaTan += ownArea * tan;
-                        if (plane.GroundM.HasValue && ownArea > highest)
+                        if (plane.GroundM.HasValue && ownArea > largestArea)
                         {
-                            highest = ownArea;
+                            largestArea = ownArea;
                             ground = planes.BaseM + plane.GroundM.Value;
                         }
                     }
