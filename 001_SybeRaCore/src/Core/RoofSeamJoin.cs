@@ -748,7 +748,7 @@ namespace SybeRa.Core
             foreach (int at in region)
             {
                 int rowG = at / width, colG = at - rowG * width;
-                Sheet shown = sheets[(int)grid.Owner[at]];
+                Sheet shown = sheets[grid.Owner[at]];
                 int own = CellOf(shown, grid, rowG, colG);
                 if (own < 0) continue;
                 Claim(shown, own);
