@@ -96,9 +96,8 @@ public static class HazardThumbnails
             return [];
         var registered = HazardTilePlanner.AtZoom(plan.Placement,
             layers.Select(s => s.Layer), plan.Range.Z);
-        IReadOnlyList<HazardLayerTiles> downloaded = layers;
         IReadOnlyList<HazardLayerImage> images = HazardComposition.Compose(
-            registered, downloaded, transparency, token, rowCompleted);
+            registered, layers, transparency, token, rowCompleted);
         token.ThrowIfCancellationRequested();
 
         using var base_ = SmallPhoto(context.Photo, context.Heading, context.Frame, token);

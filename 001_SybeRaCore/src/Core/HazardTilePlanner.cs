@@ -78,9 +78,7 @@ public static class HazardTilePlanner
     {
         var plan = Plan(placement, layers, 1, 1);
         var size = RecommendSize(placement, plan.Range.Z);
-        int outputWidth = size.Width;
-        int outputHeight = size.Height;
-        return new HazardPlan(placement, plan.Layers, plan.Range, outputWidth, outputHeight);
+        return new HazardPlan(placement, plan.Layers, plan.Range, size.Width, size.Height);
     }
 
     public static HazardPlan Plan(HazardPhotoPlacement placement, IEnumerable<HazardLayer> layers,

@@ -70,8 +70,7 @@ public static class HazardPdfWriter
         var weights = new List<(PdfFontWeight Weight, IPdfFontSource Face)>();
         foreach (PdfFontWeight weight in pages.SelectMany(p => p.Texts).Select(t => t.Weight).Distinct().OrderBy(w => w))
         {
-            IPdfFontSource face = font.ForWeight(weight);
-            weights.Add((weight, face));
+            weights.Add((weight, font.ForWeight(weight)));
         }
         int primaryCount = weights.Count;
         foreach (var c in pages.SelectMany(p => p.Texts).SelectMany(t =>

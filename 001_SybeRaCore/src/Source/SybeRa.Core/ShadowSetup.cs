@@ -115,8 +115,7 @@ public static class ShadowSetup
             return null;
         }
 
-        var rotation = Math.Atan2(yAxis.Y, yAxis.X) - (Math.PI / 2);
-        return Normalize(rotation);
+        return Normalize(Math.Atan2(yAxis.Y, yAxis.X) - (Math.PI / 2));
     }
 
     // Each symbol and label goes to the nearest photo within half the placement size;

@@ -82,10 +82,9 @@ public static class ShadowCommandLine
         var points = buildings.SelectMany(b => b.Corners).ToArray();
         if (points.Length == 0) return null;
         var p = new ShadowPoint(points.Average(p => p.X), points.Average(p => p.Y));
-        var photo = ShadowSetup.LatestContainingPhoto(photos, points) ??
+        return ShadowSetup.LatestContainingPhoto(photos, points) ??
             ShadowSetup.LatestContainingPhoto(photos, [p]) ??
             (photos.Count == 1 ? photos[0] : null);
-        return photo;
     }
     public static (ShadowPhoto Photo, ShadowNorthResult Result)? PhotoNorth(
         IReadOnlyList<ShadowPhoto> photos, IEnumerable<ShadowBuilding> buildings,
