@@ -115,7 +115,7 @@ public static class HazardTilePlanner
         double eastWidth = Math.Sqrt(placement.Eu * placement.Eu + placement.Nu * placement.Nu);
         double northHeight = Math.Sqrt(placement.Ev * placement.Ev + placement.Nv * placement.Nv);
         var center = placement.ToLatLng(0.5, 0.5);
-        double metersPerMapPixel = 40075016.68557849 * Math.Cos(center.Lat * Math.PI / 180.0) / (TileSize * (1 << z));
+        double metersPerMapPixel = HazardPdfGeometry.WorldMeters * Math.Cos(center.Lat * Math.PI / 180.0) / (TileSize * (1 << z));
         double outputPerMapPixel = Math.Min(1 / metersPerMapPixel, MaxOutputEdge / Math.Max(eastWidth, northHeight));
         return (Math.Max(1, (int)Math.Ceiling(Math.Min(MaxOutputEdge, eastWidth * outputPerMapPixel))),
             Math.Max(1, (int)Math.Ceiling(Math.Min(MaxOutputEdge, northHeight * outputPerMapPixel))));

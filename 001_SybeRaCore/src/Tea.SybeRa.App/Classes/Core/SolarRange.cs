@@ -22,7 +22,7 @@ public sealed record SolarRange(
     public double TileRadiusM => TileRadius ?? PixelSizeM * RadiusLimitFactor;
     public double TileStepM => TileStep ?? Math.Round(2d * TileRadiusM * StepRatio, 6);
     public double MaxOffsetM => IsMosaic ? (Tiles - 1) / 2d * TileStepM : 0d;
-    public double ZoneBoundaryMarginM => Math.Max(400d, EdgeMeters / 2d + 200d);
+    public double ZoneBoundaryMarginM => Math.Max(MosaicLayout.MinZoneBoundaryMarginM, EdgeMeters / 2d + 200d);
     public string Label => IsMosaic
         ? UiText.Format("SolarRange.Text001", EdgeMeters, PixelSizeM * 100d, FetchCount)
         : UiText.Format("SolarRange.Text002", EdgeMeters, PixelSizeM * 100d);

@@ -10,7 +10,7 @@ public static class MosaicLayout
     private const double MetersPerDegreeAtEquator = 111320.0;
 
     /// <summary>中心が UTM 帯の境界に近いかを判定する。</summary>
-    public static bool NearUtmZoneBoundary(LatLng center, double marginM = 400.0)
+    public static bool NearUtmZoneBoundary(LatLng center, double marginM = MinZoneBoundaryMarginM)
     {
         var meridianM = System.Math.Abs(center.Lng - System.Math.Round(center.Lng / 6.0) * 6.0)
             * MetersPerDegreeAtEquator * System.Math.Cos(center.Lat * System.Math.PI / 180.0);

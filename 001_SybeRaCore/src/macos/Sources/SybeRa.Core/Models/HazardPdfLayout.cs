@@ -147,7 +147,7 @@ public static class HazardPdfLayout
         page.Line(nx, ny + 25, nx + 5, ny + 17, red: false, width: 1.0);
         page.Text("N", nx - 4, ny + 30, HazardPdfTypography.Heading);
         var scale = HazardPdfGeometry.ScaleMeters(view.Extent);
-        var bar = scale / (view.Extent.Width * 40075016.68557849 * Math.Cos(view.Extent.Center.Lat * Math.PI / 180)) * mw;
+        var bar = scale / (view.Extent.Width * HazardPdfGeometry.WorldMeters * Math.Cos(view.Extent.Center.Lat * Math.PI / 180)) * mw;
         page.WhitePanel(x + 7, y + 7, Math.Max(bar + 10, 60), 30);
         page.Line(x + 12, y + 15, x + 12 + bar, y + 15, red: false, width: 2.0); page.Line(x + 12, y + 12, x + 12, y + 18, red: false, width: 1.0); page.Line(x + 12 + bar, y + 12, x + 12 + bar, y + 18, red: false, width: 1.0);
         page.Text(scale.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " m", x + 12, y + 23, HazardPdfTypography.Note);
