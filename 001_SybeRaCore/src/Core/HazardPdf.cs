@@ -194,13 +194,13 @@ public static class HazardPdfMap
                 {
                     var ox = Math.Min(overlay.Width - 1,
                         (int)((px + .5) / image.Width * overlay.Width));
-                    var bubbleIndex = (py * image.Width + px) * 4;
+                    var backgroundIndex = (py * image.Width + px) * 4;
                     var hazardIndex = (oy * overlay.Width + ox) * 4;
                     var alpha = overlay.Rgba[hazardIndex + 3];
                     for (var channel = 0; channel < 3; channel++)
                         row[px * 3 + (2 - channel)] = (byte)
                             ((overlay.Rgba[hazardIndex + channel] * alpha
-                              + background.Rgba[bubbleIndex + channel] * (255 - alpha)
+                              + background.Rgba[backgroundIndex + channel] * (255 - alpha)
                               + 127) / 255);
                 }
                 Marshal.Copy(row, 0, data.Scan0 + py * data.Stride, row.Length);

@@ -120,7 +120,7 @@ public static class NorthSymbols
                 value.GetProperty("size").GetDouble(), value.GetProperty("width").GetDouble(), value.GetProperty("text").GetString()!);
         }).ToArray();
         return new(UiText.Get("NorthSymbol." + style), value.GetProperty("block").GetString()!,
-            P(value.GetProperty("northTip")), Array.AsReadOnly(items),
+            ReadPoint(value.GetProperty("northTip")), Array.AsReadOnly(items),
             value.GetProperty("lineWeightHundredthsMm").GetInt32(),
             value.GetProperty("previewStrokeWidth").GetDouble());
     }
@@ -152,5 +152,5 @@ public static class NorthSymbols
 
     public static NorthSymbolStyle Parse(string? text) =>
         Choices.FirstOrDefault(style => string.Equals(style.ToString(), text, StringComparison.OrdinalIgnoreCase));
-    internal static NorthSymbolPoint P(System.Text.Json.JsonElement p) => new(p[0].GetDouble(), p[1].GetDouble());
+    internal static NorthSymbolPoint ReadPoint(System.Text.Json.JsonElement p) => new(p[0].GetDouble(), p[1].GetDouble());
 }

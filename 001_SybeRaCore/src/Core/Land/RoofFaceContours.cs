@@ -63,16 +63,16 @@ internal static class RoofFaceContours
         {
             while (target.TryGetValue(start, out int first))
             {
-                int key = (int)(start / corners);
+                int label = (int)(start / corners);
                 int startCorner = (int)(start % corners);
                 List<int> path = [startCorner];
                 int previous = startCorner;
                 int current = first;
-                Mark(key * corners + startCorner, first);
+                Mark(label * corners + startCorner, first);
                 while (true)
                 {
                     path.Add(current);
-                    long next = key * corners + current;
+                    long next = label * corners + current;
                     if (!target.TryGetValue(next, out int chosen))
                     {
                         break;
@@ -90,7 +90,7 @@ internal static class RoofFaceContours
                 }
                 if (path.Count >= 5 && path[^1] == startCorner)
                 {
-                    rings[key - 1].Add(PathPoints(path));
+                    rings[label - 1].Add(PathPoints(path));
                 }
             }
         }

@@ -201,10 +201,10 @@ public static class ServerGuidance
         if (exception.Code == "monthly-cap")
         {
             var upgradeStep = NextStep("monthly-cap", siteUrl);
-            var cappe = ServerMessageText.For(exception);
+            var capMessage = ServerMessageText.For(exception);
             return HasServerUpgradeHint(exception.Message)
-                ? UiText.Format("ServerGuidance.Text029", cappe, upgradeStep, siteUrl)
-                : $"{cappe}\n{upgradeStep}";
+                ? UiText.Format("ServerGuidance.Text029", capMessage, upgradeStep, siteUrl)
+                : $"{capMessage}\n{upgradeStep}";
         }
 
         return Compose(

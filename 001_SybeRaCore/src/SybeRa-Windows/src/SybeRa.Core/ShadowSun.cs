@@ -114,8 +114,8 @@ public static class ShadowSun
         ShadowDaylight? noon = Daylight(latitudeDeg, Parameters(JulianDayAt(julianDay0, longitudeDeg, 12d)).DeclinationDeg);
         if (!noon.HasValue) return null;
         double sunrise = noon.Value.Sunrise, sunset = noon.Value.Sunset;
-        if (Daylight(latitudeDeg, Parameters(JulianDayAt(julianDay0, longitudeDeg, sunrise)).DeclinationDeg) is { } upper) sunrise = upper.Sunrise;
-        if (Daylight(latitudeDeg, Parameters(JulianDayAt(julianDay0, longitudeDeg, sunset)).DeclinationDeg) is { } lower) sunset = lower.Sunset;
+        if (Daylight(latitudeDeg, Parameters(JulianDayAt(julianDay0, longitudeDeg, sunrise)).DeclinationDeg) is { } atSunrise) sunrise = atSunrise.Sunrise;
+        if (Daylight(latitudeDeg, Parameters(JulianDayAt(julianDay0, longitudeDeg, sunset)).DeclinationDeg) is { } atSunset) sunset = atSunset.Sunset;
         return basis == ShadowTimeBasis.JapanStandard
             ? sunrise == 0d && sunset == 24d ? new ShadowDaylight(0d, 24d) : new ShadowDaylight(standard(sunrise), standard(sunset))
             : new ShadowDaylight(sunrise, sunset);

@@ -28,10 +28,10 @@ public static class ShadowTextEntity
             throw new ArgumentException("文字の字の箱を読み取れませんでした。", nameof(box));
 
         double localX = box.Min.X - baseline.X;
-        double descent = Math.Max(height, box.Max.Y - baseline.Y);
+        double ascent = Math.Max(height, box.Max.Y - baseline.Y);
         return new ShadowPoint(
-            baseline.X + localX * Math.Cos(rotation) - descent * Math.Sin(rotation),
-            baseline.Y + localX * Math.Sin(rotation) + descent * Math.Cos(rotation));
+            baseline.X + localX * Math.Cos(rotation) - ascent * Math.Sin(rotation),
+            baseline.Y + localX * Math.Sin(rotation) + ascent * Math.Cos(rotation));
     }
 
     public static ShadowTextEntityPlan Create(ShadowDrawingItem item, bool maskText, bool needsFallback, double rotation = 0,

@@ -82,13 +82,13 @@ namespace SybeRa.Core
                         return HazardPasteWorkflow.Unavailable<T>(photo, fetchFailure);
                     return attach(photo, preview);
                 });
-                var orientation0 = orientation(result.Photo);
-                var item0 = photoBounds?.Invoke(result.Photo);
-                var bounds = CombinedBounds(orientation0, item0, result.Attachment?.Bounds);
+                var photoOrientation = orientation(result.Photo);
+                var photoItems = photoBounds?.Invoke(result.Photo);
+                var bounds = CombinedBounds(photoOrientation, photoItems, result.Attachment?.Bounds);
                 copies.Add(new(layer, result, bounds));
                 // Space the next copy beyond EVERYTHING already pasted, so an
                 // earlier copy's label or legend never slides behind this one.
-                origin = NextOrigin(orientation0, bounds, item0);
+                origin = NextOrigin(photoOrientation, bounds, photoItems);
             }
             return new(copies, Union(copies.Select(c => c.Bounds)));
         }

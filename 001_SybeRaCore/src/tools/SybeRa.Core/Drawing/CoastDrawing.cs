@@ -185,12 +185,12 @@ public static class CoastDrawingPlan
         var roughness = assessment.Roughness.Shoreline;
         // A shoreline within 500 m is drawn unless both its ends coincide with the coast measurement
         // (within 1 % of the text height); drawing it again would stack two labels on one line.
-        if (roughness is not null && roughness.DistanceM <= 500 && (assessment.Coast is not { } coastM
-            || roughness.Kind == "lake" || roughness.Touches != coastM.Touches
+        if (roughness is not null && roughness.DistanceM <= 500 && (assessment.Coast is not { } coastDistance
+            || roughness.Kind == "lake" || roughness.Touches != coastDistance.Touches
             || (CoastGeometry.ToDrawing(placement, photo, roughness.To)
-                - CoastGeometry.ToDrawing(placement, photo, coastM.To)).Length > textHeight * 0.01
+                - CoastGeometry.ToDrawing(placement, photo, coastDistance.To)).Length > textHeight * 0.01
             || (CoastGeometry.ToDrawing(placement, photo, roughness.From)
-                - CoastGeometry.ToDrawing(placement, photo, coastM.From)).Length > textHeight * 0.01))
+                - CoastGeometry.ToDrawing(placement, photo, coastDistance.From)).Length > textHeight * 0.01))
         {
             Add(roughness.From, roughness.To,
                 (roughness.Touches ? CoastText.ShoreTouchText(roughness)

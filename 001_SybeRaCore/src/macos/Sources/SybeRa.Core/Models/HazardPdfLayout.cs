@@ -50,8 +50,8 @@ public static class HazardPdfLayout
         if (lines.Length <= 2) return lines;
         var second = lines[1];
         var marker = HazardPdfWriter.Measure("…", HazardPdfTypography.Body, font);
-        var kern = font.ForWeight(HazardPdfTypography.Body.Weight).ForCharacter('…');
-        if (kern.Glyph('…') == 0) throw new PdfFontException();
+        var ellipsisFont = font.ForWeight(HazardPdfTypography.Body.Weight).ForCharacter('…');
+        if (ellipsisFont.Glyph('…') == 0) throw new PdfFontException();
         while (second.Length > 0)
         {
             // 二行目と字間と省略記号の幅の合計を枠幅と比べる。
