@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace SybeRa.Core;
 
-/// <summary>Official coastal-setback law embedded in a .acaddraw file.</summary>
+/// <summary>Official coastal-setback law embedded in a .dwg file.</summary>
 public sealed record CoastRule(
     [property: JsonRequired] string Status,
     [property: JsonRequired] IReadOnlyList<string> Classes,
