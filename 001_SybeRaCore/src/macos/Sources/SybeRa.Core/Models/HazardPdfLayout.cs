@@ -72,18 +72,18 @@ public static class HazardPdfLayout
     {
         var page = new HazardPdfPage(paper);
         var uw = page.Width; var uh = page.Height;
-        page.Text(image.Layer.Name, 28, uh - 40, HazardPdfTypography.Title);
-        page.Text(view.Name, 28, uh - 62, HazardPdfTypography.Heading);
-        page.Text(Place(placement.ToLatLng(.5, .5), date), 28, uh - 80, HazardPdfTypography.Body);
+        page.Text(image.Layer.Name, HazardPdfTypography.Margin, uh - HazardPdfTypography.TitleBaselineFromTop, HazardPdfTypography.Title);
+        page.Text(view.Name, HazardPdfTypography.Margin, uh - HazardPdfTypography.MapHeadingBaselineFromTop, HazardPdfTypography.Heading);
+        page.Text(Place(placement.ToLatLng(.5, .5), date), HazardPdfTypography.Margin, uh - HazardPdfTypography.MapMetadataBaselineFromTop, HazardPdfTypography.Body);
         var notes = Notes([image.Layer], image.Prefectures, image.KyotoRemoved, baseMap, source, backgroundMissing);
         // 地図と凡例を置く前に注記を置き、その上端を測る。
-        var bottom = NotesAt(page, notes, font, 28, 28, uw - 56);
+        var bottom = NotesAt(page, notes, font, HazardPdfTypography.Margin, HazardPdfTypography.Margin, uw - 2 * HazardPdfTypography.Margin);
         var frame = HazardPdfGeometry.MapFrame(paper, bottom, !image.HasData);
         var map = DrawMap(page, view, placement, HazardPdfMap.Jpeg(background, image.Image, token), background.Width, background.Height, frame);
         // 左に地図、右に凡例、下に注記を置く。
         var left = map.X; var mapTop = map.Y; var mapW = map.DrawWidth; var mapH = map.DrawHeight;
         var col = left + mapW + 16; var top = mapTop + mapH;
-        foreach (var line in HazardPdfWriter.Wrap(image.Layer.Name, 176, HazardPdfTypography.Heading, font))
+        foreach (var line in HazardPdfWriter.Wrap(image.Layer.Name, HazardPdfTypography.LegendWidth, HazardPdfTypography.Heading, font))
         { page.Text(line, col, top - HazardPdfTypography.Heading.Size, HazardPdfTypography.Heading); top -= HazardPdfTypography.Heading.LineHeight; }
         // 地図の下端に置く出典の直上を凡例の下境界にする。
         if (legend is not null)
@@ -91,7 +91,7 @@ public static class HazardPdfLayout
             var legendJpeg = HazardLegendTranslation.Prepare(legend, image.Layer, UiText.CurrentLanguage, paintLabels: false);
             // 帯は右柱の残りの高さいっぱいに伸ばす。
             var legendBottom = top - 8 - (mapTop + HazardPdfTypography.Note.LineHeight + 8);
-            var pict = HazardPdfMap.Legend(legendJpeg, col, top - 8, 176, legendBottom, token);
+            var pict = HazardPdfMap.Legend(legendJpeg, col, top - 8, HazardPdfTypography.LegendWidth, legendBottom, token);
             page.Pictures.Add(pict);
             // JPEG の画素は左上から並び、描画の高さも上縁から下へ伸びている。
             var scale = pict.DrawWidth / pict.Width;
@@ -160,16 +160,16 @@ public static class HazardPdfLayout
                                             ImagerySource source, DateTimeOffset date, IPdfFontSource font)
     {
         var page = new HazardPdfPage(paper);
-        page.Text(layer.Name, 28, page.Height - 40, HazardPdfTypography.Title);
-        page.Text(view.Name, 28, page.Height - 62, HazardPdfTypography.Heading);
-        page.Text(Place(placement.ToLatLng(.5, .5), date), 28, page.Height - 80, HazardPdfTypography.Body);
-        var bottom = NotesAt(page, Notes([layer], [], false, baseMap, source), font, 28, 28, page.Width - 56);
+        page.Text(layer.Name, HazardPdfTypography.Margin, page.Height - HazardPdfTypography.TitleBaselineFromTop, HazardPdfTypography.Title);
+        page.Text(view.Name, HazardPdfTypography.Margin, page.Height - HazardPdfTypography.MapHeadingBaselineFromTop, HazardPdfTypography.Heading);
+        page.Text(Place(placement.ToLatLng(.5, .5), date), HazardPdfTypography.Margin, page.Height - HazardPdfTypography.MapMetadataBaselineFromTop, HazardPdfTypography.Body);
+        var bottom = NotesAt(page, Notes([layer], [], false, baseMap, source), font, HazardPdfTypography.Margin, HazardPdfTypography.Margin, page.Width - 2 * HazardPdfTypography.Margin);
         var y = page.Height - 125;
         foreach (var line in HazardPdfWriter.Wrap(UiText.Format("Document.Text029", reason),
-            page.Width - 56, HazardPdfTypography.Body, font))
+            page.Width - 2 * HazardPdfTypography.Margin, HazardPdfTypography.Body, font))
         {
             if (y - 3 <= bottom + 12) throw new InvalidOperationException("失敗の理由と注記を紙に収められません。");
-            page.Text(line, 28, y, HazardPdfTypography.Body);
+            page.Text(line, HazardPdfTypography.Margin, y, HazardPdfTypography.Body);
             y -= HazardPdfTypography.Body.LineHeight;
         }
         return page;
@@ -200,9 +200,9 @@ public static class HazardPdfLayout
             backgroundMissing);
         // 注記の行数から一覧の下端を見積もる。
         var paperWidth = HazardPdfGeometry.Paper(paper).Width;
-        var addressLines = AddressLines(address, paperWidth - 56, font);
-        var bottom = 28 + HazardPdfTypography.Note.Size + 16 +
-            notes.SelectMany(n => HazardPdfWriter.Wrap(n, paperWidth - 56, HazardPdfTypography.Note, font)).Count() *
+        var addressLines = AddressLines(address, paperWidth - 2 * HazardPdfTypography.Margin, font);
+        var bottom = HazardPdfTypography.Margin + HazardPdfTypography.Note.Size + 16 +
+            notes.SelectMany(n => HazardPdfWriter.Wrap(n, paperWidth - 2 * HazardPdfTypography.Margin, HazardPdfTypography.Note, font)).Count() *
             HazardPdfTypography.Note.LineHeight;
         HazardPdfPage page = null!;
         var pages = new List<HazardPdfPage>();
@@ -213,15 +213,15 @@ public static class HazardPdfLayout
         {
             page = new HazardPdfPage(paper); pages.Add(page);
             var w = page.Width;
-            widths[4] = w - 56 - widths.Take(4).Sum();
-            page.Text(UiText.Get("Document.Text005"), 28, page.Height - 40, HazardPdfTypography.Title);
+            widths[4] = w - 2 * HazardPdfTypography.Margin - widths.Take(4).Sum();
+            page.Text(UiText.Get("Document.Text005"), HazardPdfTypography.Margin, page.Height - HazardPdfTypography.TitleBaselineFromTop, HazardPdfTypography.Title);
             // 住所は最初の頁にだけ置く。
-            y = page.Height - 40 - HazardPdfTypography.Title.LineHeight;
+            y = page.Height - HazardPdfTypography.TitleBaselineFromTop - HazardPdfTypography.Title.LineHeight;
             if (pages.Count == 1) foreach (var line in addressLines)
-            { page.Text(line, 28, y, HazardPdfTypography.Body); y -= HazardPdfTypography.Body.LineHeight; }
-            page.Text(Place(center, date), 28, y, HazardPdfTypography.Body);
-            page.Text(UiText.Get("Document.Text006") + HazardPdfBaseMaps.Choices(source, true).Single(c => c.Choice == background).Name, 28, y - HazardPdfTypography.Body.LineHeight, HazardPdfTypography.Body);
-            NotesAt(page, notes, font, 28, 28, w - 56);
+            { page.Text(line, HazardPdfTypography.Margin, y, HazardPdfTypography.Body); y -= HazardPdfTypography.Body.LineHeight; }
+            page.Text(Place(center, date), HazardPdfTypography.Margin, y, HazardPdfTypography.Body);
+            page.Text(UiText.Get("Document.Text006") + HazardPdfBaseMaps.Choices(source, true).Single(c => c.Choice == background).Name, HazardPdfTypography.Margin, y - HazardPdfTypography.Body.LineHeight, HazardPdfTypography.Body);
+            NotesAt(page, notes, font, HazardPdfTypography.Margin, HazardPdfTypography.Margin, w - 2 * HazardPdfTypography.Margin);
             y -= HazardPdfTypography.IndexMetadataStep;
             // 最初の頁にだけ概観図を置く。取れなかったときは理由を書く。
             if (pages.Count == 1 && overview is not null)
@@ -229,9 +229,9 @@ public static class HazardPdfLayout
                 var markTop = y + HazardPdfTypography.Heading.Size;
                 if (overview.View.Error is { } failed)
                 {
-                    foreach (var line in HazardPdfWriter.Wrap(UiText.Format("Document.Text029", failed), w - 56,
+                    foreach (var line in HazardPdfWriter.Wrap(UiText.Format("Document.Text029", failed), w - 2 * HazardPdfTypography.Margin,
                                                               HazardPdfTypography.Body, font))
-                    { page.Text(line, 28, y, HazardPdfTypography.Body); y -= HazardPdfTypography.Body.LineHeight; }
+                    { page.Text(line, HazardPdfTypography.Margin, y, HazardPdfTypography.Body); y -= HazardPdfTypography.Body.LineHeight; }
                     y -= 16;
                 }
                 else
@@ -240,19 +240,19 @@ public static class HazardPdfLayout
                         (3 * (2 * HazardPdfTypography.Body.LineHeight + 4) + HazardPdfTypography.TableHeaderStep +
                          HazardPdfTypography.Note.LineHeight + 16 + 16 + HazardPdfTypography.Heading.Size));
                     // 枠幅に収めたときの絵の高さも上限にする。
-                    fit = Math.Min(fit, (w - 56) * overview.View.Extent.Height / overview.View.Extent.Width);
+                    fit = Math.Min(fit, (w - 2 * HazardPdfTypography.Margin) * overview.View.Extent.Height / overview.View.Extent.Width);
                     if (fit < 60) throw new InvalidOperationException("一覧表の絵と注記を紙に収められません。");
                     var drawn = DrawMap(page, overview.View, overview.Placement, overview.Jpeg,
-                        overview.Width, overview.Height, new HazardPdfFrame(28, markTop - fit, w - 56, fit));
-                    page.Text(UiText.Get("Document.Text004"), 28, drawn.Y - HazardPdfTypography.Note.LineHeight - 8, HazardPdfTypography.Note);
+                        overview.Width, overview.Height, new HazardPdfFrame(HazardPdfTypography.Margin, markTop - fit, w - 2 * HazardPdfTypography.Margin, fit));
+                    page.Text(UiText.Get("Document.Text004"), HazardPdfTypography.Margin, drawn.Y - HazardPdfTypography.Note.LineHeight - 8, HazardPdfTypography.Note);
                     y = drawn.Y - HazardPdfTypography.Note.LineHeight - 8 - 16 - HazardPdfTypography.Heading.Size;
                 }
             }
             // 海岸の頁は見出しだけを変える。
             if (coast)
             {
-                page.Text(UiText.Get("Document.Text007"), 28, y, HazardPdfTypography.Heading);
-                page.Text(UiText.Get("Document.Text008"), 28, y - HazardPdfTypography.TableHeaderStep, HazardPdfTypography.Heading);
+                page.Text(UiText.Get("Document.Text007"), HazardPdfTypography.Margin, y, HazardPdfTypography.Heading);
+                page.Text(UiText.Get("Document.Text008"), HazardPdfTypography.Margin, y - HazardPdfTypography.TableHeaderStep, HazardPdfTypography.Heading);
                 page.Text(UiText.Get("Document.Text009"), 198, y - HazardPdfTypography.TableHeaderStep, HazardPdfTypography.Heading);
                 y -= 2 * HazardPdfTypography.TableHeaderStep;
                 return;
@@ -276,7 +276,7 @@ public static class HazardPdfLayout
             var next = 0;
             var height = need * HazardPdfTypography.Body.LineHeight + 4;
             // 一頁に収められる本文の行数を計算し、それを超える行は次の頁に回す。
-            var fit = (int)Math.Floor((page.Height - 40 - HazardPdfTypography.Title.LineHeight - HazardPdfTypography.IndexMetadataStep - HazardPdfTypography.TableHeaderStep -
+            var fit = (int)Math.Floor((page.Height - HazardPdfTypography.TitleBaselineFromTop - HazardPdfTypography.Title.LineHeight - HazardPdfTypography.IndexMetadataStep - HazardPdfTypography.TableHeaderStep -
                                        bottom - 4) / HazardPdfTypography.Body.LineHeight);
             if (fit < 1) throw new InvalidOperationException("一覧表の本文と注記を紙に収められません。");
             if (need <= fit && y - height < bottom) NewPage();
@@ -294,7 +294,7 @@ public static class HazardPdfLayout
                     cx += widths[c];
                 }
                 var rule = y - (take - 1) * HazardPdfTypography.Body.LineHeight - 4;
-                page.Line(28, rule, page.Width - 28, rule, false, .3);
+                page.Line(HazardPdfTypography.Margin, rule, page.Width - HazardPdfTypography.Margin, rule, false, .3);
                 y -= take * HazardPdfTypography.Body.LineHeight + 4;
                 next += take;
                 if (next < need) NewPage();
@@ -317,11 +317,11 @@ public static class HazardPdfLayout
                     if (fit < Math.Max(1, th.Length)) { NewPage(coast: true); fit = room; }
                     var take = Math.Min(fit, n - next);
                     for (var l = 0; l < th.Length; l++)
-                        page.Text(th[l], 28, y - l * HazardPdfTypography.Body.LineHeight, HazardPdfTypography.Body);
+                        page.Text(th[l], HazardPdfTypography.Margin, y - l * HazardPdfTypography.Body.LineHeight, HazardPdfTypography.Body);
                     for (var l = 0; l < take && next + l < tt.Length; l++)
                         page.Text(tt[next + l], 198, y - l * HazardPdfTypography.Body.LineHeight, HazardPdfTypography.Body);
                     var shown = Math.Max(take, th.Length);
-                    page.Line(28, y - (shown - 1) * HazardPdfTypography.Body.LineHeight - 4, page.Width - 28,
+                    page.Line(HazardPdfTypography.Margin, y - (shown - 1) * HazardPdfTypography.Body.LineHeight - 4, page.Width - HazardPdfTypography.Margin,
                         y - (shown - 1) * HazardPdfTypography.Body.LineHeight - 4, false, .3);
                     y -= shown * HazardPdfTypography.Body.LineHeight + 4; next += take;
                     if (next < n) NewPage(coast: true);
