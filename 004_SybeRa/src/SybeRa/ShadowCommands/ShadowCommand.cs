@@ -10,7 +10,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// AVI-3296: the headless shadow command. <c>-AERIALSHADOW</c> is driven
+/// The headless shadow command. <c>-AERIALSHADOW</c> is driven
 /// one prompt at a time by the CLI, so every prompt answers from that
 /// prompt's default when the script sends an empty line. Everything
 /// computed is pure, in <see cref="ShadowCommandLine"/> and
@@ -159,7 +159,7 @@ internal static class ShadowCommand
 
             // The shadow is drawn into tall buildings, not north points:
             // the shared command preflight stops before a floor makes all
-            // the work useless (AVI-3362).
+            // the work useless.
             if (!Session.IsLoggedIn)
             {
                 using Process currentProcess = Process.GetCurrentProcess();

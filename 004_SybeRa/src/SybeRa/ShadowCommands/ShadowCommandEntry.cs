@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// AVI-3296: the shadow command as an AutoCAD command that answers one
+/// The shadow command as an AutoCAD command that answers one
 /// prompt at a time. It is what a command-line requester drives, while the
 /// dialog above it gathers the same inputs into one window.
 /// </summary>

@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 
 /// <summary>
-/// AVI-3296: registers <c>-AERIALSHADOW</c> through Utils.AddCommand on the
+/// Registers <c>-AERIALSHADOW</c> through Utils.AddCommand on the
 /// first idle moment with a quiet document. The registered callback runs
 /// the same headless shadow command.
 /// </summary>
