@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         Color.FromRgb(100, 116, 139)
     ];
     private static readonly Brush[] FaceFills =
-        FaceColors.Select(color => Frozen(Color.FromArgb(51, color.R, color.G, color.B))).ToArray();
+        FaceColors.Select(color => Frozen(Color.FromArgb(FaceFillAlpha, color.R, color.G, color.B))).ToArray();
     private static readonly Brush[] FaceStrokes = FaceColors.Select(Frozen).ToArray();
     private static readonly Brush OtherFaceBrush = Frozen(Colors.White);
     private static readonly Brush OtherFaceShadow = Frozen(Color.FromArgb(176, 17, 24, 39));

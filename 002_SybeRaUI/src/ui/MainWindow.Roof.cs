@@ -175,7 +175,7 @@ public partial class MainWindow
             ShowError(UiText.Get("MainWindowxaml.Text047"));
             return;
         }
-        if (_roofPoints.Count >= 100)
+        if (_roofPoints.Count >= MaxRoofPoints)
         {
             ShowError(RoofHeights.MaxPointsMessage);
             return;
@@ -347,7 +347,7 @@ public partial class MainWindow
     {
         using var scope = UiText.Use(_screenLanguage);
         var nearest = -1;
-        var nearestSquared = 64.0;
+        var nearestSquared = RoofHitTolerance * RoofHitTolerance;
         for (var index = 0; index < _roofPoints.Count; index++)
         {
             var point = _roofPoints[index];
@@ -438,7 +438,7 @@ public partial class MainWindow
             return;
         }
         var loaded = _ground?.Points ?? [];
-        if (loaded.Count >= 20)
+        if (loaded.Count >= MaxGroundPoints)
         {
             ShowError(GroundChoice.MaxPointsMessage);
             return;
@@ -483,7 +483,7 @@ public partial class MainWindow
             return false;
         }
         var nearest = -1;
-        var nearestSquared = 64.0;
+        var nearestSquared = RoofHitTolerance * RoofHitTolerance;
         for (var index = 0; index < measured.Points.Count; index++)
         {
             var point = measured.Points[index];

@@ -402,7 +402,7 @@ public partial class MainWindow : Window
     {
         using var _i = UiText.Use(_screenLanguage);
         if (_mode != PickMode.None || FrameOnCanvas() is not { } f) return null;
-        return CropFrame.HitGrip(canvasPoint.X, canvasPoint.Y, f.Left, f.Top, f.Right, f.Bottom, 6);
+        return CropFrame.HitGrip(canvasPoint.X, canvasPoint.Y, f.Left, f.Top, f.Right, f.Bottom, GripTolerance);
     }
 
     // The resize cursor for a grip, by the direction of its edge or key.

@@ -519,14 +519,14 @@ public partial class MainWindow : Window
             Point at = GripPoint(box, handle);
             var grip = new Rectangle
             {
-              Width = 9,
-              Height = 9,
+              Width = GripSize,
+              Height = GripSize,
               Stroke = FrameBrush,
               StrokeThickness = 1.5,
               Fill = System.Windows.Media.Brushes.White
             };
-            Canvas.SetLeft(grip, at.X - 4.5);
-            Canvas.SetTop(grip, at.Y - 4.5);
+            Canvas.SetLeft(grip, at.X - GripSize / 2);
+            Canvas.SetTop(grip, at.Y - GripSize / 2);
             Overlay.Children.Add(grip);
           }
         }
