@@ -20,7 +20,7 @@ public partial class HazardWindow
         if (!_previewMode) return;
         var image = new Image
         {
-            Width = 144, Height = 144, Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed
+            Width = HazardThumbnails.Edge, Height = HazardThumbnails.Edge, Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed
         };
         var state = new TextBlock
         {
@@ -37,7 +37,7 @@ public partial class HazardWindow
             VerticalAlignment = VerticalAlignment.Bottom
         };
         if (!layer.IsUsable) caption.Visibility = Visibility.Collapsed;
-        var preview = new Grid { Width = 144, Height = 144 };
+        var preview = new Grid { Width = HazardThumbnails.Edge, Height = HazardThumbnails.Edge };
         preview.Children.Add(image);
         preview.Children.Add(caption);
         if (_overlayBlocked)

@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             // Points outside the frame are placed after the others
             later: markBox.Select(item => item.Near).ToArray(),
             // Labels may be squeezed only while there are not too many of them
-            shelf: nearPoint.Count(named => named == false) <= 50,
+            shelf: nearPoint.Count(named => named == false) <= RoofHeights.LabelShelfMaxPoints,
             // A label that names its point stays beside it
             nearOnly: nearPoint);
 

@@ -222,7 +222,7 @@ public partial class MainWindow
         {
             return _faceOverlay;
         }
-        var overlay = RoofFaces.Build(_image, keys, 1024, measured);
+        var overlay = RoofFaces.Build(_image, keys, RoofFaces.RasterMaxCells, measured);
         _faceOverlay = overlay;
         _faceOverlayFor = (_image, location);
         _faceMarkedGeometries = [.. overlay.Marked.Select(FaceGeometry)];

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
 			offset => FetchMosaicTileAsync(mosaic, offset),
 			(fetched, total) => FetchProgress.Counts(fetched, total),
 			() => _closed,
-			2);
+			MosaicFetcher.Parallelism);
 		FetchProgress.Work(FetchStageKind.Joining);
 		var image = await Task.Run(() => mosaic.Build());
 		_mosaic = null;

@@ -2,6 +2,7 @@
 
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
+using SybeRa.Core;
 
 namespace SybeRa
 {
@@ -12,9 +13,10 @@ namespace SybeRa
         internal static void Apply(MText text)
         {
             text.BackgroundFill = true;
-            text.UseBackgroundColor = false;
-            text.BackgroundFillColor = Color.FromRgb(255, 255, 255);
-            text.BackgroundScaleFactor = 1.3;
+            text.UseBackgroundColor = DrawingTextBackground.UseBackgroundColor;
+            text.BackgroundFillColor = Color.FromRgb(
+                DrawingTextBackground.Red, DrawingTextBackground.Green, DrawingTextBackground.Blue);
+            text.BackgroundScaleFactor = DrawingTextBackground.ScaleFactor;
         }
     }
 }
