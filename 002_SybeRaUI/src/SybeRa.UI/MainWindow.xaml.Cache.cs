@@ -312,7 +312,7 @@ public partial class MainWindow
         using var scope = UiText.Use(_screenLanguage);
         if (_cache is not { } cache || tileIds.Count == 0 || tileIds.Any(id => id is null)) return false;
         OpenSet = new PhotoSet(cache.NewId(), place, DateTimeOffset.UtcNow, image.ImageryQuality,
-            new PhotoSetBase(center, range.EdgeMeters, range.PixelSizeM, range.Tiles, tileIds.Select(id => (string)id!).ToArray(),
+            new PhotoSetBase(center, range.EdgeMeters, range.PixelSizeM, range.Tiles, tileIds.ToArray(),
             image.Source, image.Layer), [], PhotoWorkState.Empty);
         var saved = SaveCacheState();
         RefreshCacheList();

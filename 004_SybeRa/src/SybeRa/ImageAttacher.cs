@@ -36,9 +36,9 @@ public static partial class ImageAttacher {
     double headingDeg, Point3d origin, NorthReference northReference,
     RoofAnnotations roof, NorthSymbolStyle symbol) {
     return Attach(database, drawingPath, folder, image, source, headingDeg,
-      origin, northReference, roof, symbol, (string)null,
-      (IReadOnlyList<PaperNorthPosition>)null, false,
-      (Func<DateTimeOffset>)null);
+      origin, northReference, roof, symbol, null,
+      null, false,
+      null);
   }
 
   /// <summary>
@@ -262,7 +262,7 @@ public static partial class ImageAttacher {
         new HazardVector3(origin.X, origin.Y, origin.Z),
         new HazardVector3(widthMm, 0, 0),
         new HazardVector3(0, heightMm, 0)),
-      (HazardDrawingLayout)null, bounds);
+      null, bounds);
   }
 
   private static string NewImageName(LatLng center, string linkDirectory,

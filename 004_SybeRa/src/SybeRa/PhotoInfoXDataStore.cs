@@ -30,7 +30,7 @@ internal static class PhotoInfoXDataStore
         {
             using ResultBuffer? resultBuffer = photo.GetXDataForApplication(PhotoInfoXData.ApplicationName);
             return PhotoInfoXData.Decode(resultBuffer?.AsArray()
-                .Select(value => new PhotoInfoXDataValue((int)value.TypeCode, value.Value)).ToArray());
+                .Select(value => new PhotoInfoXDataValue(value.TypeCode, value.Value)).ToArray());
         }
         catch (Autodesk.AutoCAD.Runtime.Exception)
         {

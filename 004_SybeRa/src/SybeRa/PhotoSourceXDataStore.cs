@@ -37,7 +37,7 @@ internal static class PhotoSourceXDataStore
         {
             using ResultBuffer? resultBuffer = photo.GetXDataForApplication(PhotoSourceXData.ApplicationName);
             return resultBuffer?.AsArray()
-                .Select(value => new PhotoSourceXDataValue((int)value.TypeCode, value.Value))
+                .Select(value => new PhotoSourceXDataValue(value.TypeCode, value.Value))
                 .ToArray();
         }
         catch (Autodesk.AutoCAD.Runtime.Exception)

@@ -29,7 +29,7 @@ internal static class HazardPhotoXData
     using ResultBuffer? values = photo.GetXDataForApplication("SYBERA_HAZARD_PHOTO");
     return HazardXData.Decode(values?
       .AsArray()
-      .Select(value => new HazardXDataValue((int)value.TypeCode, value.Value))
+      .Select(value => new HazardXDataValue(value.TypeCode, value.Value))
       .ToArray());
   }
 }

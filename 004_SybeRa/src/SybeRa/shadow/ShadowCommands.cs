@@ -137,7 +137,7 @@ internal static class ShadowCommands
             if (Application.ShowModalWindow(window) != true
                 || window.Result is not { } result) return;
             ShadowPoint? note = null;
-            if (((ShadowDrawingInput)result).Options.PlaceNotes)
+            if (result.Options.PlaceNotes)
             {
                 PromptPointResult point = editor.GetPoint(
                     UiText.Get("ShadowCommands.Text001"));
