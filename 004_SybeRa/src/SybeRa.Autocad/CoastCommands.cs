@@ -177,8 +177,7 @@ internal static class CoastCommands
                 if (point.Status != PromptStatus.OK) return null;
                 try
                 {
-                    var value = point.Value;
-                    return PointOrigin(CoastDrawing.Vector(value.TransformBy(editor.CurrentUserCoordinateSystem)));
+                    return PointOrigin(CoastDrawing.Vector(point.Value.TransformBy(editor.CurrentUserCoordinateSystem)));
                 }
                 catch (ArgumentException) { editor.WriteMessage(UiText.Get("CoastCommands.Text015")); }
                 continue;

@@ -61,8 +61,7 @@ internal sealed class ShadowDrawingHost : IShadowWindowHost
     {
         using IDisposable interaction = _document.Editor.StartUserInteraction(window);
         Point3d first;
-        Point3d? a = Pick(Core.UiText.Get("ShadowDrawingHost.Text010"));
-        if (a is { } start)
+        if (Pick(Core.UiText.Get("ShadowDrawingHost.Text010")) is { } start)
             first = start;
         else
             return [];

@@ -36,8 +36,7 @@ internal static class HazardCopyCommands
             (photo, preview) => HazardCommands.AttachPreview(document, drawingPath, client, status, photo, preview),
             (plan, token) => client.FetchHazardTilesAsync(plan, status, token),
             photo => photo.Bounds);
-        HazardViewBounds bounds = outcome.Bounds;
-        CadView.ZoomToBounds(editor, bounds);
+        CadView.ZoomToBounds(editor, outcome.Bounds);
         string summary = string.Join("\n", outcome.Copies.Select(copy =>
             copy.Layer.Name + ": " + (copy.Outcome.Message ?? UiText.Get("HazardCopyCommands.Text001"))));
         editor.WriteMessage("\n" + summary + "\n");

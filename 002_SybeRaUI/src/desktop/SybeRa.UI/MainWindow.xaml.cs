@@ -273,10 +273,9 @@ public partial class MainWindow : Window {
 
     private LatLng? GsiInputCenter() {
         using var locale = UiText.Use(_screenLanguage);
-        LatLng? center = CandidateList.Visibility == Visibility.Visible
+        return CandidateList.Visibility == Visibility.Visible
             ? (CandidateList.SelectedItem as GeocodeResult)?.Location
             : CenterOf(PlaceBox.Text) ?? (string.IsNullOrWhiteSpace(PlaceBox.Text) || PlaceBox.Text == _imagePlaceInput ? _image?.Center : null);
-        return center;
     }
 
     private void RequestGsiYears(bool waitForInput = false) {
