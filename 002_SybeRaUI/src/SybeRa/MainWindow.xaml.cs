@@ -53,8 +53,8 @@ public partial class MainWindow : Window
         using var screenLanguage = UiText.Use(_screenLanguage);
         _roofLabelBoxes.Clear();
         _extremeLabelBoxes.Clear();
-        var markBox = new List<(Point At, Brush Brush, Border Label, double AbbreviatedWidth, string Text, bool Near)>();
-        var nearPoint = new List<bool>();
+        var marks = new List<(Point At, Brush Brush, Border Label, double AbbreviatedWidth, string Text, bool Outside)>();
+        var nearOnly = new List<bool>();
         // One slope per face; the picked points themselves stay in the list
         var drawnRoofPoints = _image is not null
             ? RoofFaces.SlopeOncePerFace(_image, _roofPoints, _headingDeg, _frame, _ground?.Points?.Count > 0)
@@ -64,13 +64,13 @@ public partial class MainWindow : Window
             var point = drawnRoofPoints[index];
 
             var absence = _image is null ? null : RoofSlopeAbsence.AtPoint(_image, _roofPoints[index], _ground is not null);
-            var (named, truncated) = RoofHeightText.PointLabelMode(_roofPoints[index], point, _roofPoints.Count, absence);
-            nearPoint.Add(named);
+            var (heightOnly, sameFace) = RoofHeightText.PointLabelMode(_roofPoints[index], point, _roofPoints.Count, absence);
+            nearOnly.Add(heightOnly);
             var inFrame = _frame is null || RoofHeights.InFrame(point, _imageWidthPx, _imageHeightPx, _headingDeg, _frame);
 
             // A point outside the displayed crop gets its own brush and says so in its label
             var markBrush = inFrame ? RoofBrush : RoofOutsideBrush;
-            var labelText = RoofHeightText.PreviewLabel(point.HeightM, point.Slope, _roofLabelStyle, truncated, absence,
+            var labelText = RoofHeightText.PreviewLabel(point.HeightM, point.Slope, _roofLabelStyle, sameFace, absence,
                 _roofPoints.Count)
                 + (inFrame ? "" : UiText.Get("MainWindowxaml.Text051"));
             var label = new Border
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             };
             label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // The label without the outside note, measured for when there is no room for the full one
-            var abbreviatedLabel = RoofHeightText.PreviewLabel(point.HeightM, point.Slope, _roofLabelStyle, truncated, absence,
+            var abbreviatedLabel = RoofHeightText.PreviewLabel(point.HeightM, point.Slope, _roofLabelStyle, sameFace, absence,
                 _roofPoints.Count);
             var abbreviatedWidth = 0.0;
             if (inFrame == false)
@@ -91,10 +91,10 @@ public partial class MainWindow : Window
                 shorter.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 abbreviatedWidth = shorter.DesiredSize.Width;
             }
-            markBox.Add((ToCanvas(new Point(point.X, point.Y)), markBrush, label, abbreviatedWidth, abbreviatedLabel, inFrame == false));
+            marks.Add((ToCanvas(new Point(point.X, point.Y)), markBrush, label, abbreviatedWidth, abbreviatedLabel, inFrame == false));
         }
 
-        var roofCount = markBox.Count;
+        var roofCount = marks.Count;
         var extremes = CurrentExtremes();
         var extremeKinds = new List<RoofMarkKind>();
         foreach (var group in extremes)
@@ -111,15 +111,15 @@ public partial class MainWindow : Window
                     Tag = RoofExtremeLabelTag,
                 };
                 label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                markBox.Add((ToCanvas(new Point(extreme.X, extreme.Y)), ExtremeBrush, label, 0, text, false));
-                nearPoint.Add(false);
+                marks.Add((ToCanvas(new Point(extreme.X, extreme.Y)), ExtremeBrush, label, 0, text, false));
+                nearOnly.Add(false);
                 extremeKinds.Add(kind);
             }
         }
 
         var hintBottom = HintPanel.Visibility == Visibility.Visible ? HintPanel.Margin.Top + Math.Max(HintPanel.ActualHeight, 32) + 2 : 0;
 
-        var markBoxes = markBox.Select(item => new LabelBox(item.At.X - 5, item.At.Y - 5, 10, 10)).ToList();
+        var markBoxes = marks.Select(item => new LabelBox(item.At.X - 5, item.At.Y - 5, 10, 10)).ToList();
         if (CornerPanel.ActualHeight > 0 && (LegendPanel.Visibility == Visibility.Visible || StatusPanel.Visibility == Visibility.Visible))
         {
             markBoxes.Add(new LabelBox(
@@ -130,24 +130,24 @@ public partial class MainWindow : Window
         }
 
         var placed = RoofLabelLayout.Place(
-            markBox.Select(item => (item.At.X, item.At.Y, item.Label.DesiredSize.Width, item.Label.DesiredSize.Height)).ToArray(),
+            marks.Select(item => (item.At.X, item.At.Y, item.Label.DesiredSize.Width, item.Label.DesiredSize.Height)).ToArray(),
             // Above the mark and just right of it
             offsetX: 2,
-            offsetY: -(markBox.Count > 0 ? markBox.Max(item => item.Label.DesiredSize.Height) : 17) - 5,
+            offsetY: -(marks.Count > 0 ? marks.Max(item => item.Label.DesiredSize.Height) : 17) - 5,
             gap: 8,
             obstacles: markBoxes.ToArray(),
             bounds: new LabelBox(0, hintBottom, PreviewCanvas.ActualWidth, Math.Max(0, PreviewCanvas.ActualHeight - hintBottom)),
-            shortWidths: markBox.Select(item => item.AbbreviatedWidth).ToArray(),
+            shortWidths: marks.Select(item => item.AbbreviatedWidth).ToArray(),
             // Points outside the frame are placed after the others
-            later: markBox.Select(item => item.Near).ToArray(),
+            later: marks.Select(item => item.Outside).ToArray(),
             // Labels may be squeezed only while there are not too many of them
-            shelf: nearPoint.Count(named => named == false) <= RoofHeights.LabelShelfMaxPoints,
+            shelf: nearOnly.Count(near => near == false) <= RoofHeights.LabelShelfMaxPoints,
             // A label that names its point stays beside it
-            nearOnly: nearPoint);
+            nearOnly: nearOnly);
 
-        for (var index = 0; index < markBox.Count; index++)
+        for (var index = 0; index < marks.Count; index++)
         {
-            var (at, brush, label, _, text, near) = markBox[index];
+            var (at, brush, label, _, text, outside) = marks[index];
             var box = placed[index].Box;
 
             if (placed[index].Shortened)
@@ -247,9 +247,9 @@ public partial class MainWindow : Window
         {
             return [];
         }
-        var cached = HeldTiles().Where(FillPlanner.HasPosition).ToArray();
-        return cached.Select(tile => new HeldTile(tile, null))
-            .Concat(CachedHeldTiles(cached).Select(tile => new HeldTile(null, tile)))
+        var inMemory = HeldTiles().Where(FillPlanner.HasPosition).ToArray();
+        return inMemory.Select(tile => new HeldTile(tile, null))
+            .Concat(CachedHeldTiles(inMemory).Select(tile => new HeldTile(null, tile)))
             .ToArray();
     }
 
@@ -338,17 +338,17 @@ public partial class MainWindow : Window
             FillButton.IsEnabled = false;
             return;
         }
-        var nothingHeld = plan.HeldOnly;
+        var heldOnly = plan.HeldOnly;
         FillButton.Visibility = Visibility.Visible;
         FillNote.Visibility = Visibility.Visible;
         FillButton.Content = plan.CanFill ? UiText.Format("MainWindowxaml.Text055", plan.Count)
-            : nothingHeld ? UiText.Get("MainWindowxaml.Text056")
+            : heldOnly ? UiText.Get("MainWindowxaml.Text056")
             : UiText.Get("MainWindowxaml.Text054");
-        FillButton.IsEnabled = _busy == false && (plan.CanFill || nothingHeld);
+        FillButton.IsEnabled = _busy == false && (plan.CanFill || heldOnly);
         // A refused plan states its own reason
         FillNote.Text = plan.RefuseReason is not null ? RefusalFor(plan.RefuseReason) : plan.CanFill
             ? (plan.UsesHeld ? UiText.Format("MainWindowxaml.Text057", plan.Count) : UiText.Format("MainWindowxaml.Text058", plan.Count))
-            : nothingHeld ? UiText.Get("MainWindowxaml.Text059")
+            : heldOnly ? UiText.Get("MainWindowxaml.Text059")
             : UiText.Get("MainWindowxaml.Text060");
     }
 
