@@ -15,7 +15,7 @@ public partial class MainWindow
     private void RefreshRoof()
     {
         using var scope = UiText.Use(_screenLanguage);
-        bool loaded = _ground?.Points is { Count: > 0 };
+        bool groundSpecified = _ground?.Points is { Count: > 0 };
         var canMeasure = _image?.Source != ImagerySource.Gsi
             && RoofAllowed && HasRoofTables && _bitmap is not null;
         RoofButton.IsEnabled = !_busy && canMeasure;
@@ -23,7 +23,7 @@ public partial class MainWindow
         // Sources without relief have nothing to age against - the note
         // would only repeat what they do not have.
         var refetchable = _image?.Source != ImagerySource.Gsi
-            && (_openedFromCache || RoofSlopeAbsence.HasFailure(_image, loaded))
+            && (_openedFromCache || RoofSlopeAbsence.HasFailure(_image, groundSpecified))
             && _image is not null
             ? OpenSet?.Base.Range
             : null;
@@ -32,14 +32,14 @@ public partial class MainWindow
             ? ImagerySelection.NoHeights
             : RoofHeightText.Note(_status is not null, RoofAllowed, _bitmap is null ? null : _image,
                 _roofPoints.Count, RoofPointsOutside(), _roofPoints.Any(point => point.Warped),
-                fetchCount, loaded);
+                fetchCount, groundSpecified);
         var overlay = CurrentFaceOverlay();
         var seamsWaiting = canMeasure && !RoofSeams.IsReady(_image);
-        var sureNote = RoofAllowed && _bitmap is not null
-            ? RoofSlopeAbsence.Note(_image, loaded) : "";
+        var slopeAbsenceNote = RoofAllowed && _bitmap is not null
+            ? RoofSlopeAbsence.Note(_image, groundSpecified) : "";
         FaceNote.Text = RoofAllowed && RoofFacesContinuation.IsPending(_image)
             ? FacesProgressText
-            : sureNote + (seamsWaiting
+            : slopeAbsenceNote + (seamsWaiting
                 ? RoofSeams.PendingNote
                 : RoofHeightText.FacesNote(overlay.Marked.Count, overlay.Others.Count));
         FaceNoteKey.Visibility = !seamsWaiting && !RoofFacesContinuation.IsPending(_image)
@@ -63,7 +63,7 @@ public partial class MainWindow
         RoofRefetchButton.Visibility =
             _status is not null
             && RoofAllowed && fetchCount is not null && _image is not null && _bitmap is not null
-            && RoofHeightText.RefetchSuggested(_image, loaded)
+            && RoofHeightText.RefetchSuggested(_image, groundSpecified)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         if (_mode == PickMode.Roof && (!canMeasure || _busy)
@@ -214,17 +214,17 @@ public partial class MainWindow
         }
         var measured = _ground?.Points is { Count: > 0 };
         var keys = RoofFaces.KeysOf(_image, _roofPoints, measured);
-        var location = $"{measured};" + string.Join(";", keys.Select(item =>
+        var overlayKey = $"{measured};" + string.Join(";", keys.Select(item =>
             string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{item.Table}:{item.Unit}")));
-        if (_faceOverlayFor is var (faceImage, faceLocation)
-            && ReferenceEquals(faceImage, _image) && faceLocation == location)
+        if (_faceOverlayFor is var (faceImage, faceKey)
+            && ReferenceEquals(faceImage, _image) && faceKey == overlayKey)
         {
             return _faceOverlay;
         }
         var overlay = RoofFaces.Build(_image, keys, RoofFaces.RasterMaxCells, measured);
         _faceOverlay = overlay;
-        _faceOverlayFor = (_image, location);
+        _faceOverlayFor = (_image, overlayKey);
         _faceMarkedGeometries = [.. overlay.Marked.Select(FaceGeometry)];
         _faceOtherGeometries = [.. overlay.Others.Select(FaceGeometry)];
         return overlay;

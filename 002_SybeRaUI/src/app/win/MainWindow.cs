@@ -134,7 +134,7 @@ public partial class MainWindow : Window
 
     private Line? _rubberBand; // follows the cursor while picking
 
-    private (FetchedImage Image, string Mode)? _faceOverlayFor;
+    private (FetchedImage Image, string Key)? _faceOverlayFor;
 
     private Point? _panFrom; // drag start while the map is grabbed
 
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
     // A condition targeted at the image shown now. If unchanged, reuse it
     // without re-requesting; drop it when the image leaves the screen.
     private (FetchedImage Image, double Angle,
-        CropFrame Frame, double? HighestFt, string Note)? _extremesFor;
+        CropFrame Frame, double? GroundM, string Points)? _extremesFor;
 
     private TaskCompletionSource<bool>? _confirm; // wait for Yes/No with overlay hidden
 
