@@ -316,15 +316,15 @@ public partial class MainWindow
                         problem = PaperNorthPositions.CoordinateTooLarge(row.Sheet);
                     else
                     {
-                        var picksheetX = PaperNorthPositions.Display(picked.X);
-                        var picksheetY = PaperNorthPositions.Display(picked.Y);
+                        var displayedX = PaperNorthPositions.Display(picked.X);
+                        var displayedY = PaperNorthPositions.Display(picked.Y);
                         rows[request.RowIndex] = row with
                         {
                             Enabled = true,
-                            X = picksheetX,
-                            Y = picksheetY,
-                            SourceX = new PaperNorthCoordinateSource(picked.X, picksheetX),
-                            SourceY = new PaperNorthCoordinateSource(picked.Y, picksheetY)
+                            X = displayedX,
+                            Y = displayedY,
+                            SourceX = new PaperNorthCoordinateSource(picked.X, displayedX),
+                            SourceY = new PaperNorthCoordinateSource(picked.Y, displayedY)
                         };
                     }
             }

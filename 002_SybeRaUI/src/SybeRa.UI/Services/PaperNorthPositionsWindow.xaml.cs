@@ -66,9 +66,9 @@ public partial class PaperNorthPositionsWindow : Window
 	{
 		using var _ = UiText.Use(_screenLanguage);
 		var selectedIndex = PositionsGrid.SelectedIndex;
-		var valid = PaperNorthPositions.CopyToEnabled(Inputs(), selectedIndex);
+		var copied = PaperNorthPositions.CopyToEnabled(Inputs(), selectedIndex);
 		for (var i = 0; i < Rows.Count; i++)
-			Rows[i].SetCoordinates(valid[i]);
+			Rows[i].SetCoordinates(copied[i]);
 	}
 
 	private void OnRowGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)

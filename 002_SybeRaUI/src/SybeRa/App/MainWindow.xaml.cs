@@ -198,9 +198,9 @@ public partial class MainWindow
         // Past the preview size, photo pixels follow the record's size
         // rather than the preview bitmap's.
         var recordedLonger = Math.Max(merged.WidthPx, merged.HeightPx);
-        var cachedHasPhoto = recordedLonger > PreviewMaxPx;
-        _imageWidthPx = cachedHasPhoto ? merged.WidthPx : bitmap.PixelWidth;
-        _imageHeightPx = cachedHasPhoto ? merged.HeightPx : bitmap.PixelHeight;
+        var downsized = recordedLonger > PreviewMaxPx;
+        _imageWidthPx = downsized ? merged.WidthPx : bitmap.PixelWidth;
+        _imageHeightPx = downsized ? merged.HeightPx : bitmap.PixelHeight;
         var (sourceX, sourceY) = PhotoMerger.SourceOffset(source, merged);   // where the old picture sits
         // The crop used the old picture's size; keep its place.
         if (_frame is not null)

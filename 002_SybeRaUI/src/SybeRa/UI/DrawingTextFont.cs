@@ -47,23 +47,23 @@ public static class DrawingTextFont
       return prefix + formattedText + "}";
 
     var text = new System.Text.StringBuilder(prefix);
-    bool base7Bit = false;
+    bool inFallback = false;
     foreach (char character in formattedText)
     {
       // A switch opens where a run of missing characters starts and closes where it ends.
       bool missing = character > 127 && !hasGlyph(character);
-      if (missing != base7Bit)
+      if (missing != inFallback)
       {
-        if (base7Bit)
+        if (inFallback)
           text.Append('}');
         if (missing)
           text.Append(DocumentText.MTextPrefix(Language.English));
-        base7Bit = missing;
+        inFallback = missing;
       }
       text.Append(character);
     }
 
-    if (base7Bit)
+    if (inFallback)
       text.Append('}');
     return text.Append('}').ToString();
   }

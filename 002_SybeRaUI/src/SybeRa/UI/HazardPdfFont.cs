@@ -117,9 +117,9 @@ public sealed class HazardPdfFont : IPdfFontSource
     TFont regular = Named<TFont>("YuGothR.ttc", read, embeddingRights)
         ?? Named<TFont>("meiryo.ttc", read, embeddingRights)
         ?? throw new InvalidOperationException(UiText.Get("PdfScreen.FontMissing"));
-    TFont bold = Named<TFont>("YuGothM.ttc", read, embeddingRights) ?? regular;
-    TFont emphasis = Named<TFont>("YuGothB.ttc", read, embeddingRights) ?? regular;
-    return (bold, emphasis);
+    TFont medium = Named<TFont>("YuGothM.ttc", read, embeddingRights) ?? regular;
+    TFont bold = Named<TFont>("YuGothB.ttc", read, embeddingRights) ?? regular;
+    return (medium, bold);
   }
 
   private static HazardPdfFont Read(string file)
