@@ -191,9 +191,9 @@ static class PaperNorthAttacher
             margins.MinPoint.X, margins.MinPoint.Y, margins.MaxPoint.X, margins.MaxPoint.Y, 0, 0, rotation, unit);
         bool layoutPlot = layout.PlotType == PlotType.Layout;
         bool standardScale = layoutPlot && layout.UseStandardScale;
-        bool standardScaleType = standardScale && layout.StdScaleType == StdScaleType.ScaleToFit;
+        bool scaleToFit = standardScale && layout.StdScaleType == StdScaleType.ScaleToFit;
         PaperNorthPlotSettings? fixedPlot = null;
-        if (PaperNorth.UsesFixedLayoutPlot(layoutPlot, standardScale, standardScaleType))
+        if (PaperNorth.UsesFixedLayoutPlot(layoutPlot, standardScale, scaleToFit))
         {
             Point2d origin = layout.PlotOrigin;
             CustomScale scale = layout.CustomPrintScale;

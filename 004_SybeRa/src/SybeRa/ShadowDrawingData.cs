@@ -198,9 +198,9 @@ internal static class ShadowDrawingData
                         }
                         else if (inner is Autodesk.AutoCAD.DatabaseServices.DBPoint point)
                             Add(point.Position, block, points);
-                        else if (inner is Autodesk.AutoCAD.DatabaseServices.Polyline onlyLine)
-                            for (int vertex = 0; vertex < onlyLine.NumberOfVertices; vertex++)
-                                Add(onlyLine.GetPoint3dAt(vertex), block, points);
+                        else if (inner is Autodesk.AutoCAD.DatabaseServices.Polyline lightInner)
+                            for (int vertex = 0; vertex < lightInner.NumberOfVertices; vertex++)
+                                Add(lightInner.GetPoint3dAt(vertex), block, points);
                         else if (inner is Autodesk.AutoCAD.DatabaseServices.Polyline2d heavyInner)
                             foreach (Autodesk.AutoCAD.Geometry.Point3d pt in Vertices(heavyInner, tr))
                                 Add(pt, block, points);

@@ -25,10 +25,10 @@ internal static class HazardCommands
                 return;
             }
             HazardPhotoPlacement latest = ReadPlacement(document.Database, initialPhoto)!;
-            double zoom = Math.Max(
+            double edgeMeters = Math.Max(
                 Math.Sqrt(latest.Eu * latest.Eu + latest.Nu * latest.Nu),
                 Math.Sqrt(latest.Ev * latest.Ev + latest.Nv * latest.Nv));
-            HazardWindow dialog = new(latest.ToLatLng(0.5, 0.5), zoom, status.RoofHeights);
+            HazardWindow dialog = new(latest.ToLatLng(0.5, 0.5), edgeMeters, status.RoofHeights);
             new System.Windows.Interop.WindowInteropHelper(dialog).Owner = Application.MainWindow.Handle;
             if (Application.ShowModalWindow(dialog) != true)
             {
