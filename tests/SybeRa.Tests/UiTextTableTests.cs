@@ -92,7 +92,7 @@ public sealed class UiTextTableTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (root is not null && !File.Exists(Path.Combine(root.FullName, "SybeRa.slnx"))
-               && !Directory.Exists(Path.Combine(root.FullName, "001_SybeRaCore")))
+               && !File.Exists(Path.Combine(root.FullName, "SybeRa.Core", "SybeRa.Core.csproj")))
         {
             root = root.Parent;
         }
