@@ -42,7 +42,7 @@ public sealed record ElevationTable(double BaseM, short[] Values)
     {
         if (cell < 0 || cell >= Values.Length) return null;
         short v = Values[cell];
-        return v == short.MinValue ? null : BaseM + v * 0.1;
+        return v == short.MinValue ? null : BaseM + v * HeightTable.UnitM;
     }
 
     public override string ToString() =>

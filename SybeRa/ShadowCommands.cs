@@ -32,7 +32,7 @@ internal static class ShadowCommands
         {
             StartCommandLine();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             WriteLog("画面なしの影の命令の登録を始められませんでした。");
         }
@@ -59,7 +59,7 @@ internal static class ShadowCommands
             _registered = true;
             Application.Idle -= RegisterOnIdle;
         }
-        catch (Exception error)
+        catch (Exception)
         {
             if (++_failures >= MaxRegisterFailures)
             {
