@@ -618,7 +618,7 @@ public partial class MainWindow : Window
   {
     using (UiText.Use(_screenLanguage))
     {
-      var dot = new Ellipse { Width = 12, Height = 12, Stroke = PointBrush, StrokeThickness = 2, Fill = System.Windows.Media.Brushes.White };
+      var dot = new Ellipse { Width = PreviewLabelFontSize, Height = PreviewLabelFontSize, Stroke = PointBrush, StrokeThickness = 2, Fill = System.Windows.Media.Brushes.White };
       Canvas.SetLeft(dot, at.X - 6);
       Canvas.SetTop(dot, at.Y - 6);
       Overlay.Children.Add(dot);
