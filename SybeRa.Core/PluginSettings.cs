@@ -6,7 +6,7 @@ namespace SybeRa.Core;
 /// <summary>図面側 <c>%AppData%\AerialCAD\settings.json</c> の値。無ければ本番値で動く。</summary>
 public sealed record PluginSettings(Uri ServerUrl, Uri SiteUrl)
 {
-    public const string DefaultServerUrl = "http://localhost:8787";
+    public const string DefaultServerUrl = "https://api.site.example";
     public const string DefaultSiteUrl = "https://site.example";
     public const string DefaultUserPageUrl = "https://app.site.example";
     public const string LocalUserPageUrl = "http://localhost:5181";

@@ -42,6 +42,18 @@ public sealed class ServerClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Settings_WithoutFiles_UseTheReleasedServer_AndOnlyALoopbackOverrideMovesThem()
+    {
+        var empty = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.json");
+        var released = PluginSettings.Load(empty, null);
+        Assert.Equal((new Uri(PluginSettings.DefaultServerUrl), new Uri(PluginSettings.DefaultUserPageUrl)),
+            (released.ServerUrl, released.UserPageUrl));
+        Assert.False(released.ServerUrl.IsLoopback);
+        Assert.Equal(_server.Url, PluginSettings.Load(empty, _server.Url.ToString()).ServerUrl);
+        Assert.Equal(released, PluginSettings.Load(empty, "http://sybera.example"));
+    }
+
+    [Fact]
     public async Task Client_RefusesPlainHttpElsewhere_AndReportsAClosedPortAsUnreachable()
     {
         var insecure = await Refused(() => new ServerClient(_server.Http, new Uri("http://sybera.example"), () => "t", null, null).GetDeviceStatusAsync());
